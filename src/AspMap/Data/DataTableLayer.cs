@@ -1,0 +1,120 @@
+using System;
+using System.Data;
+using System.Data.OleDb;
+using System.Data.Common;
+using System.Data.SqlClient;
+using System.Data.Odbc;
+using System.Runtime.InteropServices;
+
+namespace AspMap.Data
+{
+    /// <summary>
+    /// Represents a spatial database layer that stores the spatial data in a DataTable.
+    /// </summary>
+    public class DataTableLayer : SpatialDatabaseLayer
+    {
+        internal DataTable m_dataTable;
+        internal SpatialDataFormat m_spatialDataFormat;
+
+        internal override void Init()
+        {
+        }
+
+        internal override unsafe DataTable Select(SExtent* ext, string whereExpr, int* spatialFieldIndex)
+        {
+            *spatialFieldIndex = 0;
+
+            // The held table itself is returned, not a copy, so caller edits change the layer's
+            // data directly. The extent is ignored and every row is returned.
+            DataTable result = m_dataTable;
+
+            if (!String.IsNullOrEmpty(whereExpr))
+            {
+                throw new Exception("Searh by expression is not supported by DataTableLayer.");
+            }
+
+            return result;
+        }
+
+        internal override void Delete(DataTable dt, int record)
+        {
+            dt.Rows[record].Delete();
+            Update(dt);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        internal override bool Update(DataTable dt)
+        {            
+            // We have to remove the row physically since there is
+            // no way to bypass validation system that prevents 
+            // the row to be imported again with original rid
+            for (int i = m_dataTable.Rows.Count - 1; i >= 0; --i)
+            {
+                DataRow row = m_dataTable.Rows[i];
+                if (row.RowState == DataRowState.Deleted)
+                {
+                    m_dataTable.Rows.RemoveAt(i);
+                }
+            }
+
+            // Only a table produced by NewRecord (named "newrecord", holding one row) is imported;
+            // any other table only triggers the removal of deleted rows.
+            if (string.Compare(dt.TableName, "newrecord") == 0 && dt.Rows.Count == 1)
+            {
+                m_dataTable.ImportRow(dt.Rows[0]);
+            }
+
+            return true;
+        }
+
+        internal override unsafe DataTable NewRecord(int* spatialFieldIndex)
+        {
+            *spatialFieldIndex = 0;
+            // Clone copies the schema without rows. Nulls are allowed so that an empty new row
+            // passes validation before its fields are filled.
+            DataTable result = m_dataTable.Clone();
+
+            for (int i = 0; i < result.Columns.Count; ++i)
+            {
+                result.Columns[i].AllowDBNull = true;
+            }
+
+            DataRow row = result.NewRow();
+            result.Rows.Add(row);
+            result.TableName = "newrecord";
+
+            return result;
+        }
+
+        internal virtual EShapeFieldType GetDataType()
+        {
+            // WKB data maps to the Binary field type; any other format is treated as shape bytes.
+            return m_spatialDataFormat == SpatialDataFormat.WKB ?
+                EShapeFieldType.Binary : EShapeFieldType.Shape;
+        }
+    }
+
+    /// <summary>
+    /// Represents a spatial database layer that stores the point geometries
+    /// as X, Y fields and does not need connecting to specific spatial database.
+    /// </summary>
+    public class PointDataTableLayer
+    {
+        internal DataTable m_dataTable;
+        internal string m_xField;
+        internal string m_yField;
+
+        /// <summary>
+        /// Initializes a new instance of the PointDataTableLayer class.
+        /// </summary>
+        /// <param name="dataTable">*The DataTable that contains the spatial information.</param>
+        /// <param name="xField">*The name of the database field that contains X coordinate.</param>
+        /// <param name="yField">*The name of the database field that contains Y coordinate.</param>
+       public PointDataTableLayer(DataTable dataTable, string xField, string yField)
+        {
+            m_dataTable = dataTable;
+            m_xField = xField;
+            m_yField = yField;
+        }
+    }
+}

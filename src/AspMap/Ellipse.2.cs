@@ -1,0 +1,11 @@
+using System.Security;
+
+namespace AspMap
+{
+    /// <summary>
+    /// Ellipse shape type.
+    /// </summary>
+    public class Ellipse : Shape
+    {
+    }
+}

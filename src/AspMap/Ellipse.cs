@@ -1,0 +1,27 @@
+using System;
+
+namespace AspMap
+{
+  public class Ellipse : Shape, IDisposable
+  {
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing)
+      {
+        base.Dispose(true);
+      }
+      else
+      {
+        base.Dispose(false);
+      }
+    }
+    /// <summary>
+    /// Sealed so subclasses extend cleanup through Dispose(bool) only.
+    /// </summary>
+    public sealed override void Dispose()
+    {
+      Dispose(true);
+      GC.SuppressFinalize(this);
+    }
+  }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Web.UI;
+using System.Diagnostics;
+using System.Reflection;
+using System.Drawing.Design;
+using System.ComponentModel;
+using System.ComponentModel.Design;
+
+/// <summary>
+/// Summary description for MapEnv.
+/// </summary>
+class MapEnv {
+	static private string g_projectDir = String.Empty;
+	unsafe static internal int Version	{ get {return 46;} }
+
+	/// <summary>
+	/// A null site keeps the previously stored directory. The value is static and shared by every
+	/// caller.
+	/// </summary>
+	unsafe static internal void SetProjectDir(System.ComponentModel.ISite site) {
+		if (site != null)
+			g_projectDir = Module1.GetProjectDirectory(site);
+	}
+
+	unsafe static internal string ProjectDir {
+		get {
+			return g_projectDir;
+		}
+	}
+
+	static unsafe internal string GetProjectUrl(IServiceProvider serviceProvider) {
+		if (serviceProvider != null) {
+			System.Web.UI.Design.IWebFormsDocumentService redirectService = serviceProvider.GetService(typeof(System.Web.UI.Design.IWebFormsDocumentService)) as System.Web.UI.Design.IWebFormsDocumentService;
+			if (redirectService != null) {
+				String tmp = redirectService.DocumentUrl;
+
+				// Yields the document's folder without a trailing slash, e.g.
+				// "/site/pages/default.aspx" gives "/site/pages". DocumentUrl must be an absolute
+				// URI, or the Uri constructor throws.
+				Uri uri = new Uri(redirectService.DocumentUrl);
+				String str = uri.AbsolutePath;
+				int idx = str.LastIndexOf("/");
+				return str.Substring(0, idx);
+			}
+		}
+		return String.Empty;
+	}
+
+	/// <summary>
+	/// Same as the IServiceProvider overload, with the site acting as the service provider.
+	/// </summary>
+	static unsafe internal string GetProjectUrl(ISite site) {
+		if (site != null) {
+			System.Web.UI.Design.IWebFormsDocumentService redirectService = site.GetService(typeof(System.Web.UI.Design.IWebFormsDocumentService)) as System.Web.UI.Design.IWebFormsDocumentService;
+			if (redirectService != null) {
+				String tmp = redirectService.DocumentUrl;
+
+				Uri uri = new Uri(redirectService.DocumentUrl);
+				String str = uri.AbsolutePath;
+				int idx = str.LastIndexOf("/");
+				return str.Substring(0, idx);
+			}
+		}
+		return String.Empty;
+	}
+
+	unsafe static internal bool DesignMode {
+		get {
+			// True only while the component is being created by a designer.
+			return (LicenseManager.UsageMode == LicenseUsageMode.Designtime) ;
+		}
+	}
+
+	unsafe static internal void Trace(string str) {
+	}
+	unsafe static internal void MsgBox(string message) {
+	}
+
+	/// <summary>
+	/// Returns null when the resource is missing or cannot be read. The exception is swallowed, so
+	/// callers must check for null.
+	/// </summary>
+	static unsafe internal string GetMapClientScript(String script) {
+		StreamReader sr = null;
+		string str = null;
+		try {
+			sr = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(script));
+			str = sr.ReadToEnd();
+		}
+		catch (Exception) {
+		}
+		finally {
+			if (sr != null)
+				sr.Close();
+		}
+		return str;
+	}
+
+	static internal void RegisterClientScript(System.Web.UI.Page page, String scriptFileName, Type objtype) {
+		// A file of that name in the site takes priority over the embedded web resource, so a
+		// local copy overrides the built-in script. Both registrations are keyed by the file name,
+		// so each script is emitted once per page.
+		if (File.Exists(page.MapPath(scriptFileName)))
+			page.RegisterClientScriptBlock(scriptFileName, "<script type=\"text/javascript\" src=\"" + scriptFileName + "\"></script>");
+		else
+			page.ClientScript.RegisterClientScriptInclude(objtype, scriptFileName, page.ClientScript.GetWebResourceUrl(objtype, scriptFileName));
+	}
+
+	static internal String Format(String fmt, String s1, String s2, String s3, String s4, String s5) {
+		return String.Format(fmt, new Object[] {s1, s2, s3, s4, s5});
+	}
+
+	/// <summary>
+	/// The fifth argument is empty, so a "{4}" placeholder renders as nothing.
+	/// </summary>
+	static internal String Format(String fmt, String s1, String s2, String s3, String s4) {
+		return Format(fmt, s1, s2, s3, s4, String.Empty);
+	}
+
+}
