@@ -1,27 +1,32 @@
 using System;
+using System.Security;
 
 namespace AspMap
 {
-  public class Ellipse : Shape, IDisposable
-  {
-    protected override void Dispose(bool disposing)
-    {
-      if (disposing)
-      {
-        base.Dispose(true);
-      }
-      else
-      {
-        base.Dispose(false);
-      }
-    }
     /// <summary>
-    /// Sealed so subclasses extend cleanup through Dispose(bool) only.
+    /// Ellipse shape type.
     /// </summary>
-    public sealed override void Dispose()
+    public class Ellipse : Shape, IDisposable
     {
-      Dispose(true);
-      GC.SuppressFinalize(this);
+    
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                base.Dispose(true);
+            }
+            else
+            {
+                base.Dispose(false);
+            }
+        }
+        /// <summary>
+        /// Sealed so subclasses extend cleanup through Dispose(bool) only.
+        /// </summary>
+        public sealed override void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
     }
-  }
 }

@@ -1,49 +1,55 @@
 using System;
+using System.Drawing.Drawing2D;
 
 namespace AspMap
 {
-  public class Polygon : Shape, IDisposable
-  {
-
-    internal unsafe Polygon(ICShape* p) : base(p) { }
-
-    /// <summary>
-    /// Starts the polygon with one ring taken from the given points.
-    /// </summary>
-    public Polygon(Points part)
+    public class Polygon : Shape, IDisposable
     {
-      ShapeType = ShapeType.Polygon;
-      Add(part);
-    }
 
-    public Polygon()
-    {
-      ShapeType = ShapeType.Polygon;
-    }
+        /// <summary>
+        /// Wraps an existing native shape; the shape type comes from that shape, not from this
+        /// class.
+        /// </summary>
+        internal unsafe Polygon(ICShape* p) : base(p) { }
 
-    /// <summary>
-    /// A polygon's perimeter is its outline length, so it reuses Length.
-    /// </summary>
-    public double Perimeter { get { return Length; } }
+        public Polygon(Points part)
+        {
+            this.ShapeType = ShapeType.Polygon;
+            Add(part);
+        }
 
-    protected override void Dispose(bool disposing)
-    {
-      if (disposing)
-      {
-        base.Dispose(true);
-      }
-      else
-      {
-        base.Dispose(false);
-      }
+        public Polygon()
+        {
+            this.ShapeType = ShapeType.Polygon;
+        }
+
+        /// <summary>
+        /// Reports the length of the boundary, as the shape's Length gives it.
+        /// </summary>
+        public double Perimeter
+        {
+            get { return this.Length; }
+        }
+
+    
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                base.Dispose(true);
+            }
+            else
+            {
+                base.Dispose(false);
+            }
+        }
+        /// <summary>
+        /// Sealed so subclasses clean up through Dispose(bool); finalisation is then skipped.
+        /// </summary>
+        public sealed override void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
     }
-    /// <summary>
-    /// Sealed so subclasses clean up through Dispose(bool); finalisation is then skipped.
-    /// </summary>
-    public sealed override void Dispose()
-    {
-      Dispose(true);
-      GC.SuppressFinalize(this);
-    }
-  }
 }
