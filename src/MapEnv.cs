@@ -3,6 +3,7 @@ using System.IO;
 using System.Web.UI;
 using System.Diagnostics;
 using System.Reflection;
+using System.Xml;
 using System.Drawing.Design;
 using System.ComponentModel;
 using System.ComponentModel.Design;
@@ -105,6 +106,61 @@ class MapEnv {
 			page.RegisterClientScriptBlock(scriptFileName, "<script type=\"text/javascript\" src=\"" + scriptFileName + "\"></script>");
 		else
 			page.ClientScript.RegisterClientScriptInclude(objtype, scriptFileName, page.ClientScript.GetWebResourceUrl(objtype, scriptFileName));
+	}
+
+	/// <summary>
+	/// At design time, registers MapImageHandler.axd in the web.config of the site's project
+	/// (system.web/httpHandlers and system.webServer/handlers), creating the file if needed.
+	/// </summary>
+	static internal void RegisterImageHandler(ISite site) {
+		if (site == null)
+			return;
+		try {
+			string dir = Module1.GetProjectDirectory(site);
+			if (!String.IsNullOrEmpty(dir))
+				RegisterImageHandler(Path.Combine(dir, "web.config"));
+		}
+		catch (Exception) {
+		}
+	}
+
+	static internal void RegisterImageHandler(string webConfigPath) {
+		const string path = "MapImageHandler.axd";
+		const string type = "AspMap.Web.MapImageHandler, AspMap";
+		XmlDocument doc = new XmlDocument();
+		if (File.Exists(webConfigPath))
+			doc.Load(webConfigPath);
+		else
+			doc.LoadXml("<?xml version=\"1.0\"?><configuration />");
+
+		XmlElement handlers = GetElement(doc.DocumentElement, "system.web", "httpHandlers");
+		if (handlers.SelectSingleNode("add[@path='" + path + "']") == null) {
+			XmlElement add = doc.CreateElement("add");
+			add.SetAttribute("verb", "*");
+			add.SetAttribute("path", path);
+			add.SetAttribute("type", type);
+			handlers.AppendChild(add);
+		}
+		handlers = GetElement(doc.DocumentElement, "system.webServer", "handlers");
+		if (handlers.SelectSingleNode("add[@path='" + path + "']") == null) {
+			XmlElement add = doc.CreateElement("add");
+			add.SetAttribute("name", "MapImageHandler");
+			add.SetAttribute("verb", "*");
+			add.SetAttribute("path", path);
+			add.SetAttribute("type", type);
+			handlers.AppendChild(add);
+		}
+		doc.Save(webConfigPath);
+	}
+
+	static XmlElement GetElement(XmlElement parent, params string[] names) {
+		foreach (string name in names) {
+			XmlElement child = parent[name];
+			if (child == null)
+				child = (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name));
+			parent = child;
+		}
+		return parent;
 	}
 
 	static internal String Format(String fmt, String s1, String s2, String s3, String s4, String s5) {

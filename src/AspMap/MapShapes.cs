@@ -13,6 +13,29 @@ namespace AspMap
         }
 
         /// <summary>
+        /// Adds the shape (kept, not copied) with a new default symbol and returns its MapShape.
+        /// </summary>
+        public MapShape Add(Shape shape)
+        {
+            return new MapShape(this, AddItem(shape, null).ID);
+        }
+
+        public int Count
+        {
+            get { return m_items.Count; }
+        }
+
+        public MapShape this[int index]
+        {
+            get { return new MapShape(this, GetID(index)); }
+        }
+
+        public void Clear()
+        {
+            m_items.Clear();
+        }
+
+        /// <summary>
         /// Use this property to control the opacity of the entire layer.
         /// </summary>
         public double Opacity

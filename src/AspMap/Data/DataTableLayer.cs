@@ -16,6 +16,47 @@ namespace AspMap.Data
         internal DataTable m_dataTable;
         internal SpatialDataFormat m_spatialDataFormat;
 
+        /// <summary>
+        /// A layer of the rows of dataTable whose column spatialDataField holds WKB or shape
+        /// bytes. That column is moved to ordinal 0 (where Select reports it); the shape type is
+        /// taken from the first non-null geometry.
+        /// </summary>
+        internal DataTableLayer(DataTable dataTable, string spatialDataField, SpatialDataFormat format)
+        {
+            m_dataTable = dataTable;
+            m_spatialDataFormat = format;
+            m_spatialDataField = spatialDataField;
+            dataTable.Columns[CheckSpatialDataField(dataTable, spatialDataField)].SetOrdinal(0);
+            DataTable header = dataTable.Clone();
+            header.Columns.RemoveAt(0);
+            SetHeaderColumns(header, -1, -1, -1, GetDataType());
+            foreach (DataRow row in dataTable.Rows)
+            {
+                Shape shape = LayerSources.ReadShape(this, row, 0);
+                if (shape != null)
+                {
+                    m_shapeType = shape.ShapeType;
+                    break;
+                }
+            }
+            m_isInited = true;
+        }
+
+        /// <summary>
+        /// A layer of the points in the X and Y columns of a PointDataTableLayer's table.
+        /// </summary>
+        internal DataTableLayer(PointDataTableLayer points)
+        {
+            m_dataTable = points.m_dataTable;
+            m_xField = points.m_xField;
+            m_yField = points.m_yField;
+            int xf = m_dataTable.Columns.IndexOf(m_xField), yf = m_dataTable.Columns.IndexOf(m_yField);
+            if (xf < 0) { throw new Exception("X field not found."); }
+            if (yf < 0) { throw new Exception("Y field not found."); }
+            SetHeaderColumns(m_dataTable, xf, yf, -1, EShapeFieldType.XY);
+            m_isInited = true;
+        }
+
         internal override void Init()
         {
         }

@@ -206,6 +206,14 @@ namespace AspMap.Data
             return strSQLBld.ToString();
         }
 
+        /// <summary>
+        /// The geometry parameter p0 (WKB) in the layer's SRID, for INSERT and UPDATE.
+        /// </summary>
+        internal override string GetInsertUpdateCode()
+        {
+            return GeomFromWkbCode();
+        }
+
         internal override unsafe string GetSpatialFilterCode(SExtent* ext)
         {
             return GetFilterCode(ext);

@@ -187,6 +187,9 @@ namespace AspMap.Data
                 db.ConnectionString = m_connString;
                 adapter = m_providerFactory.CreateDataAdapter();
                 adapter.InsertCommand = CreateInsert(db, dt);
+                // Generated keys come back as the insert's first returned record (some providers,
+                // MySqlConnector among them, default to None).
+                adapter.InsertCommand.UpdatedRowSource = UpdateRowSource.Both;
                 adapter.DeleteCommand = CreateDelete(db, dt);
                 adapter.UpdateCommand = CreateUpdate(db, dt);
                 adapter.Update(dt);
@@ -479,6 +482,7 @@ namespace AspMap.Data
             dc = factory.CreateCommand();
             dc.CommandText = query;
             dc.Connection = db;
+            AddFilterParameter(dc);
             adapter = factory.CreateDataAdapter();
             adapter.SelectCommand = dc;
             adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
@@ -510,6 +514,7 @@ namespace AspMap.Data
                 dc = factory.CreateCommand();
                 dc.CommandText = query;
                 dc.Connection = db;
+                AddFilterParameter(dc);
                 dr = dc.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
             }
             catch (Exception e)

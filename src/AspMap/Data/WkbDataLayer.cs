@@ -115,6 +115,32 @@ namespace AspMap.Data
             return EShapeFieldType.Binary;
         }
 
+        /// <summary>
+        /// Takes the attribute columns from the layer's select and the shape type from its first
+        /// row's geometry; the other rows are not read.
+        /// </summary>
+        internal override void Init()
+        {
+            if (!m_isInited)
+            {
+                using (DbDataReader dr = ExecuteReader(BuildSelectStmt(GetSpatialFieldCode(), null, null)))
+                {
+                    DataTable dt = new DataTable();
+                    for (int i = 1; i < dr.FieldCount; i++)
+                        dt.Columns.Add(dr.GetName(i), dr.GetFieldType(i));
+                    if (dr.Read() && !dr.IsDBNull(0))
+                    {
+                        byte[] data = (byte[])dr.GetValue(0);
+                        Shape shape = GetDataType() == EShapeFieldType.Shape ? ShapeCodec.Read(data) : Wkb.Read(data);
+                        if (shape != null)
+                            m_shapeType = shape.ShapeType;
+                    }
+                    SetHeaderColumns(dt, -1, -1, -1, GetDataType());
+                }
+                m_isInited = true;
+            }
+        }
+
         internal override string GetSpatialFieldCode()
         {
             StringBuilder strSQLBld = new StringBuilder();

@@ -133,6 +133,21 @@ namespace AspMap.Web
         }
 
         /// <summary>
+        /// Gets or sets the JavaScript run when the event's image is clicked.
+        /// </summary>
+        public String OnClick
+        {
+            get
+            {
+                return m_onClick;
+            }
+            set
+            {
+                m_onClick = value;
+            }
+        }
+
+        /// <summary>
         /// Gets or sets the tooltip string associated with this event.
         /// </summary>
         public String Tooltip
@@ -329,6 +344,49 @@ namespace AspMap.Web
                 // The int casts truncate toward zero, so 12.7 becomes 12 and -3.6 becomes -3.
                 String render = g.DrawLine((int)pt0.X, (int)pt0.Y, (int)pt1.X, (int)pt1.Y);
                 writer.Write(render);
+            }
+        }
+
+        /// <summary>
+        /// Writes the event's image (and label) centred on the pixel position x, y.
+        /// </summary>
+        internal void Render(HtmlTextWriter writer, int x, int y, String target, String tooltipId)
+        {
+            bool link = !String.IsNullOrEmpty(m_navigateUrl);
+            if (link)
+            {
+                writer.AddAttribute(HtmlTextWriterAttribute.Href, m_navigateUrl);
+                if (!String.IsNullOrEmpty(target))
+                {
+                    writer.AddAttribute(HtmlTextWriterAttribute.Target, target);
+                }
+                writer.RenderBeginTag(HtmlTextWriterTag.A);
+            }
+            if (!String.IsNullOrEmpty(m_onClick))
+            {
+                writer.AddAttribute(HtmlTextWriterAttribute.Onclick, m_onClick);
+            }
+            Map.AddTooltipAttributes(writer, tooltipId, m_tooltip);
+            Map.RenderSymbol(writer, x, y, m_imageUrl, m_width, m_height, m_style, "400");
+            if (link)
+            {
+                writer.RenderEndTag();
+            }
+
+            if (!String.IsNullOrEmpty(m_label))
+            {
+                if (m_labelStyle != null)
+                {
+                    m_labelStyle.AddAttributesToRender(writer);
+                }
+                writer.AddStyleAttribute(HtmlTextWriterStyle.Position, "absolute");
+                writer.AddStyleAttribute(HtmlTextWriterStyle.Left, (x + Math.Max(m_width, 8) / 2 + 2) + "px");
+                writer.AddStyleAttribute(HtmlTextWriterStyle.Top, (y - 8) + "px");
+                writer.AddStyleAttribute(HtmlTextWriterStyle.WhiteSpace, "nowrap");
+                writer.AddStyleAttribute(HtmlTextWriterStyle.ZIndex, "400");
+                writer.RenderBeginTag(HtmlTextWriterTag.Span);
+                writer.WriteEncodedText(m_label);
+                writer.RenderEndTag();
             }
         }
 

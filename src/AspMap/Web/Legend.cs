@@ -608,9 +608,6 @@ namespace AspMap.Web
             {
                 return base.Font;
             }
-            set
-            {
-            }
         }
 
         /// <summary>
@@ -872,6 +869,18 @@ namespace AspMap.Web
             // The designer shows the control's ID as a placeholder, not a drawn legend.
             writer.Write(this.ID);
 
+            writer.RenderEndTag();
+        }
+
+        /// <summary>
+        /// Writes an error message in place of the legend image.
+        /// </summary>
+        private void WriteError(HtmlTextWriter writer, string message)
+        {
+            m_errorMessage = message;
+            writer.AddStyleAttribute(HtmlTextWriterStyle.Color, "red");
+            writer.RenderBeginTag(HtmlTextWriterTag.Span);
+            writer.WriteEncodedText("Legend error: " + message);
             writer.RenderEndTag();
         }
 

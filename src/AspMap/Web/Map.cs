@@ -56,7 +56,7 @@ namespace AspMap.Web
         private bool m_isSessionRestored = false;
         private bool m_enableSession = false;
         private bool m_hotspotCausesPostback = false;
-        private MapHotspots m_hotspots = new MapHotspots();
+        private MapHotspots m_hotspots;
         private CacheItemPriority m_imageCacheProprity = CacheItemPriority.NotRemovable;
         internal string m_imageTempFolder = null;
         internal bool m_designMode = false;
@@ -899,6 +899,12 @@ namespace AspMap.Web
                 if (eventArgument.StartsWith("HS"))
                 {
                     OnHotspotClick(new HotspotClickEventArgs(eventArgument.Substring(2)));
+                    return;
+                }
+
+                if (eventArgument.StartsWith("HI"))
+                {
+                    OnHotspotInfoClick(new HotspotClickEventArgs(eventArgument.Substring(2)));
                     return;
                 }
 
@@ -2490,7 +2496,7 @@ namespace AspMap.Web
             if (this.BackgroundLayer != null) 
             {
                 Page.ClientScript.RegisterClientScriptInclude(typeof(Map), 
-                    "BackLayer", this.BackgroundLayer.GetClientScriptInclude());
+                    "BackLayer", this.BackgroundLayer.GetClientScriptInclude(Page.ClientScript));
             }            
         }
 

@@ -128,5 +128,102 @@ namespace AspMap.Web
 			}
 		}
 
+
+		/// <summary>
+		/// Writes one round link per hotspot (interactive map) showing its text as a tooltip.
+		/// </summary>
+		internal void RenderDivs(HtmlTextWriter writer)
+		{
+			string tooltipId = m_map.GetTooltipId();
+			foreach (MapHotspot hotSpot in m_list)
+			{
+				if (hotSpot.HotPoint == null)
+				{
+					continue;
+				}
+				Point p = m_map.FromMapPoint(hotSpot.HotPoint);
+				int r = hotSpot.Radius;
+				AddLinkAttributes(writer, hotSpot);
+				Map.AddTooltipAttributes(writer, tooltipId, hotSpot.Text);
+				writer.AddAttribute(HtmlTextWriterAttribute.Class, "aspmapitem");
+				writer.AddStyleAttribute(HtmlTextWriterStyle.Position, "absolute");
+				writer.AddStyleAttribute(HtmlTextWriterStyle.Display, "block");
+				writer.AddStyleAttribute(HtmlTextWriterStyle.Left, ((int)p.X - r) + "px");
+				writer.AddStyleAttribute(HtmlTextWriterStyle.Top, ((int)p.Y - r) + "px");
+				writer.AddStyleAttribute(HtmlTextWriterStyle.Width, (2 * r) + "px");
+				writer.AddStyleAttribute(HtmlTextWriterStyle.Height, (2 * r) + "px");
+				writer.AddStyleAttribute("border-radius", "50%");
+				writer.AddStyleAttribute(HtmlTextWriterStyle.ZIndex, "405");
+				writer.RenderBeginTag(HtmlTextWriterTag.A);
+				writer.RenderEndTag();
+			}
+		}
+
+		/// <summary>
+		/// Writes an image map of circle areas (non-interactive map) on a transparent image laid
+		/// over the map image.
+		/// </summary>
+		internal void RenderAreas(HtmlTextWriter writer)
+		{
+			if (m_list.Count == 0)
+			{
+				return;
+			}
+			m_imageMapName = m_map.ClientID + "_hsmap";
+			writer.AddAttribute(HtmlTextWriterAttribute.Src, m_map.GetEmbedFileUrl("pixel.gif"));
+			writer.AddAttribute(HtmlTextWriterAttribute.Alt, string.Empty);
+			writer.AddAttribute("usemap", "#" + m_imageMapName);
+			writer.AddStyleAttribute(HtmlTextWriterStyle.Position, "absolute");
+			writer.AddStyleAttribute(HtmlTextWriterStyle.Left, "0px");
+			writer.AddStyleAttribute(HtmlTextWriterStyle.Top, "0px");
+			writer.AddStyleAttribute(HtmlTextWriterStyle.Width, (int)m_map.Width.Value + "px");
+			writer.AddStyleAttribute(HtmlTextWriterStyle.Height, (int)m_map.Height.Value + "px");
+			writer.AddStyleAttribute(HtmlTextWriterStyle.ZIndex, "350");
+			writer.AddStyleAttribute("border", "0px");
+			writer.RenderBeginTag(HtmlTextWriterTag.Img);
+			writer.RenderEndTag();
+
+			writer.AddAttribute(HtmlTextWriterAttribute.Name, m_imageMapName);
+			writer.RenderBeginTag("map");
+			foreach (MapHotspot hotSpot in m_list)
+			{
+				if (hotSpot.HotPoint == null)
+				{
+					continue;
+				}
+				Point p = m_map.FromMapPoint(hotSpot.HotPoint);
+				writer.AddAttribute(HtmlTextWriterAttribute.Shape, "circle");
+				writer.AddAttribute(HtmlTextWriterAttribute.Coords,
+					(int)p.X + "," + (int)p.Y + "," + hotSpot.Radius);
+				AddLinkAttributes(writer, hotSpot);
+				writer.AddAttribute(HtmlTextWriterAttribute.Title, hotSpot.Text);
+				writer.RenderBeginTag("area");
+				writer.RenderEndTag();
+			}
+			writer.RenderEndTag();
+		}
+
+		/// <summary>
+		/// An info hotspot posts back "HI" + argument (HotspotInfoClick); with Map.HotspotPostBack
+		/// a hotspot posts back "HS" + action (HotspotClick); otherwise its action is a URL
+		/// opened in Target.
+		/// </summary>
+		private void AddLinkAttributes(HtmlTextWriter writer, MapHotspot hotSpot)
+		{
+			string href = hotSpot.Action;
+			if (hotSpot.isInfoClick || m_map.HotspotPostBack)
+			{
+				href = "javascript:" + m_map.Page.ClientScript.GetPostBackEventReference(m_map,
+					(hotSpot.isInfoClick ? "HI" : "HS") + (hotSpot.Action ?? hotSpot.Text));
+			}
+			else if (href != null && m_targetWin != null)
+			{
+				writer.AddAttribute(HtmlTextWriterAttribute.Target, m_targetWin);
+			}
+			if (href != null)
+			{
+				writer.AddAttribute(HtmlTextWriterAttribute.Href, href);
+			}
+		}
 	}
 }

@@ -448,7 +448,7 @@ namespace AspMap.Web
             // zoom bar in its own script.
             if (!this.DesignMode)
             {
-                Map map = GetMap();
+                Map map = m_map = GetMap();
                 if (map != null )
                 {
                     map.SetZoomBarVar(GetClientScriptVar());
@@ -833,11 +833,11 @@ namespace AspMap.Web
                     map.BackColor = m_bgColor;
                 }                
 
-                // A transparent request is served by dropping image opacity to zero; the original
-                // opacity is restored in the finally block.
+                // A transparent request gets a transparent background (ImageOpacity would fade
+                // the whole image); the original color is restored in the finally block.
                 if (m_isTransp)
                 {
-                    map.ImageOpacity = 0.0;
+                    map.BackColor = System.Drawing.Color.Transparent;
                 }
 
                 HttpResponse response = HttpContext.Current.Response;

@@ -1,0 +1,226 @@
+using System.Collections.Generic;
+using System.Data.Common;
+using AspMap;
+using AspMap.Data;
+using Xunit;
+using Db = AspMap.Tests.DataTestDb;
+
+namespace AspMap.Tests
+{
+    /// <summary>
+    /// The database layers on MariaDB and PostgreSQL/PostGIS (SQL Server and Oracle through the
+    /// stand-ins of stubs/), drawn, identified and edited through the map. Each test makes its table.
+    /// </summary>
+    public class DataLayerTests
+    {
+        private static readonly Rectangle Box = new Rectangle(0, 20, 20, 0);
+        private const string Squares = "(1,'a',ST_GeomFromText('POLYGON((2 2,8 2,8 8,2 8,2 2))',{0}))," +
+            "(2,'b',ST_GeomFromText('POLYGON((12 12,18 12,18 18,12 18,12 12))',{0}))";
+
+        [Fact]
+        public void ProvidersAreRegisteredInConfiguration()
+        {
+            Assert.IsType<MySqlConnector.MySqlConnectorFactory>(DbProviderFactories.GetFactory(Db.MySqlProvider));
+            Assert.IsType<Npgsql.NpgsqlFactory>(DbProviderFactories.GetFactory(Db.PgProvider));
+            Assert.IsType<AspMap.Stubs.OracleStandInFactory>(DbProviderFactories.GetFactory(Db.OracleProvider));
+        }
+
+        [Fact]
+        public void MySqlLayer_InitReadsSridAndType_DrawsAndIdentifies()
+        {
+            Db.My("DROP TABLE IF EXISTS aspmap_my_points",
+                "CREATE TABLE aspmap_my_points (id INT PRIMARY KEY, name VARCHAR(20), g GEOMETRY NOT NULL)",
+                "INSERT INTO aspmap_my_points VALUES (1,'a',ST_GeomFromText('POINT(5 5)',4269))," +
+                "(2,'b',ST_GeomFromText('POINT(15 12)',4269))");
+            MySqlLayer layer = new MySqlLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_points", "g");
+            layer.FieldList = "id,name";
+            Map map = new Map();
+            map.AddLayer(layer);
+            Assert.Equal(ShapeType.Point, layer.ShapeType);
+            Assert.Equal(CoordSystemCode.GCS_NAD83, layer.CoordinateSystem.Code);
+            Db.AssertDrawnAt(map, Box, new Point(5, 5), new Point(15, 12));
+            Assert.Equal("b", Db.IdentifyField(map, new Point(15, 12), "name"));
+            Assert.Equal(1, Db.IdentifyField(map, new Point(5, 5), "id"));
+        }
+
+        [Fact]
+        public void PostgreSqlLayer_InitReadsSridAndType_DrawsAndIdentifies()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_pg_lines",
+                "CREATE TABLE aspmap_pg_lines (id int PRIMARY KEY, name text, geom geometry(LineString,4269))",
+                "INSERT INTO aspmap_pg_lines VALUES (1,'low',ST_GeomFromText('LINESTRING(2 2,18 2)',4269))," +
+                "(2,'high',ST_GeomFromText('LINESTRING(2 15,18 15)',4269))");
+            PostgreSqlLayer layer = new PostgreSqlLayer(Db.PgProvider, Db.PgSql, "aspmap_pg_lines", "geom");
+            layer.FieldList = "id,name";
+            Map map = new Map();
+            map.AddLayer(layer);
+            Assert.Equal(ShapeType.Line, layer.ShapeType);
+            Assert.Equal(CoordSystemCode.GCS_NAD83, layer.CoordinateSystem.Code);
+            Db.AssertDrawnAt(map, Box);
+            Assert.Equal("high", Db.IdentifyField(map, new Point(10, 15), "name"));
+            Assert.Equal("low", Db.IdentifyField(map, new Point(10, 2), "name"));
+        }
+
+        [Fact]
+        public void FieldListAndFilterExpressionShapeTheRecords()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_pg_filter",
+                "CREATE TABLE aspmap_pg_filter (id int PRIMARY KEY, name text, geom geometry(Polygon,4326))",
+                "INSERT INTO aspmap_pg_filter VALUES " + string.Format(Squares, 4326) +
+                ",(3,'c',ST_GeomFromText('POLYGON((12 2,18 2,18 8,12 8,12 2))',4326))");
+            PostgreSqlLayer layer = new PostgreSqlLayer(Db.PgProvider, Db.PgSql, "aspmap_pg_filter", "geom");
+            layer.FieldList = "name";
+            layer.FilterExpression = "name <> 'b'";
+            Map map = new Map();
+            Layer l = map.AddLayer(layer);
+            Recordset rs = l.SearchShape(Box, SearchMethod.Intersect);
+            Assert.Equal(1, rs.FieldCount);
+            Assert.Equal("name", rs.get_FieldName(0));
+            List<object> names = new List<object>();
+            for (rs.MoveFirst(); !rs.EOF; rs.MoveNext())
+                names.Add(rs.get_FieldValue(0));
+            names.Sort();
+            Assert.Equal(new object[] { "a", "c" }, names.ToArray());
+            map.Width = map.Height = 200;
+            map.Extent = Box;
+            Assert.True(map.Identify(new Point(15, 15), 1).EOF);
+            // The spatial filter: a search of b's corner finds none of the other squares.
+            Assert.Equal(0, l.SearchShape(new Rectangle(9, 11, 11, 9), SearchMethod.Intersect).RecordCount);
+        }
+
+        [Fact]
+        public void WkbDataLayer_DrawsAndIdentifiesWkbBytes()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_pg_wkb",
+                "CREATE TABLE aspmap_pg_wkb (id int PRIMARY KEY, name text, wkb bytea)",
+                "INSERT INTO aspmap_pg_wkb SELECT id, name, ST_AsBinary(g) FROM (VALUES " +
+                string.Format(Squares, 0) + ") v(id, name, g)");
+            WkbDataLayer layer = new WkbDataLayer(Db.PgProvider, Db.PgSql, "aspmap_pg_wkb", "wkb");
+            layer.FieldList = "id,name";
+            Map map = new Map();
+            map.AddLayer(layer);
+            Assert.Equal(ShapeType.Polygon, layer.ShapeType);
+            Db.AssertDrawnAt(map, Box, new Point(5, 5), new Point(15, 15));
+            Assert.Equal("b", Db.IdentifyField(map, new Point(15, 15), "name"));
+        }
+
+        [Fact]
+        public void ShapeDataLayer_DrawsAndIdentifiesShapeBytes()
+        {
+            Db.My("DROP TABLE IF EXISTS aspmap_my_shape",
+                "CREATE TABLE aspmap_my_shape (id INT PRIMARY KEY, name VARCHAR(20), shp LONGBLOB)");
+            Db.Exec(Db.MySqlProvider, Db.MySql, new[] { "INSERT INTO aspmap_my_shape VALUES (1,'a',@a0),(2,'b',@a1)" },
+                ShapeCodec.Write(Db.Square(2, 2, 6)), ShapeCodec.Write(Db.Square(12, 12, 6)));
+            ShapeDataLayer layer = new ShapeDataLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_shape", "shp");
+            layer.FieldList = "id,name";
+            Map map = new Map();
+            map.AddLayer(layer);
+            Db.AssertDrawnAt(map, Box, new Point(5, 5), new Point(15, 15));
+            Assert.Equal("a", Db.IdentifyField(map, new Point(5, 5), "name"));
+        }
+
+        [Fact]
+        public void PointDataLayer_DrawsAndIdentifiesXYColumns()
+        {
+            Db.My("DROP TABLE IF EXISTS aspmap_my_xy",
+                "CREATE TABLE aspmap_my_xy (id INT PRIMARY KEY, name VARCHAR(20), x DOUBLE, y DOUBLE)",
+                "INSERT INTO aspmap_my_xy VALUES (1,'a',5,5),(2,'b',15,12)");
+            PointDataLayer layer = new PointDataLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_xy", "x", "y");
+            Map map = new Map();
+            map.AddLayer(layer);
+            Db.AssertDrawnAt(map, Box, new Point(5, 5), new Point(15, 12));
+            Assert.Equal("b", Db.IdentifyField(map, new Point(15, 12), "name"));
+            Assert.Equal(15.0, Db.IdentifyField(map, new Point(15, 12), "x"));
+        }
+
+        [Fact]
+        public void SqlServerLayer_RunsItsSqlOnTheStandIn()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_sqlsrv",
+                "CREATE TABLE aspmap_sqlsrv (id int PRIMARY KEY, name text, g geometry)",
+                "INSERT INTO aspmap_sqlsrv VALUES " + string.Format(Squares, 4326));
+            SqlServerLayer layer = new SqlServerLayer(Db.PgSql, "aspmap_sqlsrv", "g");
+            // "System.Data.SqlClient" is a framework provider that configuration cannot replace.
+            layer.m_providerFactory = AspMap.Stubs.SqlServerStandInFactory.Instance;
+            layer.FieldList = "id,name";
+            Map map = new Map();
+            map.AddLayer(layer);
+            Assert.Equal(ShapeType.Polygon, layer.ShapeType);
+            Assert.False(layer.m_isSql2008);
+            Db.AssertDrawnAt(map, Box, new Point(5, 5), new Point(15, 15));
+            Assert.Equal("b", Db.IdentifyField(map, new Point(15, 15), "name"));
+        }
+
+        [Fact]
+        public void OracleLayer_RunsItsSqlOnTheStandIn()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_ora",
+                "CREATE TABLE aspmap_ora (id int PRIMARY KEY, name text, g geometry)",
+                "INSERT INTO aspmap_ora VALUES (1,'pair',ST_GeomFromText('MULTIPOINT((5 5),(15 12))',4269))");
+            OracleLayer layer = new OracleLayer(Db.OracleProvider, Db.PgSql, "aspmap_ora", "g");
+            layer.FieldList = "id,name";
+            Map map = new Map();
+            map.AddLayer(layer);
+            Assert.Equal(ShapeType.MultiPoint, layer.ShapeType);
+            Assert.Equal(CoordSystemCode.GCS_NAD83, layer.CoordinateSystem.Code);
+            Db.AssertDrawnAt(map, Box, new Point(5, 5), new Point(15, 12));
+            Assert.Equal("pair", Db.IdentifyField(map, new Point(15, 12), "name"));
+        }
+
+        [Fact]
+        public void PostgreSqlEditRoundTrip()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_pg_edit",
+                "CREATE TABLE aspmap_pg_edit (id serial PRIMARY KEY, name text, geom geometry(Polygon,4326))",
+                "INSERT INTO aspmap_pg_edit (name, geom) VALUES ('first',ST_GeomFromText('POLYGON((2 2,8 2,8 8,2 8,2 2))',4326))");
+            PostgreSqlLayer layer = new PostgreSqlLayer(Db.PgProvider, Db.PgSql, "aspmap_pg_edit", "geom");
+            layer.FieldList = "id,name";
+            EditRoundTrip(layer, Db.Square(12, 12, 4), Db.PgProvider, Db.PgSql,
+                "SELECT name || ' ' || ST_AsText(ST_Centroid(geom)) FROM aspmap_pg_edit WHERE id = @a0",
+                "SELECT count(*) FROM aspmap_pg_edit WHERE id = @a0", "POINT(14 14)");
+        }
+
+        [Fact]
+        public void MariaDbEditRoundTrip()
+        {
+            Db.My("DROP TABLE IF EXISTS aspmap_my_edit",
+                "CREATE TABLE aspmap_my_edit (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20), g GEOMETRY NOT NULL)",
+                "INSERT INTO aspmap_my_edit (name, g) VALUES ('first',ST_GeomFromText('POINT(5 5)',4326))");
+            MySqlLayer layer = new MySqlLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_edit", "g");
+            layer.FieldList = "id,name";
+            EditRoundTrip(layer, Db.PointShape(14, 14), Db.MySqlProvider, Db.MySql,
+                "SELECT CONCAT(name, ' ', ST_AsText(g)) FROM aspmap_my_edit WHERE id = @a0",
+                "SELECT count(*) FROM aspmap_my_edit WHERE id = @a0", "POINT(14 14)");
+        }
+
+        /// <summary>
+        /// AddNew + fields + shape + Update inserts (the generated key comes back), Update of a
+        /// field rewrites the row, Delete removes it; each step is checked in the database.
+        /// </summary>
+        private static void EditRoundTrip(SpatialDatabaseLayer layer, Shape shape, string provider,
+            string cs, string describe, string count, string wkt)
+        {
+            Map map = new Map();
+            Layer l = map.AddLayer(layer);
+            Recordset rs = l.SearchShape(Box, SearchMethod.Intersect);
+            Assert.Equal(1, rs.RecordCount);
+            int name = Db.FieldIndex(rs, "name"), id = Db.FieldIndex(rs, "id");
+            rs.AddNew();
+            rs.set_FieldValue(name, "added");
+            rs.Shape = shape;
+            rs.Update();
+            int newId = (int)rs.get_FieldValue(id);
+            Assert.True(newId > 1);
+            Assert.Equal("added " + wkt, Db.Scalar(provider, cs, describe, newId));
+
+            rs.set_FieldValue(name, "changed");
+            rs.Update();
+            Assert.Equal("changed " + wkt, Db.Scalar(provider, cs, describe, newId));
+            Assert.Equal(2, l.SearchShape(Box, SearchMethod.Intersect).RecordCount);
+
+            rs.Delete();
+            Assert.Equal(0L, System.Convert.ToInt64(Db.Scalar(provider, cs, count, newId)));
+            Assert.Equal(1, l.SearchShape(Box, SearchMethod.Intersect).RecordCount);
+        }
+    }
+}

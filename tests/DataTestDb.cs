@@ -1,0 +1,140 @@
+using System;
+using System.Configuration;
+using System.Data;
+using System.Data.Common;
+using System.Drawing;
+using System.IO;
+using AspMap;
+using Xunit;
+
+namespace AspMap.Tests
+{
+    /// <summary>
+    /// The test databases of .ci/databases.sh: connection strings from ASPMAP_MYSQL / ASPMAP_PGSQL
+    /// or tests/App.config, providers from App.config's DbProviderFactories.
+    /// </summary>
+    internal static class DataTestDb
+    {
+        internal const string MySqlProvider = "MySqlConnector";
+        internal const string PgProvider = "Npgsql";
+        internal const string OracleProvider = "Oracle.ManagedDataAccess.Client";
+
+        internal static string MySql
+        {
+            get { return Environment.GetEnvironmentVariable("ASPMAP_MYSQL") ?? ConfigurationManager.AppSettings["MySqlConnection"]; }
+        }
+
+        internal static string PgSql
+        {
+            get { return Environment.GetEnvironmentVariable("ASPMAP_PGSQL") ?? ConfigurationManager.AppSettings["PgSqlConnection"]; }
+        }
+
+        internal static void My(params string[] sql) { Exec(MySqlProvider, MySql, sql); }
+
+        internal static void Pg(params string[] sql) { Exec(PgProvider, PgSql, sql); }
+
+        /// <summary>
+        /// Runs each statement; values come as parameters @a0, @a1, ... of the last one only.
+        /// </summary>
+        internal static void Exec(string provider, string cs, string[] sql, params object[] args)
+        {
+            using (DbConnection c = Open(provider, cs))
+                foreach (string s in sql)
+                    using (DbCommand cmd = Command(c, s, args))
+                        cmd.ExecuteNonQuery();
+        }
+
+        internal static object Scalar(string provider, string cs, string sql, params object[] args)
+        {
+            using (DbConnection c = Open(provider, cs))
+            using (DbCommand cmd = Command(c, sql, args))
+                return cmd.ExecuteScalar();
+        }
+
+        private static DbConnection Open(string provider, string cs)
+        {
+            DbConnection c = DbProviderFactories.GetFactory(provider).CreateConnection();
+            c.ConnectionString = cs;
+            c.Open();
+            return c;
+        }
+
+        private static DbCommand Command(DbConnection c, string sql, object[] args)
+        {
+            DbCommand cmd = c.CreateCommand();
+            cmd.CommandText = sql;
+            for (int i = 0; i < args.Length; i++)
+            {
+                DbParameter p = cmd.CreateParameter();
+                p.ParameterName = "@a" + i;
+                p.Value = args[i];
+                cmd.Parameters.Add(p);
+            }
+            return cmd;
+        }
+
+        /// <summary>
+        /// A 200x200 map of extent drawn once; the pixel at each point must differ from the back colour.
+        /// </summary>
+        internal static void AssertDrawnAt(Map map, Rectangle extent, params AspMap.Point[] points)
+        {
+            map.Width = 200;
+            map.Height = 200;
+            map.Extent = extent;
+            using (Bitmap bmp = new Bitmap(new MemoryStream((byte[])map.Image)))
+            {
+                Assert.True(map.IsAnythingPainted);
+                Color back = bmp.GetPixel(0, 0);
+                foreach (AspMap.Point p in points)
+                {
+                    System.Drawing.Point px = map.GetMapPoint(p);
+                    Assert.NotEqual(back.ToArgb(), bmp.GetPixel(px.X, px.Y).ToArgb());
+                }
+            }
+        }
+
+        /// <summary>
+        /// The value of the named field of the first record identified at p.
+        /// </summary>
+        internal static object IdentifyField(Map map, AspMap.Point p, string field)
+        {
+            Recordset rs = map.Identify(p, 3);
+            Assert.False(rs.EOF);
+            for (int i = 0; i < rs.FieldCount; i++)
+                if (string.Equals(rs.get_FieldName(i), field, StringComparison.OrdinalIgnoreCase))
+                    return rs.get_FieldValue(i);
+            throw new Exception("No field " + field);
+        }
+
+        internal static int FieldIndex(Recordset rs, string field)
+        {
+            for (int i = 0; i < rs.FieldCount; i++)
+                if (string.Equals(rs.get_FieldName(i), field, StringComparison.OrdinalIgnoreCase))
+                    return i;
+            return -1;
+        }
+
+        internal static Shape Square(double x, double y, double size)
+        {
+            Shape s = new Shape();
+            s.ShapeType = ShapeType.Polygon;
+            Points ring = new Points(ShapeType.Polygon);
+            ring.Add(x, y);
+            ring.Add(x + size, y);
+            ring.Add(x + size, y + size);
+            ring.Add(x, y + size);
+            s.Add(ring);
+            return s;
+        }
+
+        internal static Shape PointShape(double x, double y)
+        {
+            Shape s = new Shape();
+            s.ShapeType = ShapeType.Point;
+            Points p = new Points(ShapeType.Point);
+            p.Add(x, y);
+            s.Add(p);
+            return s;
+        }
+    }
+}
