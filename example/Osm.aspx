@@ -8,7 +8,6 @@
     // site. The shapefiles are in WGS84 and drawn in web mercator over the tiles.
     void Page_Load(object sender, EventArgs e)
     {
-        map.MapUnit = MeasureUnit.Meter;     // web mercator
         map.BackgroundLayer = new OSMLayer(ResolveUrl("~/xyz.ashx") + "?z={z}&x={x}&y={y}");
         CoordSystem wgs84 = new CoordSystem(CoordSystemCode.GCS_WGS84);
         string data = MapPath("~/App_Data/");

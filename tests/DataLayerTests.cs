@@ -84,8 +84,16 @@ namespace AspMap.Tests
             map.Width = map.Height = 200;
             map.Extent = Box;
             Assert.True(map.Identify(new Point(15, 15), 1).EOF);
-            // The spatial filter: a search of b's corner finds none of the other squares.
-            Assert.Equal(0, l.SearchShape(new Rectangle(9, 11, 11, 9), SearchMethod.Intersect).RecordCount);
+            // The server's spatial filter (left, bottom, right, top): one square, then none.
+            Assert.Equal(1, ServerSelect(layer, 1, 1, 3, 3));
+            Assert.Equal(0, ServerSelect(layer, 9, 9, 11, 11));
+        }
+
+        private static unsafe int ServerSelect(SpatialDatabaseLayer layer, double l, double b, double r, double t)
+        {
+            double* ext = stackalloc double[4] { l, b, r, t };
+            int index;
+            return layer.Select((SExtent*)ext, null, &index).Rows.Count;
         }
 
         [Fact]

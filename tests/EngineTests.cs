@@ -220,7 +220,7 @@ namespace AspMap.Tests
         [Fact]
         public void ImageHonoursFormatOpacityAndResolution()
         {
-            Add("polygons");
+            Add("polygons").Symbol.FillColor = Color.Blue;
             Add("points");
             m_map.ImageFormat = ImageFormat.Jpeg;
             m_map.ImageQuality = 10;
@@ -233,11 +233,16 @@ namespace AspMap.Tests
             Assert.Equal("GIF", System.Text.Encoding.ASCII.GetString((byte[])Switch(ImageFormat.Gif), 0, 3));
             m_map.ImageOpacity = 0.5;
             m_map.ImageResolution = 150;
-            using (Bitmap b = Decode(Switch(ImageFormat.Png)))
+            byte[] png = (byte[])Switch(ImageFormat.Png);
+            Assert.Equal(1, png[28]);
+            using (Bitmap b = Decode(png))
             {
                 Assert.InRange(b.GetPixel(199, 0).A, 126, 129);
+                Assert.Equal(255, b.GetPixel(30, 30).B);
                 Assert.Equal(150, b.HorizontalResolution, 0);
             }
+            m_map.Interlaced = false;
+            Assert.Equal(0, ((byte[])m_map.Image)[28]);
         }
 
         private object Switch(ImageFormat f)

@@ -64,6 +64,8 @@ namespace AspMap.Tests
   <system.web>
     <compilation debug=""true"" targetFramework=""4.5"" />
     <sessionState mode=""InProc"" />
+    <machineKey validationKey=""9FCB316A2572851AB79A3BCCF6199B71C5E9D392A3467BF3DB019E3103DD0CDEDE37E25DC2C6960D3D079B6011C3B04ED03C81F63C60006F76FE1FB1E3C8FC16""
+      decryptionKey=""80CB07064257F4512A06BAADC944027D993EB1E821763649"" validation=""SHA1"" decryption=""AES"" />
     <httpHandlers>
       <add verb=""*"" path=""MapImageHandler.axd"" type=""AspMap.Web.MapImageHandler, AspMap"" />
     </httpHandlers>
@@ -102,6 +104,11 @@ namespace AspMap.Tests
             File.WriteAllText(Path.Combine(Dir, "web.config"), WebConfig);
             File.WriteAllText(Path.Combine(Dir, "Map.aspx"), PageTemplate.Replace("{0}", string.Empty));
             File.WriteAllText(Path.Combine(Dir, "Session.aspx"), PageTemplate.Replace("{0}", "EnableSession=\"true\""));
+
+            // Mono recompiles a page whose file looks newer than its first compilation, which
+            // changes the page's view-state key between the first two requests: date them back.
+            foreach (string file in Directory.GetFiles(Dir, "*", SearchOption.AllDirectories))
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
 
             Host = WebHost.Create(Dir);
         }

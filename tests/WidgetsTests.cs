@@ -83,6 +83,10 @@ namespace AspMap.Tests
         {
             File.WriteAllText(Path.Combine(Dir, "Zoom.aspx"), ZoomPage);
             File.WriteAllText(Path.Combine(Dir, "Wms.aspx"), WmsPage);
+            // The in-process host fails the first postback of its application domain ("Unable
+            // to validate data"); one throwaway postback gets past it.
+            WebResponse page = Host.Get("Zoom.aspx", null, null);
+            Host.Post("Zoom.aspx", page.HiddenFields(), null);
         }
     }
 
@@ -270,9 +274,10 @@ namespace AspMap.Tests
             Dictionary<int, string> levels = Levels(page);
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, levels.Keys.OrderBy(k => k));
             Assert.Equal(0, Current(levels));
-            Assert.Contains("__doPanZoom('zb_zb','map','level',3)", page.Text);
-            Assert.Contains("__doPanZoom('zb_zb','map','e',50)", page.Text);
-            Assert.Contains("var zb_zb= new AspMapZoomBar('zb','map',5,9,true,2);", page.Text);
+            string html = HttpUtility.HtmlDecode(page.Text);
+            Assert.Contains("__doPanZoom('zb_zb','map','level',3)", html);
+            Assert.Contains("__doPanZoom('zb_zb','map','e',50)", html);
+            Assert.Contains("var zb_zb= new AspMapZoomBar('zb','map',5,9,true,2);", html);
             // the div is sized for the 3x3 pan grid and a bar of two buttons and five levels
             Assert.Contains("width:60px;height:144px;", page.Text);
 

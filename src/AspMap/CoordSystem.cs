@@ -148,6 +148,14 @@ namespace AspMap
         }
 
         /// <summary>
+        /// True for a projected system (map units in meters), false for geographic or Unknown.
+        /// </summary>
+        internal bool IsProjected
+        {
+            get { return m_code != CoordSystemCode.Unknown && GetSystem(m_code) is ProjectedCoordinateSystem; }
+        }
+
+        /// <summary>
         /// Converts rect from this coordinate system into WGS84 longitude/latitude.
         /// </summary>
         public Rectangle ToWgs84(Rectangle rect)

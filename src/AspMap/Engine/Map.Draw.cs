@@ -68,7 +68,8 @@ namespace AspMap
         }
 
         /// <summary>
-        /// Asks for an interlaced PNG/GIF where the encoder supports it.
+        /// Whether PNG images are written Adam7-interlaced (shown progressively while loading);
+        /// GIF images are always written without interlacing.
         /// </summary>
         public bool Interlaced
         {
@@ -495,10 +496,75 @@ namespace AspMap
                         }
                     }
                 }
+                else if (m_imageFormat == ImageFormat.Png && m_interlaced)
+                    WriteInterlacedPng(bmp, ms);
                 else
                     bmp.Save(ms, GdiFormat);
                 return SetResolution(ms.ToArray());
             }
+        }
+
+        /// <summary>
+        /// An Adam7-interlaced RGBA PNG (the GDI+ encoder writes only progressive-less PNGs).
+        /// </summary>
+        private static void WriteInterlacedPng(Bitmap bmp, Stream output)
+        {
+            int w = bmp.Width, h = bmp.Height;
+            BitmapData data = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            byte[] px = new byte[data.Stride * h];
+            System.Runtime.InteropServices.Marshal.Copy(data.Scan0, px, 0, px.Length);
+            int stride = data.Stride;
+            bmp.UnlockBits(data);
+            MemoryStream raw = new MemoryStream();
+            int[] x0 = { 0, 4, 0, 2, 0, 1, 0 }, y0 = { 0, 0, 4, 0, 2, 0, 1 }, dx = { 8, 8, 4, 4, 2, 2, 1 }, dy = { 8, 8, 8, 4, 4, 2, 2 };
+            for (int pass = 0; pass < 7; pass++)
+                for (int y = y0[pass]; y < h; y += dy[pass])
+                {
+                    if (x0[pass] >= w)
+                        break;
+                    raw.WriteByte(0);
+                    for (int x = x0[pass]; x < w; x += dx[pass])
+                    {
+                        int i = y * stride + x * 4;
+                        raw.WriteByte(px[i + 2]); raw.WriteByte(px[i + 1]); raw.WriteByte(px[i]); raw.WriteByte(px[i + 3]);
+                    }
+                }
+            byte[] rawBytes = raw.ToArray();
+            MemoryStream z = new MemoryStream();
+            z.WriteByte(0x78); z.WriteByte(0x9C);
+            using (System.IO.Compression.DeflateStream d = new System.IO.Compression.DeflateStream(z, System.IO.Compression.CompressionMode.Compress, true))
+                d.Write(rawBytes, 0, rawBytes.Length);
+            uint a = 1, b = 0;
+            foreach (byte c in rawBytes)
+            {
+                a = (a + c) % 65521;
+                b = (b + a) % 65521;
+            }
+            uint adler = (b << 16) | a;
+            z.Write(BigEndian(adler), 0, 4);
+            output.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+            MemoryStream ihdr = new MemoryStream();
+            ihdr.Write(BigEndian((uint)w), 0, 4);
+            ihdr.Write(BigEndian((uint)h), 0, 4);
+            ihdr.Write(new byte[] { 8, 6, 0, 0, 1 }, 0, 5);
+            WriteChunk(output, "IHDR", ihdr.ToArray());
+            WriteChunk(output, "IDAT", z.ToArray());
+            WriteChunk(output, "IEND", new byte[0]);
+        }
+
+        private static byte[] BigEndian(uint v)
+        {
+            return new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+        }
+
+        private static void WriteChunk(Stream output, string type, byte[] body)
+        {
+            byte[] typed = new byte[body.Length + 4];
+            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, typed, 0);
+            Array.Copy(body, 0, typed, 4, body.Length);
+            output.Write(BigEndian((uint)body.Length), 0, 4);
+            output.Write(typed, 0, typed.Length);
+            output.Write(BigEndian(Crc32(typed)), 0, 4);
         }
 
         /// <summary>
@@ -521,19 +587,12 @@ namespace AspMap
             }
             else if (m_imageFormat == ImageFormat.Png && img.Length > 33)
             {
-                byte[] chunk = new byte[21];
-                byte[] body = { (byte)'p', (byte)'H', (byte)'Y', (byte)'s', (byte)(ppm >> 24), (byte)(ppm >> 16), (byte)(ppm >> 8), (byte)ppm,
-                    (byte)(ppm >> 24), (byte)(ppm >> 16), (byte)(ppm >> 8), (byte)ppm, 1 };
-                chunk[3] = 9;
-                Array.Copy(body, 0, chunk, 4, body.Length);
-                uint crc = Crc32(body);
-                for (int i = 0; i < 4; i++)
-                    chunk[17 + i] = (byte)(crc >> (24 - 8 * i));
-                byte[] res = new byte[img.Length + chunk.Length];
-                Array.Copy(img, res, 33);
-                Array.Copy(chunk, 0, res, 33, chunk.Length);
-                Array.Copy(img, 33, res, 33 + chunk.Length, img.Length - 33);
-                return res;
+                MemoryStream res = new MemoryStream();
+                res.Write(img, 0, 33);
+                byte[] p = BigEndian((uint)ppm);
+                WriteChunk(res, "pHYs", new byte[] { p[0], p[1], p[2], p[3], p[0], p[1], p[2], p[3], 1 });
+                res.Write(img, 33, img.Length - 33);
+                return res.ToArray();
             }
             return img;
         }

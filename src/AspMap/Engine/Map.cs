@@ -85,12 +85,18 @@ namespace AspMap
 
         /// <summary>
         /// The map's coordinate system; layers in another system are transformed into it. Null
-        /// means no transformation.
+        /// means no transformation. A known system also sets MapUnit (meters when projected,
+        /// degrees when geographic).
         /// </summary>
         public CoordSystem CoordinateSystem
         {
             get { return m_coordSys; }
-            set { m_coordSys = value; }
+            set
+            {
+                m_coordSys = value;
+                if (value != null && value.Code != CoordSystemCode.Unknown)
+                    m_mapUnit = value.IsProjected ? MeasureUnit.Meter : MeasureUnit.Degree;
+            }
         }
 
         public Callouts Callouts
