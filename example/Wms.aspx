@@ -44,8 +44,12 @@
         <aspmap:WmsService id="wms" runat="server" Title="AspMap" Abstract="Districts, roads and towns" MaxWidth="1024" MaxHeight="1024" />
         <p><asp:HyperLink id="capabilities" runat="server" Text="GetCapabilities" /></p>
         <p>A map whose only layer is a WmsLayer of this page:</p>
-        <aspmap:Map id="viewer" runat="server" Width="500px" Height="400px" BackColor="#E8F0F8" ClientScript="NoScript" />
-        <aspmap:Map id="source" runat="server" Width="500px" Height="400px" Visible="false" />
+        <%-- The WMS image lies under the map image, so the viewer's own image is transparent. --%>
+        <aspmap:Map id="viewer" runat="server" Width="500px" Height="400px" BackColor="Transparent" ClientScript="NoScript" />
+        <%-- The map the service draws; it is not shown on the page. --%>
+        <asp:PlaceHolder id="hidden" runat="server" Visible="false">
+            <aspmap:Map id="source" runat="server" Width="500px" Height="400px" />
+        </asp:PlaceHolder>
     </form>
 </body>
 </html>

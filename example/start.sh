@@ -11,7 +11,11 @@ mkdir -p "$RUN"
 
 stop() {
     for f in "$RUN/fastcgi.pid" "$RUN/nginx.pid"; do
-        if [ -s "$f" ]; then kill "$(cat "$f")" 2>/dev/null || true; rm -f "$f"; fi
+        if [ -s "$f" ]; then
+            pid="$(cat "$f")"; kill "$pid" 2>/dev/null || true
+            for i in $(seq 1 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+            rm -f "$f"
+        fi
     done
 }
 stop
@@ -52,7 +56,7 @@ http {
     }
 }
 CONF
-nginx -c "$RUN/nginx.conf"
+nginx -c "$RUN/nginx.conf" || { cat "$RUN/nginx-error.log"; exit 1; }
 
 # The first request compiles the site; wait until the page answers.
 for i in $(seq 1 60); do

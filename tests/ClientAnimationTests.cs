@@ -64,9 +64,6 @@ namespace AspMap.Tests
             Assert.Contains("WebForm_DoCallback('map1',arg,__aspmapAnimDone,ctx,__aspmapAnimError,true)", page.Text);
             Assert.Contains(",700,'20');", page.Text);
 
-            var plain = page.HiddenFields();
-            var pb = m_host.Post("Anim.aspx", plain, null);
-            Assert.True(pb.Status == 200, "PLAIN " + string.Join(",", plain.Keys) + pb.Text);
             // x = 150: the event's 10 x 10 image is centred on pixel (150, 150); the other one
             // lies outside the extent.
             string moved = Callback(page, "150");

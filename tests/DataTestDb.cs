@@ -7,6 +7,13 @@ using System.IO;
 using AspMap;
 using Xunit;
 
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Marks a method the runtime calls when the assembly loads (C# 9; net48 lacks the type).</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace AspMap.Tests
 {
     /// <summary>
@@ -19,14 +26,19 @@ namespace AspMap.Tests
         internal const string PgProvider = "Npgsql";
         internal const string OracleProvider = "Oracle.ManagedDataAccess.Client";
 
-        internal static string MySql
-        {
-            get { return Environment.GetEnvironmentVariable("ASPMAP_MYSQL") ?? ConfigurationManager.AppSettings["MySqlConnection"]; }
-        }
+        internal static string MySql, PgSql;
 
-        internal static string PgSql
+        /// <summary>
+        /// Reads App.config before any test runs: once a web test has started System.Web in this
+        /// domain, configuration answers from System.Web's own system, without App.config.
+        /// DbProviderFactories keeps the provider table it read first.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void ReadConfiguration()
         {
-            get { return Environment.GetEnvironmentVariable("ASPMAP_PGSQL") ?? ConfigurationManager.AppSettings["PgSqlConnection"]; }
+            MySql = Environment.GetEnvironmentVariable("ASPMAP_MYSQL") ?? ConfigurationManager.AppSettings["MySqlConnection"];
+            PgSql = Environment.GetEnvironmentVariable("ASPMAP_PGSQL") ?? ConfigurationManager.AppSettings["PgSqlConnection"];
+            DbProviderFactories.GetFactoryClasses();
         }
 
         internal static void My(params string[] sql) { Exec(MySqlProvider, MySql, sql); }
@@ -34,7 +46,7 @@ namespace AspMap.Tests
         internal static void Pg(params string[] sql) { Exec(PgProvider, PgSql, sql); }
 
         /// <summary>
-        /// Runs each statement; values come as parameters @a0, @a1, ... of the last one only.
+        /// Runs each statement with the values as parameters @a0, @a1, ...
         /// </summary>
         internal static void Exec(string provider, string cs, string[] sql, params object[] args)
         {

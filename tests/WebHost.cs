@@ -88,6 +88,20 @@ namespace AspMap.Tests
             return null;
         }
 
+        /// <summary>
+        /// Renders a Map in design mode here, in the site's domain: System.Web used in the test
+        /// domain makes Mono swap that domain's configuration system (App.config) for the web one.
+        /// </summary>
+        public string RenderInDesignMode(string id)
+        {
+            var map = new AspMap.Web.Map();
+            map.ID = id;
+            map.m_designMode = true;
+            var text = new StringWriter();
+            map.RenderControl(new System.Web.UI.HtmlTextWriter(text));
+            return text.ToString();
+        }
+
         public WebResponse Get(string page, string query, string cookie)
         {
             return Run(page, query, null, cookie);

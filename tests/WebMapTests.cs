@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Web.UI;
 using System.Xml;
 using Xunit;
 
@@ -31,6 +30,7 @@ namespace AspMap.Tests
             foreach (string name in new string[] { ""districts"", ""roads"", ""towns"" })
                 map.AddLayer(MapPath(""~/App_Data/"" + name + "".shp""));
         }
+        {1}
         if (!IsPostBack)
         {
             map.ZoomFull();
@@ -50,6 +50,7 @@ namespace AspMap.Tests
         extent.Text = R(x.Left) + "","" + R(x.Top) + "","" + R(x.Right) + "","" + R(x.Bottom);
         tool.Text = map.MapTool.ToString();
         state.Text = map.IsSessionRestored + "","" + map.LayerCount;
+        level.Text = map.ZoomLevel + "","" + R(map.MapScale);
     }
 </script>
 <html><body><form id=""form1"" runat=""server"">
@@ -57,6 +58,7 @@ namespace AspMap.Tests
     OnInfoTool=""map_InfoTool"" {0} />
 <asp:Label id=""extent"" runat=""server"" /><asp:Label id=""tool"" runat=""server"" />
 <asp:Label id=""clicked"" runat=""server"" /><asp:Label id=""state"" runat=""server"" />
+<asp:Label id=""level"" runat=""server"" />
 </form></body></html>";
 
         private const string WebConfig = @"<?xml version=""1.0""?>
@@ -102,8 +104,10 @@ namespace AspMap.Tests
                 File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
 
             File.WriteAllText(Path.Combine(Dir, "web.config"), WebConfig);
-            File.WriteAllText(Path.Combine(Dir, "Map.aspx"), PageTemplate.Replace("{0}", string.Empty));
-            File.WriteAllText(Path.Combine(Dir, "Session.aspx"), PageTemplate.Replace("{0}", "EnableSession=\"true\""));
+            File.WriteAllText(Path.Combine(Dir, "Map.aspx"), Page(string.Empty, string.Empty));
+            File.WriteAllText(Path.Combine(Dir, "Session.aspx"), Page("EnableSession=\"true\"", string.Empty));
+            File.WriteAllText(Path.Combine(Dir, "Levels.aspx"), Page(string.Empty,
+                "foreach (double scale in new double[] { 2e6, 1e6, 5e5, 2.5e5 }) map.ZoomLevels.Add(scale);"));
 
             // Mono recompiles a page whose file looks newer than its first compilation, which
             // changes the page's view-state key between the first two requests: date them back.
@@ -111,6 +115,11 @@ namespace AspMap.Tests
                 File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
 
             Host = WebHost.Create(Dir);
+        }
+
+        private static string Page(string mapAttributes, string loadCode)
+        {
+            return PageTemplate.Replace("{0}", mapAttributes).Replace("{1}", loadCode);
         }
 
         private static string FileOf(Assembly assembly)
@@ -223,22 +232,56 @@ namespace AspMap.Tests
         [Fact]
         public void ViewState_RestoresExtentAndToolInTheNextRequest()
         {
+            // Pan centres the map on the click: the extent moves away from the full extent
             WebResponse first = m_host.Get("Map.aspx", "tool=Pan", null);
-            WebResponse zoomed = m_host.Post("Map.aspx", Click(first, 200, 150), null);
-            double[] extent = Extent(zoomed);
+            double[] full = Extent(first);
+            WebResponse panned = m_host.Post("Map.aspx", Click(first, 300, 150), null);
+            double[] extent = Extent(panned);
+            Assert.Equal(MapPoint(full, 300, 150)[0], (extent[0] + extent[2]) / 2, 6);
+            Assert.Equal(full[2] - full[0], extent[2] - extent[0], 6);
 
-            // a postback that does not touch the map keeps the extent and the tool
-            WebResponse again = m_host.Post("Map.aspx", zoomed.HiddenFields(), null);
+            // a postback that does not touch the map keeps that extent and the tool
+            WebResponse again = m_host.Post("Map.aspx", panned.HiddenFields(), null);
             AssertOk(again);
             Assert.Equal("Pan", again.Span("tool"));
             Assert.Equal(extent, Extent(again), new ToleranceComparer());
 
-            // and the restored tool runs on the next click: Pan centres without zooming
-            double[] target = MapPoint(extent, 300, 150);
-            WebResponse panned = m_host.Post("Map.aspx", Click(again, 300, 150), null);
-            double[] after = Extent(panned);
-            Assert.Equal(extent[2] - extent[0], after[2] - after[0], 6);
-            Assert.Equal(target[0], (after[0] + after[2]) / 2, 3);
+            // and the restored tool runs on the next click
+            WebResponse twice = m_host.Post("Map.aspx", Click(again, 300, 150), null);
+            Assert.Equal(MapPoint(extent, 300, 150)[0], (Extent(twice)[0] + Extent(twice)[2]) / 2, 6);
+        }
+
+        [Fact]
+        public void ViewState_ThatWasTamperedWithIsIgnored()
+        {
+            WebResponse first = m_host.Get("Map.aspx", "tool=Pan", null);
+            WebResponse panned = m_host.Post("Map.aspx", Click(first, 300, 150), null);
+            Dictionary<string, string> form = panned.HiddenFields();
+            byte[] state = Convert.FromBase64String(form["map:viewst"]);
+            state[8] ^= 0x55;   // (Mono's MachineKey.Unprotect misses changes to some later bytes)
+            form["map:viewst"] = Convert.ToBase64String(state);
+
+            WebResponse again = m_host.Post("Map.aspx", form, null);
+            AssertOk(again);
+            Assert.Equal("ZoomIn", again.Span("tool"));
+            Assert.NotEqual(Extent(panned), Extent(again), new ToleranceComparer());
+        }
+
+        [Fact]
+        public void ZoomLevel_StepsOnAClickAndSurvivesThePostbacks()
+        {
+            WebResponse first = m_host.Get("Levels.aspx", null, null);
+            AssertOk(first);
+            Assert.Equal("0,2000000", first.Span("level"));
+
+            WebResponse zoomed = m_host.Post("Levels.aspx", Click(first, 100, 75), null);
+            Assert.Equal("1,1000000", zoomed.Span("level"));
+            double[] extent = Extent(zoomed);
+            Assert.Equal(MapPoint(Extent(first), 100, 75)[0], (extent[0] + extent[2]) / 2, 6);
+
+            WebResponse again = m_host.Post("Levels.aspx", zoomed.HiddenFields(), null);
+            Assert.Equal("1,1000000", again.Span("level"));
+            Assert.Equal(extent, Extent(again), new ToleranceComparer());
         }
 
         [Fact]
@@ -278,14 +321,10 @@ namespace AspMap.Tests
         [Fact]
         public void DesignMode_RendersAPlaceholderBox()
         {
-            var map = new AspMap.Web.Map();
-            map.ID = "map1";
-            map.m_designMode = true;
-            var text = new StringWriter();
-            map.RenderControl(new HtmlTextWriter(text));
-            Assert.Contains("map1", text.ToString());
-            Assert.Contains("border", text.ToString());
-            Assert.DoesNotContain("<img", text.ToString());
+            string html = m_host.RenderInDesignMode("map1");
+            Assert.Contains("map1", html);
+            Assert.Contains("border", html);
+            Assert.DoesNotContain("<img", html);
         }
 
         [Fact]

@@ -83,10 +83,6 @@ namespace AspMap.Tests
         {
             File.WriteAllText(Path.Combine(Dir, "Zoom.aspx"), ZoomPage);
             File.WriteAllText(Path.Combine(Dir, "Wms.aspx"), WmsPage);
-            // The in-process host fails the first postback of its application domain ("Unable
-            // to validate data"); one throwaway postback gets past it.
-            WebResponse page = Host.Get("Zoom.aspx", null, null);
-            Host.Post("Zoom.aspx", page.HiddenFields(), null);
         }
     }
 
@@ -359,6 +355,10 @@ namespace AspMap.Tests
                 Color c = outside.GetPixel(32, 32);
                 Assert.True(c.R > 240 && c.G < 16 && c.B < 16, c.ToString());
             }
+            // WMS 1.3.0 gives EPSG:4326 bounds latitude first
+            answer = m_host.Get("Wms.aspx", "SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&LAYERS=Demo&STYLES=&CRS=EPSG:4326&BBOX=45.05,11.2,45.35,11.8&WIDTH=120&HEIGHT=60&FORMAT=image/png", null);
+            using (Bitmap swapped = new Bitmap(new MemoryStream(answer.Body)))
+                Assert.Equal(Color.FromArgb(0, 128, 0).ToArgb(), swapped.GetPixel(60, 30).ToArgb());
             // a transparent image keeps the data and clears the background
             using (Bitmap transparent = GetMap("BBOX=9,45.1,10.4,45.4&WIDTH=140&HEIGHT=30&TRANSPARENT=TRUE", out answer))
             {

@@ -55,7 +55,7 @@ namespace AspMap.Web
             RenderLayers(writer);
 
             writer.AddAttribute(HtmlTextWriterAttribute.Id, MapImageID);
-            writer.AddAttribute(HtmlTextWriterAttribute.Src, GetImageLink(), false);
+            writer.AddAttribute(HtmlTextWriterAttribute.Src, GetImageLink());
             writer.AddAttribute(HtmlTextWriterAttribute.Alt, string.Empty);
             writer.AddAttribute(HtmlTextWriterAttribute.Width, ((int)Width.Value).ToString());
             writer.AddAttribute(HtmlTextWriterAttribute.Height, ((int)Height.Value).ToString());
@@ -131,18 +131,8 @@ namespace AspMap.Web
             RenderHidden(writer, ViewStateName, ViewStateID, _SaveViewState() as string);
 
             CenterCoordInfo info = GetCenterCoordInfo();
-            string metersPerPixel = string.Empty;
-            try
-            {
-                if (MapUnit != MeasureUnit.Degree)
-                {
-                    metersPerPixel = ConvertToString(ConvertDistance(info.unitsPerPixel, MapUnit, MeasureUnit.Meter));
-                }
-            }
-            catch (Exception)
-            {
-            }
-            RenderHidden(writer, MetersPerPixelName, MetersPerPixelID, metersPerPixel);
+            RenderHidden(writer, MetersPerPixelName, MetersPerPixelID,
+                ConvertToString(ConvertDistance(info.unitsPerPixel, MapUnit, MeasureUnit.Meter)));
             RenderHidden(writer, null, DegreesPerPixelID, ConvertToString(info.degreesPerPixel));
             RenderHidden(writer, null, XDegreesID, ConvertToString(info.longitude));
             RenderHidden(writer, null, YDegreesID, ConvertToString(info.latitude));

@@ -1537,16 +1537,19 @@ namespace AspMap.Web
 
             try 
             {
-                string settings = null;
+                byte[] settings = null;
                 string encodedSettings = savedState as string;
                 if (encodedSettings != null)
                 {
-                    settings = new LosFormatter(true, UniqueID).Deserialize(encodedSettings) as string;
+                    // Signed and encrypted by MachineKey.Protect. (Mono's LosFormatter(true, key)
+                    // overwrites the machine key, and the page's own view state then fails.)
+                    settings = System.Web.Security.MachineKey.Unprotect(
+                        Convert.FromBase64String(encodedSettings), "AspMap.Web.Map", UniqueID);
                 }
 
                 if (settings != null) 
                 {
-                    BinaryReader reader = new BinaryReader(new MemoryStream(Convert.FromBase64String(settings)));
+                    BinaryReader reader = new BinaryReader(new MemoryStream(settings));
                     ClientScript = (ClientScriptType) reader.ReadByte();
                     MapTool = (MapTool) reader.ReadByte();
                     ImageFormat = (ImageFormat) reader.ReadByte();
@@ -1672,9 +1675,8 @@ namespace AspMap.Web
 
                 stream.Close();
 
-                StringWriter output = new StringWriter(CultureInfo.InvariantCulture);
-                new LosFormatter(true, UniqueID).Serialize(output, Convert.ToBase64String(stream.ToArray()));
-                return output.ToString();
+                return Convert.ToBase64String(System.Web.Security.MachineKey.Protect(
+                    stream.ToArray(), "AspMap.Web.Map", UniqueID));
             }
             catch (Exception) 
             {
