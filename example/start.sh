@@ -26,7 +26,6 @@ dotnet build "$ROOT/src/AspMap.csproj" -c Release -o "$RUN/build" -p:CopyLocalLo
 mkdir -p "$SITE/bin"
 cp "$RUN"/build/*.dll "$SITE/bin/"
 
-export MONO_IOMAP=all
 nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FCGI_PORT \
     >"$RUN/fastcgi.log" 2>&1 &
 echo $! >"$RUN/fastcgi.pid"
