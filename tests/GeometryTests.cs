@@ -80,7 +80,6 @@ namespace AspMap.Tests
             a.Symbol.FillColor = System.Drawing.Color.Red;
             a.Symbol.Size = 3;
             a.Font.Size = 9;
-            a.Font.Bold = true;
             MemoryStream ms = new MemoryStream();
             a.Write(new BinaryWriter(ms));
             ms.Position = 0;
@@ -95,7 +94,6 @@ namespace AspMap.Tests
             Assert.Equal(System.Drawing.Color.Red.ToArgb(), b.Symbol.FillColor.ToArgb());
             Assert.Equal(3, b.Symbol.Size);
             Assert.Equal(9, b.Font.Size);
-            Assert.True(b.Font.Bold);
             Assert.Equal(ms.Length, ms.Position);
         }
 

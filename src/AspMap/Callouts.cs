@@ -71,16 +71,6 @@ namespace AspMap
             return c;
         }
 
-        public void RemoveAt(int index)
-        {
-            m_items.RemoveAt(index);
-        }
-
-        public void Clear()
-        {
-            m_items.Clear();
-        }
-
         internal void Read(BinaryReader reader, int ver)
         {
             m_items.Clear();

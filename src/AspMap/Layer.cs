@@ -226,11 +226,6 @@ namespace AspMap
             return f;
         }
 
-        public void Clear()
-        {
-            m_features.Clear();
-        }
-
         internal Feature Match(FeatureSource source, FeatureRecord rec)
         {
             if (m_features.Count == 0 || source == null || rec.Values == null)

@@ -30,11 +30,6 @@ namespace AspMap
             get { return new MapShape(this, GetID(index)); }
         }
 
-        public void Clear()
-        {
-            m_items.Clear();
-        }
-
         /// <summary>
         /// Use this property to control the opacity of the entire layer.
         /// </summary>

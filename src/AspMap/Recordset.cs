@@ -25,12 +25,12 @@ namespace AspMap
         /// <summary>
         /// The layer the records come from (null for an empty result).
         /// </summary>
-        public Layer Layer
+        internal Layer Layer
         {
             get { return m_layer; }
         }
 
-        public int RecordCount
+        internal int RecordCount
         {
             get { return m_records.Count; }
         }

@@ -100,7 +100,7 @@ namespace AspMap
     }
 
     /// <summary>
-    /// A text font: Name, Size (DrawingUnits of the map), Color, Bold, Italic and Underline.
+    /// A text font: Name, Size (DrawingUnits of the map) and Color.
     /// </summary>
     [TypeConverter(typeof(ExpandableObjectConverter))]
     public class Font
@@ -108,7 +108,6 @@ namespace AspMap
         private string m_name = "Arial";
         private int m_size = 10;
         private Color m_color = Color.Black;
-        private bool m_bold, m_italic, m_underline;
 
         public Font() { }
 
@@ -133,34 +132,12 @@ namespace AspMap
             set { m_color = value; }
         }
 
-        public bool Bold
-        {
-            get { return m_bold; }
-            set { m_bold = value; }
-        }
-
-        public bool Italic
-        {
-            get { return m_italic; }
-            set { m_italic = value; }
-        }
-
-        public bool Underline
-        {
-            get { return m_underline; }
-            set { m_underline = value; }
-        }
-
         /// <summary>
         /// A GDI+ font of the given pixel height.
         /// </summary>
         internal System.Drawing.Font ToGdi(float pixels)
         {
-            FontStyle st = FontStyle.Regular;
-            if (m_bold) st |= FontStyle.Bold;
-            if (m_italic) st |= FontStyle.Italic;
-            if (m_underline) st |= FontStyle.Underline;
-            return new System.Drawing.Font(m_name, Math.Max(1f, pixels), st, GraphicsUnit.Pixel);
+            return new System.Drawing.Font(m_name, Math.Max(1f, pixels), FontStyle.Regular, GraphicsUnit.Pixel);
         }
 
         internal void Read(BinaryReader br, int ver)
@@ -168,10 +145,6 @@ namespace AspMap
             m_name = br.ReadString();
             m_size = br.ReadInt32();
             m_color = Color.FromArgb(br.ReadInt32());
-            byte style = br.ReadByte();
-            m_bold = (style & 1) != 0;
-            m_italic = (style & 2) != 0;
-            m_underline = (style & 4) != 0;
         }
 
         internal void Write(BinaryWriter bw)
@@ -179,7 +152,6 @@ namespace AspMap
             bw.Write(m_name);
             bw.Write(m_size);
             bw.Write(m_color.ToArgb());
-            bw.Write((byte)((m_bold ? 1 : 0) | (m_italic ? 2 : 0) | (m_underline ? 4 : 0)));
         }
     }
 }

@@ -51,10 +51,6 @@ namespace AspMap.Web
 
         public Marker this[int index] { get { return (Marker)m_list[index]; } }
 
-        public void RemoveAt(int index) { m_list.RemoveAt(index); }
-
-        public void Clear() { m_list.Clear(); }
-
         /// <summary>The coordinate system of the positions; null means the map's.</summary>
         public CoordSystem CoordinateSystem
         {
