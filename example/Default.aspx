@@ -39,16 +39,6 @@
         legend.Populate(map);
     }
 
-    void tools_Changed(object sender, EventArgs e)
-    {
-        map.MapTool = (MapTool)Enum.Parse(typeof(MapTool), tools.SelectedValue);
-    }
-
-    void fullExtent_Click(object sender, EventArgs e)
-    {
-        map.ZoomFull();
-    }
-
     void map_InfoTool(object sender, InfoToolEventArgs e)
     {
         info.Text = string.Format("Clicked at {0:0.0000}, {1:0.0000}", e.Point.X, e.Point.Y);
@@ -118,14 +108,6 @@
 <body>
     <form id="form1" runat="server">
         <h3>AspMap example: districts, roads and towns</h3>
-        <asp:RadioButtonList id="tools" runat="server" AutoPostBack="true" RepeatDirection="Horizontal"
-            OnSelectedIndexChanged="tools_Changed">
-            <asp:ListItem Value="ZoomIn" Selected="True">Zoom in</asp:ListItem>
-            <asp:ListItem Value="ZoomOut">Zoom out</asp:ListItem>
-            <asp:ListItem Value="Pan">Center</asp:ListItem>
-            <asp:ListItem Value="InfoTool">Info</asp:ListItem>
-        </asp:RadioButtonList>
-        <asp:Button id="fullExtent" runat="server" Text="Full extent" OnClick="fullExtent_Click" />
         <div style="margin:4px 0">
             <aspmap:MapToolButton id="tbZoomIn" runat="server" Map="map" MapTool="ZoomIn" ImageUrl="images/zoomin.svg" ToolTip="Zoom in" />
             <aspmap:MapToolButton id="tbZoomOut" runat="server" Map="map" MapTool="ZoomOut" ImageUrl="images/zoomout.svg" ToolTip="Zoom out" />

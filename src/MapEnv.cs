@@ -133,24 +133,24 @@ class MapEnv {
 		else
 			doc.LoadXml("<?xml version=\"1.0\"?><configuration />");
 
-		XmlElement handlers = GetElement(doc.DocumentElement, "system.web", "httpHandlers");
-		if (handlers.SelectSingleNode("add[@path='" + path + "']") == null) {
-			XmlElement add = doc.CreateElement("add");
-			add.SetAttribute("verb", "*");
-			add.SetAttribute("path", path);
-			add.SetAttribute("type", type);
-			handlers.AppendChild(add);
-		}
-		handlers = GetElement(doc.DocumentElement, "system.webServer", "handlers");
-		if (handlers.SelectSingleNode("add[@path='" + path + "']") == null) {
-			XmlElement add = doc.CreateElement("add");
-			add.SetAttribute("name", "MapImageHandler");
-			add.SetAttribute("verb", "*");
-			add.SetAttribute("path", path);
-			add.SetAttribute("type", type);
-			handlers.AppendChild(add);
-		}
+		AddHandler(GetElement(doc.DocumentElement, "system.web", "httpHandlers"), null, path, type);
+		AddHandler(GetElement(doc.DocumentElement, "system.webServer", "handlers"), "MapImageHandler", path, type);
 		doc.Save(webConfigPath);
+	}
+
+	/// <summary>
+	/// Appends &lt;add [name] verb="*" path type&gt; to handlers unless one for path is there.
+	/// </summary>
+	static void AddHandler(XmlElement handlers, string name, string path, string type) {
+		if (handlers.SelectSingleNode("add[@path='" + path + "']") != null)
+			return;
+		XmlElement add = handlers.OwnerDocument.CreateElement("add");
+		if (name != null)
+			add.SetAttribute("name", name);
+		add.SetAttribute("verb", "*");
+		add.SetAttribute("path", path);
+		add.SetAttribute("type", type);
+		handlers.AppendChild(add);
 	}
 
 	static XmlElement GetElement(XmlElement parent, params string[] names) {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.RegularExpressions;
 using AspMap.Web;
 using Xunit;
@@ -40,7 +39,7 @@ namespace AspMap.Tests
 
         public ClientAnimationTests(WebSiteFixture site)
         {
-            File.WriteAllText(Path.Combine(site.Dir, "Anim.aspx"), PageText);
+            site.AddPage("Anim.aspx", PageText);
             m_host = site.Host;
         }
 
@@ -51,7 +50,7 @@ namespace AspMap.Tests
             form["__CALLBACKID"] = "map1";
             form["__CALLBACKPARAM"] = argument;
             WebResponse answer = m_host.Post("Anim.aspx", form, null);
-            Assert.True(answer.Status == 200, answer.Text);
+            WebSiteFixture.AssertOk(answer);
             return answer.Text;
         }
 
@@ -59,7 +58,7 @@ namespace AspMap.Tests
         public void CallbackMovesTheEventAndAddsTheImageOnlyWhenAsked()
         {
             WebResponse page = m_host.Get("Anim.aspx", null, null);
-            Assert.True(page.Status == 200, page.Text);
+            WebSiteFixture.AssertOk(page);
             Assert.Contains("__aspmapInit('map1',function(arg,ctx){", page.Text);
             Assert.Contains("WebForm_DoCallback('map1',arg,__aspmapAnimDone,ctx,__aspmapAnimError,true)", page.Text);
             Assert.Contains(",700,'20');", page.Text);

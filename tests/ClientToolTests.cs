@@ -181,7 +181,7 @@ namespace AspMap.Tests
         }
 
         [Fact]
-        public void ApiCenterAtChangesTheViewAndRaisesNoToolEvent()
+        public void ApiPostbacksChangeTheViewAndRaiseNoToolEvent()
         {
             var map = NewMap();
             bool raised = false;
@@ -190,15 +190,11 @@ namespace AspMap.Tests
             Assert.False(raised);
             Assert.Equal(50.5, map.Extent.Center.X, 6);
             Assert.Equal(20, map.Extent.Center.Y, 6);
-        }
 
-        [Fact]
-        public void ApiPanMovesByPixels()
-        {
-            var map = NewMap();
+            // ApiPanTo moves by pixels
             Post(map, MapTool.ZoomIn, "40", "-10", otool: MapTool.ApiPanTo, api: true);
-            Assert.Equal(240, map.Extent.Center.X, 6);
-            Assert.Equal(110, map.Extent.Center.Y, 6);
+            Assert.Equal(90.5, map.Extent.Center.X, 6);
+            Assert.Equal(30, map.Extent.Center.Y, 6);
         }
 
         [Fact]

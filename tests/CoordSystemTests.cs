@@ -1,6 +1,6 @@
 using System;
-using System.ComponentModel;
-using System.Web.UI.Design;
+using System.Drawing;
+using System.IO;
 using Xunit;
 
 namespace AspMap.Tests
@@ -108,37 +108,53 @@ namespace AspMap.Tests
         }
 
         [Fact]
-        public unsafe void Module1BstrAndProjectDirectory()
+        public void Wgs84LayerOnAWebMercatorMapLandsOnTheRightPixels()
         {
-            using (Bstr b = new Bstr("héllo"))
-                Assert.Equal("héllo", new string(b.bstr()));
-            Assert.Equal(IntPtr.Zero, Module1.ConvertToBSTR(null));
-            Assert.Equal(string.Empty, Module1.GetProjectDirectory(null));
-            Assert.Equal(string.Empty, Module1.GetProjectDirectory(new Site(null)));
-            Assert.Equal("/srv/site", Module1.GetProjectDirectory(new Site(new WebApp())));
-        }
+            // A box lon 10..20, lat 40..50 in a WGS84 shapefile, drawn on a 400 x 400 web-mercator
+            // map showing x 0..40 degrees' worth of metres from lat 30 up.
+            const double R = 6378137, W = R * 40 * Math.PI / 180;
+            Func<double, double> mercY = lat => R * Math.Log(Math.Tan(Math.PI / 4 + lat * Math.PI / 360));
+            string dir = TestShapefiles.NewDir();
+            try
+            {
+                string shp = TestShapefiles.Write(Path.Combine(dir, "box.shp"), ShapeType.Polygon,
+                    new[] { TestShapefiles.Box(10, 40, 20, 50) }, new[] { "NAME" }, new[] { new object[] { "box" } });
+                using (Map map = new Map())
+                {
+                    map.Width = 400;
+                    map.Height = 400;
+                    map.BackColor = Color.White;
+                    map.ImageFormat = ImageFormat.Png;
+                    map.CoordinateSystem = new CoordSystem(CoordSystemCode.PCS_PopularVisualisationMercator);
+                    Layer layer = map.AddLayer(shp);
+                    layer.CoordinateSystem = CoordSystem.WGS1984;
+                    layer.Symbol.FillColor = Color.Red;
+                    layer.Symbol.LineColor = Color.Red;
+                    double bottom = mercY(30), top = bottom + W;
+                    Assert.Equal(10 * R * Math.PI / 180, map.FullExtent.Left, 0);
+                    map.Extent = new AspMap.Rectangle(0, top, W, bottom);
 
-        private class Site : ISite
-        {
-            private readonly object m_app;
-            public Site(object app) { m_app = app; }
-            public object GetService(Type t) { return t == typeof(IWebApplication) ? m_app : null; }
-            public IComponent Component { get { return null; } }
-            public IContainer Container { get { return null; } }
-            public bool DesignMode { get { return true; } }
-            public string Name { get; set; }
-        }
+                    // Pixel row of a latitude; columns are linear: 10 px per degree.
+                    Func<double, int> row = lat => (int)Math.Round((top - mercY(lat)) / W * 400);
+                    Assert.Equal(136, row(50));
+                    Assert.Equal(278, row(40));
+                    using (Bitmap bmp = TestShapefiles.Decode(map.Image))
+                    {
+                        Func<int, int, bool> red = (x, y) => bmp.GetPixel(x, y).ToArgb() == Color.Red.ToArgb();
+                        Assert.True(red(150, 140) && red(150, 274) && red(104, 200) && red(196, 200));
+                        Assert.False(red(150, 131) || red(150, 283) || red(95, 200) || red(205, 200));
+                    }
 
-        private class WebApp : IWebApplication, IProjectItem
-        {
-            public IProjectItem RootProjectItem { get { return this; } }
-            public IProjectItem GetProjectItemFromUrl(string url) { return null; }
-            public System.Configuration.Configuration OpenWebConfiguration(bool readOnly) { return null; }
-            public object GetService(Type t) { return null; }
-            public string AppRelativeUrl { get { return "~/"; } }
-            public string Name { get { return "site"; } }
-            public IProjectItem Parent { get { return null; } }
-            public string PhysicalPath { get { return "/srv/site"; } }
+                    // Search and identify work in the map's system too.
+                    AspMap.Point inside = map.CoordinateSystem.FromWgs84(15, 45);
+                    Assert.False(map.Identify(inside, 0).EOF);
+                    Assert.True(map.Identify(map.CoordinateSystem.FromWgs84(15, 35), 0).EOF);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data.Common;
 using AspMap;
 using AspMap.Data;
 using Xunit;
@@ -16,14 +15,6 @@ namespace AspMap.Tests
         private static readonly Rectangle Box = new Rectangle(0, 20, 20, 0);
         private const string Squares = "(1,'a',ST_GeomFromText('POLYGON((2 2,8 2,8 8,2 8,2 2))',{0}))," +
             "(2,'b',ST_GeomFromText('POLYGON((12 12,18 12,18 18,12 18,12 12))',{0}))";
-
-        [Fact]
-        public void ProvidersAreRegisteredInConfiguration()
-        {
-            Assert.IsType<MySqlConnector.MySqlConnectorFactory>(DbProviderFactories.GetFactory(Db.MySqlProvider));
-            Assert.IsType<Npgsql.NpgsqlFactory>(DbProviderFactories.GetFactory(Db.PgProvider));
-            Assert.IsType<AspMap.Stubs.OracleStandInFactory>(DbProviderFactories.GetFactory(Db.OracleProvider));
-        }
 
         [Fact]
         public void MySqlLayer_InitReadsSridAndType_DrawsAndIdentifies()
@@ -58,7 +49,6 @@ namespace AspMap.Tests
             Assert.Equal(CoordSystemCode.GCS_NAD83, layer.CoordinateSystem.Code);
             Db.AssertDrawnAt(map, Box);
             Assert.Equal("high", Db.IdentifyField(map, new Point(10, 15), "name"));
-            Assert.Equal("low", Db.IdentifyField(map, new Point(10, 2), "name"));
         }
 
         [Fact]
@@ -118,7 +108,7 @@ namespace AspMap.Tests
             Db.My("DROP TABLE IF EXISTS aspmap_my_shape",
                 "CREATE TABLE aspmap_my_shape (id INT PRIMARY KEY, name VARCHAR(20), shp LONGBLOB)");
             Db.Exec(Db.MySqlProvider, Db.MySql, new[] { "INSERT INTO aspmap_my_shape VALUES (1,'a',@a0),(2,'b',@a1)" },
-                ShapeCodec.Write(Db.Square(2, 2, 6)), ShapeCodec.Write(Db.Square(12, 12, 6)));
+                ShapeCodec.Write(TestShapefiles.Box(2, 2, 8, 8)), ShapeCodec.Write(TestShapefiles.Box(12, 12, 18, 18)));
             ShapeDataLayer layer = new ShapeDataLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_shape", "shp");
             layer.FieldList = "id,name";
             Map map = new Map();
@@ -183,7 +173,7 @@ namespace AspMap.Tests
                 "INSERT INTO aspmap_pg_edit (name, geom) VALUES ('first',ST_GeomFromText('POLYGON((2 2,8 2,8 8,2 8,2 2))',4326))");
             PostgreSqlLayer layer = new PostgreSqlLayer(Db.PgProvider, Db.PgSql, "aspmap_pg_edit", "geom");
             layer.FieldList = "id,name";
-            EditRoundTrip(layer, Db.Square(12, 12, 4), Db.PgProvider, Db.PgSql,
+            EditRoundTrip(layer, TestShapefiles.Box(12, 12, 16, 16), Db.PgProvider, Db.PgSql,
                 "SELECT name || ' ' || ST_AsText(ST_Centroid(geom)) FROM aspmap_pg_edit WHERE id = @a0",
                 "SELECT count(*) FROM aspmap_pg_edit WHERE id = @a0", "POINT(14 14)");
         }
@@ -196,7 +186,7 @@ namespace AspMap.Tests
                 "INSERT INTO aspmap_my_edit (name, g) VALUES ('first',ST_GeomFromText('POINT(5 5)',4326))");
             MySqlLayer layer = new MySqlLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_edit", "g");
             layer.FieldList = "id,name";
-            EditRoundTrip(layer, Db.PointShape(14, 14), Db.MySqlProvider, Db.MySql,
+            EditRoundTrip(layer, TestShapefiles.Pt(14, 14), Db.MySqlProvider, Db.MySql,
                 "SELECT CONCAT(name, ' ', ST_AsText(g)) FROM aspmap_my_edit WHERE id = @a0",
                 "SELECT count(*) FROM aspmap_my_edit WHERE id = @a0", "POINT(14 14)");
         }

@@ -29,27 +29,29 @@ namespace AspMap.Tests
         [Fact]
         public void SpatialDataLayer_DrawsIdentifiesAndFitsTheFullExtent()
         {
-            DataTable dt = Table(typeof(byte[]), "a", Wkb.Write(Db.Square(2, 2, 6)), "b", Wkb.Write(Db.Square(12, 12, 6)));
+            DataTable dt = Table(typeof(byte[]), "a", Wkb.Write(TestShapefiles.Box(2, 2, 8, 8)), "b", Wkb.Write(TestShapefiles.Box(12, 12, 18, 18)));
             Map map = new Map();
             Layer l = map.AddSpatialDataLayer(dt, "geom");
             Assert.Equal(LayerType.Polygon, l.LayerType);
             Assert.Equal(new[] { 2.0, 18.0, 2.0, 18.0 }, new[] { l.Extent.Left, l.Extent.Right, l.Extent.Bottom, l.Extent.Top });
             Db.AssertDrawnAt(map, Box, new Point(5, 5), new Point(15, 15));
             Assert.Equal("b", Db.IdentifyField(map, new Point(15, 15), "name"));
+            Assert.Equal(1, map.Identify(new Point(15, 15), 1).FieldCount);   // the geometry is no field
             Assert.True(map.Identify(new Point(10, 10), 1).EOF);
+            Assert.Throws<Exception>(() => map.AddSpatialDataLayer(dt, "nothing"));
         }
 
         [Fact]
         public void ShapeDataLayer_EditsTheTable()
         {
-            DataTable dt = Table(typeof(byte[]), "a", ShapeCodec.Write(Db.Square(2, 2, 6)));
+            DataTable dt = Table(typeof(byte[]), "a", ShapeCodec.Write(TestShapefiles.Box(2, 2, 8, 8)));
             Map map = new Map();
             Layer l = map.AddShapeDataLayer(dt, "geom");
             Recordset rs = l.SearchShape(Box, SearchMethod.Intersect);
             int name = Db.FieldIndex(rs, "name");
             rs.AddNew();
             rs.set_FieldValue(name, "b");
-            rs.Shape = Db.Square(12, 12, 6);
+            rs.Shape = TestShapefiles.Box(12, 12, 18, 18);
             rs.Update();
             Assert.Equal(2, dt.Rows.Count);
             Assert.Equal(15.0, ShapeCodec.Read((byte[])dt.Rows[1]["geom"]).Extent.Center.X);
@@ -62,19 +64,6 @@ namespace AspMap.Tests
             rs.Delete();
             Assert.Equal(1, dt.Rows.Count);
             Assert.Equal(1, l.SearchShape(Box, SearchMethod.Intersect).RecordCount);
-        }
-
-        [Fact]
-        public void DataTableLayer_MovesTheGeometryColumnFirstAndKeepsTheOthersAsFields()
-        {
-            DataTable dt = Table(typeof(byte[]), "a", Wkb.Write(Db.PointShape(5, 5)));
-            DataTableLayer layer = new DataTableLayer(dt, "geom", SpatialDataFormat.WKB);
-            Assert.Equal(0, dt.Columns["geom"].Ordinal);
-            Assert.Equal(ShapeType.Point, layer.ShapeType);
-            Assert.Throws<Exception>(() => new DataTableLayer(dt, "nothing", SpatialDataFormat.WKB));
-            FeatureSource src = LayerSources.Create(layer);
-            Assert.Equal(new[] { "name" }, src.FieldNames);
-            Assert.Null(src.CoordinateSystem);
         }
 
         [Fact]
@@ -99,7 +88,7 @@ namespace AspMap.Tests
         }
 
         [Fact]
-        public void Wkb_ReadsExtendedBigEndianWithSridAndZ()
+        public void Wkb_ReadsEwkbBigEndianWithZ_WritesClosedRingsAndMultiLines()
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
@@ -113,12 +102,13 @@ namespace AspMap.Tests
             Assert.Equal(ShapeType.Line, s.ShapeType);
             Assert.Equal(2, s[0].Count);
             Assert.Equal(4.0, s[0][1].Y);
-        }
 
-        [Fact]
-        public void Wkb_WritesClosedRingsAndMultiLines()
-        {
-            Shape square = Wkb.Read(Wkb.Write(Db.Square(0, 0, 1)));
+            // written: rings closed, several lines as a MultiLineString; an empty point reads as null
+            Points open = new Points(ShapeType.Polygon);
+            open.Add(0, 0); open.Add(1, 0); open.Add(1, 1); open.Add(0, 1);
+            Shape ring = new Shape { ShapeType = ShapeType.Polygon };
+            ring.Add(open);
+            Shape square = Wkb.Read(Wkb.Write(ring));
             Assert.Equal(5, square[0].Count);
             Assert.Equal(square[0][0].X, square[0][4].X);
 

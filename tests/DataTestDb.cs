@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Data;
 using System.Data.Common;
 using System.Drawing;
-using System.IO;
 using AspMap;
 using Xunit;
 
@@ -93,7 +92,7 @@ namespace AspMap.Tests
             map.Width = 200;
             map.Height = 200;
             map.Extent = extent;
-            using (Bitmap bmp = new Bitmap(new MemoryStream((byte[])map.Image)))
+            using (Bitmap bmp = TestShapefiles.Decode(map.Image))
             {
                 Assert.True(map.IsAnythingPainted);
                 Color back = bmp.GetPixel(0, 0);
@@ -112,10 +111,9 @@ namespace AspMap.Tests
         {
             Recordset rs = map.Identify(p, 3);
             Assert.False(rs.EOF);
-            for (int i = 0; i < rs.FieldCount; i++)
-                if (string.Equals(rs.get_FieldName(i), field, StringComparison.OrdinalIgnoreCase))
-                    return rs.get_FieldValue(i);
-            throw new Exception("No field " + field);
+            int i = FieldIndex(rs, field);
+            Assert.True(i >= 0, "no field " + field);
+            return rs.get_FieldValue(i);
         }
 
         internal static int FieldIndex(Recordset rs, string field)
@@ -124,29 +122,6 @@ namespace AspMap.Tests
                 if (string.Equals(rs.get_FieldName(i), field, StringComparison.OrdinalIgnoreCase))
                     return i;
             return -1;
-        }
-
-        internal static Shape Square(double x, double y, double size)
-        {
-            Shape s = new Shape();
-            s.ShapeType = ShapeType.Polygon;
-            Points ring = new Points(ShapeType.Polygon);
-            ring.Add(x, y);
-            ring.Add(x + size, y);
-            ring.Add(x + size, y + size);
-            ring.Add(x, y + size);
-            s.Add(ring);
-            return s;
-        }
-
-        internal static Shape PointShape(double x, double y)
-        {
-            Shape s = new Shape();
-            s.ShapeType = ShapeType.Point;
-            Points p = new Points(ShapeType.Point);
-            p.Add(x, y);
-            s.Add(p);
-            return s;
         }
     }
 }

@@ -125,7 +125,7 @@ namespace AspMap.Tests
             b.Value = "B";
             b.Symbol.FillColor = Color.Red;
             m_polys.Symbol.FillColor = Color.Blue;
-            using (Bitmap bmp = new Bitmap(new MemoryStream((byte[])m_map.Image)))
+            using (Bitmap bmp = TestShapefiles.Decode(m_map.Image))
             {
                 Assert.Equal(Color.Blue.ToArgb(), bmp.GetPixel(30, 30).ToArgb());
                 Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(150, 30).ToArgb());
@@ -133,7 +133,7 @@ namespace AspMap.Tests
             b.MaxScale = m_map.MapScale / 2;
             Assert.True(b.IsScaleBased);
             m_polys.UseDefaultSymbol = false;
-            using (Bitmap bmp = new Bitmap(new MemoryStream((byte[])m_map.Image)))
+            using (Bitmap bmp = TestShapefiles.Decode(m_map.Image))
             {
                 Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(30, 30).ToArgb());
                 Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(150, 30).ToArgb());
@@ -150,7 +150,7 @@ namespace AspMap.Tests
             ms.Symbol.FillColor = Color.Red;
             MapShape line = m_map.MapShapes.Add(TestShapefiles.Line(0, 5, 100, 5));
             line.Symbol = new Symbol(3, Color.Black, Color.Green);
-            using (Bitmap bmp = new Bitmap(new MemoryStream((byte[])m_map.Image)))
+            using (Bitmap bmp = TestShapefiles.Decode(m_map.Image))
             {
                 Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(100, 50).ToArgb());
                 Assert.Equal(Color.Green.ToArgb(), bmp.GetPixel(20, 90).ToArgb());
@@ -160,7 +160,7 @@ namespace AspMap.Tests
             Assert.Null(m_map.MapShapes.Identify(new Point(90, 45), 3));
 
             m_map.MapShapes.Opacity = 0.5;
-            using (Bitmap bmp = new Bitmap(new MemoryStream((byte[])m_map.Image)))
+            using (Bitmap bmp = TestShapefiles.Decode(m_map.Image))
                 Assert.Equal(Color.FromArgb(255, 255, 127, 127).ToArgb(), bmp.GetPixel(100, 50).ToArgb(), new ToleranceComparer());
 
             MemoryStream stream = new MemoryStream();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -20,6 +21,12 @@ namespace AspMap.Tests
             string dir = Path.Combine(Path.GetTempPath(), "aspmap_test_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>The image bytes of a map, legend or tile as a bitmap.</summary>
+        public static Bitmap Decode(object image)
+        {
+            return new Bitmap(new MemoryStream((byte[])image));
         }
 
         public static Shape Pt(double x, double y)

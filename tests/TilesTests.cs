@@ -1,17 +1,15 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Web;
 using AspMap.Web;
 using Xunit;
 
 namespace AspMap.Tests
 {
     /// <summary>
-    /// TileLayer: tiles drawn from the layer's own map, the static and dynamic caches, the
-    /// handler's answer.
+    /// TileLayer: tiles drawn from the layer's own map, the static and dynamic caches (the
+    /// handler's answer: TilesWebTests).
     /// </summary>
     public class TilesTests : IDisposable
     {
@@ -59,11 +57,6 @@ namespace AspMap.Tests
             return m.MapScale;
         }
 
-        private static Bitmap Decode(byte[] png)
-        {
-            return new Bitmap(new MemoryStream(png));
-        }
-
         private string[] StaticTiles(TileLayer t, double scale)
         {
             string dir = Path.GetDirectoryName(t.GetStaticTilePath(scale, 0, 0));
@@ -90,8 +83,8 @@ namespace AspMap.Tests
             m.Height = 256;
             m.Extent = new Rectangle(w, 100 - w, 2 * w, 100 - 2 * w);
 
-            using (Bitmap a = Decode(tile))
-            using (Bitmap b = Decode((byte[])m.Image))
+            using (Bitmap a = TestShapefiles.Decode(tile))
+            using (Bitmap b = TestShapefiles.Decode((byte[])m.Image))
             {
                 Assert.Equal(new Size(256, 256), a.Size);
                 int differ = 0;
@@ -120,19 +113,6 @@ namespace AspMap.Tests
         }
 
         [Fact]
-        public void GenerateTiles_WithALayer_SkipsTilesWithoutItsShapes()
-        {
-            double scale;
-            TileLayer t = NewLayer(TileCacheMode.StaticCache, out scale);
-            t.GenerateTiles(scale, t.Map[1], m_dir);
-            Assert.Equal(new[] { "1_1.png" }, StaticTiles(t, scale));
-
-            // the layer was for that call only
-            t.GenerateTiles(scale * 1.1, m_dir);
-            Assert.Equal(4, StaticTiles(t, scale * 1.1).Length);
-        }
-
-        [Fact]
         public void GetPreGeneratedTileUrl_FollowsTheCacheMode()
         {
             double scale;
@@ -146,10 +126,13 @@ namespace AspMap.Tests
             Assert.EndsWith("/" + t.ID + "/" + scale.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture) + "/0_0.png", url);
             Assert.Null(t.GetPreGeneratedTileUrl(scale, 1, 0));       // not cached yet
 
-            t.GenerateTiles(scale, t.Map[1], m_dir);                  // only 1_1 is written
+            t.GenerateTiles(scale, t.Map[1], m_dir);                  // a layer: only its tiles
+            Assert.Equal(new[] { "1_1.png" }, StaticTiles(t, scale));
             Assert.Contains("/" + t.ID + "/static/", t.GetPreGeneratedTileUrl(scale, 1, 1));
             Assert.Null(t.GetPreGeneratedTileUrl(scale, 0, 0));       // discarded: the handler draws it
             Assert.Equal(t.GetStaticTilePath(scale, 1, 1), t.GetTilePath(scale, 1, 1));
+            t.GenerateTiles(scale * 1.1, m_dir);                      // the layer was for that call only
+            Assert.Equal(4, StaticTiles(t, scale * 1.1).Length);
         }
 
         [Fact]
@@ -180,63 +163,6 @@ namespace AspMap.Tests
             File.WriteAllBytes(files[0], new byte[400 * 1024]);
             TileLayer.OnTileRemoval(null, null);
             Assert.True(File.Exists(files[0]));
-        }
-
-        [Fact]
-        public void ServeTile_AnswersTheTileAndSavesItInTheDynamicCache()
-        {
-            double scale;
-            TileLayer t = NewLayer(TileCacheMode.DynamicCache, out scale);
-            t.EnableClientCache = true;
-            t.ClientTimeout = 60;
-            string query = "tile=" + t.ID + "&x=1&y=0&s=" + scale.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
-
-            Request r = Serve(query);
-            Assert.Equal("image/png", r.Headers["Content-Type"]);
-            Assert.Contains("public", r.Headers["Cache-Control"]);
-            Assert.Equal(t.GetTile(scale, 1, 0), r.Body.ToArray());
-            Assert.True(File.Exists(t.GetTilePath(scale, 1, 0)));
-
-            t.EnableClientCache = false;
-            Assert.Contains("no-cache", Serve(query).Headers["Cache-Control"]);
-            Assert.Equal(404, Serve("tile=nosuchlayer&x=0&y=0&s=1").Status);
-        }
-
-        private static Request Serve(string query)
-        {
-            Request r = new Request(query);
-            HttpContext context = new HttpContext(r);
-            TileLayer.ServeTile(context);
-            context.Response.Flush();
-            return r;
-        }
-
-        /// <summary>A GET of MapImageHandler.axd that keeps the answer.</summary>
-        private class Request : HttpWorkerRequest
-        {
-            private readonly string m_query;
-            public int Status = 200;
-            public readonly Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            public readonly MemoryStream Body = new MemoryStream();
-
-            public Request(string query) { m_query = query; }
-            public override string GetUriPath() { return "/MapImageHandler.axd"; }
-            public override string GetQueryString() { return m_query; }
-            public override string GetRawUrl() { return "/MapImageHandler.axd?" + m_query; }
-            public override string GetHttpVerbName() { return "GET"; }
-            public override string GetHttpVersion() { return "HTTP/1.0"; }      // no chunks
-            public override string GetRemoteAddress() { return "127.0.0.1"; }
-            public override int GetRemotePort() { return 1; }
-            public override string GetLocalAddress() { return "127.0.0.1"; }
-            public override int GetLocalPort() { return 80; }
-            public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
-            public override void SendKnownResponseHeader(int index, string value) { Headers[GetKnownResponseHeaderName(index)] = value; }
-            public override void SendUnknownResponseHeader(string name, string value) { Headers[name] = value; }
-            public override void SendResponseFromMemory(byte[] data, int length) { Body.Write(data, 0, length); }
-            public override void SendResponseFromFile(string filename, long offset, long length) { }
-            public override void SendResponseFromFile(IntPtr handle, long offset, long length) { }
-            public override void FlushResponse(bool finalFlush) { }
-            public override void EndOfRequest() { }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -49,6 +48,8 @@ namespace AspMap.Tests
             t.TileSize = new System.Drawing.Size(256, 256);
             t.TileCacheMode = TileCacheMode.DynamicCache;
         }
+        t.EnableClientCache = Request.QueryString[""cc""] == ""1"";
+        t.ClientTimeout = 60;
         map.AddLayer(t);
         map.FullExtent = t.FullExtent;
         map.ZoomFull();
@@ -61,12 +62,12 @@ namespace AspMap.Tests
         public TilesWebTests(WebSiteFixture site)
         {
             m_site = site;
-            File.WriteAllText(Path.Combine(site.Dir, "BackLayer.aspx"), BackLayerPage);
-            File.WriteAllText(Path.Combine(site.Dir, "TilePage.aspx"), TilePage);
+            site.AddPage("BackLayer.aspx", BackLayerPage);
+            site.AddPage("TilePage.aspx", TilePage);
         }
 
         [Fact]
-        public void OSMLayer_SetsTheMapAndRegistersItsScript()
+        public void BackgroundLayers_SetTheMapAndRegisterTheirScripts()
         {
             WebResponse r = m_site.Host.Get("BackLayer.aspx", "bl=osm", null);
             Assert.Equal(200, r.Status);
@@ -84,12 +85,8 @@ namespace AspMap.Tests
                 found |= m_site.Host.Get("WebResource.axd", url.Substring(url.IndexOf('?') + 1), null).Text.Contains("aspmapol.js");
             }
             Assert.True(found, "aspmapol.js is not included");
-        }
 
-        [Fact]
-        public void BingMapsLayer_SetsTheMapAndRegistersItsScript()
-        {
-            WebResponse r = m_site.Host.Get("BackLayer.aspx", "bl=bing", null);
+            r = m_site.Host.Get("BackLayer.aspx", "bl=bing", null);
             Assert.Equal("18;PCS_PopularVisualisationMercator;-20037508;20037508", r.Span("info"));
             Assert.Equal("bm", r.ElementAttr("mapblservice", "value"));
             Assert.Equal("1", r.ElementAttr("mapbltype", "value"));
@@ -100,7 +97,7 @@ namespace AspMap.Tests
         [Fact]
         public void TileLayerPage_ShowsTilesTheHandlerServesAndCaches()
         {
-            WebResponse page = m_site.Host.Get("TilePage.aspx", null, null);
+            WebResponse page = m_site.Host.Get("TilePage.aspx", "cc=1", null);
             string src = page.ElementAttr("maptile0", "src");
             Assert.StartsWith("MapImageHandler.axd?tile=pg&x=0&y=0&s=", src);
 
@@ -108,11 +105,18 @@ namespace AspMap.Tests
             Assert.Equal(200, tile.Status);
             Assert.Equal("image/png", tile.ContentType);
             Assert.Equal(0x89, tile.Body[0]);
+            Assert.Contains("public", tile.Headers["Cache-Control"]);
 
             // now cached: the page links the file
             string cached = m_site.Host.Get("TilePage.aspx", null, null).ElementAttr("maptile0", "src");
             Assert.StartsWith("/tilecache/pg/", cached);
             Assert.Equal(tile.Body, File.ReadAllBytes(Path.Combine(m_site.Dir, cached.TrimStart('/'))));
+
+            // the handler answers from the cache file; EnableClientCache off: no client caching
+            WebResponse again = m_site.Host.Get("MapImageHandler.axd", src.Substring(src.IndexOf('?') + 1), null);
+            Assert.Equal(tile.Body, again.Body);
+            Assert.Contains("no-cache", again.Headers["Cache-Control"]);
+            Assert.Equal(404, m_site.Host.Get("MapImageHandler.axd", "tile=nosuchlayer&x=0&y=0&s=1", null).Status);
         }
     }
 }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Hosting;
+using Xunit;
 
 namespace AspMap.Tests
 {
@@ -16,6 +18,7 @@ namespace AspMap.Tests
         public string ContentType;
         public byte[] Body;
         public List<string> Cookies = new List<string>();
+        public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public string Text
         {
@@ -160,18 +163,162 @@ namespace AspMap.Tests
 
             public override void SendKnownResponseHeader(int index, string value)
             {
-                if (index == HeaderContentType) Response.ContentType = value;
-                if (index == HeaderSetCookie) Response.Cookies.Add(value);
+                SendUnknownResponseHeader(GetKnownResponseHeaderName(index), value);
             }
 
             public override void SendUnknownResponseHeader(string name, string value)
             {
                 if (string.Equals(name, "Content-Type", StringComparison.OrdinalIgnoreCase)) Response.ContentType = value;
                 if (string.Equals(name, "Set-Cookie", StringComparison.OrdinalIgnoreCase)) Response.Cookies.Add(value);
+                Response.Headers[name] = value;
             }
 
             public override void SendResponseFromMemory(byte[] data, int length) { Output.Write(data, 0, length); }
             public override void EndOfRequest() { Done.Set(); }
+        }
+    }
+
+    /// <summary>
+    /// A Web Forms site in a temporary folder (test pages, the example's shapefiles, the library
+    /// in bin/), run in-process by <see cref="WebHost"/>.
+    /// </summary>
+    public class WebSiteFixture : IDisposable
+    {
+        public readonly string Dir;
+        public readonly WebHost Host;
+
+        // The map is 400 x 300 pixels; the labels tell the state after the request ran.
+        private const string PageTemplate = @"<%@ Page Language=""C#"" %>
+<%@ Register TagPrefix=""aspmap"" Namespace=""AspMap.Web"" Assembly=""AspMap"" %>
+<%@ Import Namespace=""AspMap.Web"" %>
+<script runat=""server"">
+    void Page_Load(object sender, EventArgs e)
+    {
+        if (!map.IsSessionRestored)
+        {
+            foreach (string name in new string[] { ""districts"", ""roads"", ""towns"" })
+                map.AddLayer(MapPath(""~/App_Data/"" + name + "".shp""));
+        }
+        {1}
+        if (!IsPostBack)
+        {
+            map.ZoomFull();
+            if (Request.QueryString[""tool""] != null)
+                map.MapTool = (MapTool)Enum.Parse(typeof(MapTool), Request.QueryString[""tool""]);
+        }
+    }
+    void map_InfoTool(object sender, InfoToolEventArgs e)
+    {
+        clicked.Text = R(e.Point.X) + "","" + R(e.Point.Y);
+    }
+    static string R(double v) { return v.ToString(""R"", System.Globalization.CultureInfo.InvariantCulture); }
+    protected override void OnPreRenderComplete(EventArgs e)
+    {
+        base.OnPreRenderComplete(e);
+        AspMap.Rectangle x = map.Extent;
+        extent.Text = R(x.Left) + "","" + R(x.Top) + "","" + R(x.Right) + "","" + R(x.Bottom);
+        tool.Text = map.MapTool.ToString();
+        state.Text = map.IsSessionRestored + "","" + map.LayerCount;
+        level.Text = map.ZoomLevel + "","" + R(map.MapScale);
+    }
+</script>
+<html><body><form id=""form1"" runat=""server"">
+<aspmap:Map id=""map"" runat=""server"" Width=""400px"" Height=""300px"" ClientScript=""NoScript""
+    OnInfoTool=""map_InfoTool"" {0} />
+<asp:Label id=""extent"" runat=""server"" /><asp:Label id=""tool"" runat=""server"" />
+<asp:Label id=""clicked"" runat=""server"" /><asp:Label id=""state"" runat=""server"" />
+<asp:Label id=""level"" runat=""server"" />
+</form></body></html>";
+
+        private const string WebConfig = @"<?xml version=""1.0""?>
+<configuration>
+  <system.web>
+    <compilation debug=""true"" targetFramework=""4.5"" />
+    <sessionState mode=""InProc"" />
+    <machineKey validationKey=""9FCB316A2572851AB79A3BCCF6199B71C5E9D392A3467BF3DB019E3103DD0CDEDE37E25DC2C6960D3D079B6011C3B04ED03C81F63C60006F76FE1FB1E3C8FC16""
+      decryptionKey=""80CB07064257F4512A06BAADC944027D993EB1E821763649"" validation=""SHA1"" decryption=""AES"" />
+    <httpHandlers>
+      <add verb=""*"" path=""MapImageHandler.axd"" type=""AspMap.Web.MapImageHandler, AspMap"" />
+    </httpHandlers>
+  </system.web>
+</configuration>";
+
+        public WebSiteFixture()
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "aspmap-web-" + Guid.NewGuid().ToString("N"));
+            string bin = Path.Combine(Dir, "bin");
+            string data = Path.Combine(Dir, "App_Data");
+            Directory.CreateDirectory(bin);
+            Directory.CreateDirectory(data);
+
+            // the library, what it references from the test output, and this assembly (the host)
+            string output = Path.GetDirectoryName(FileOf(typeof(WebSiteFixture).Assembly));
+            var pending = new Queue<Assembly>(new[] { typeof(AspMap.Web.Map).Assembly });
+            var copied = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            while (pending.Count > 0)
+            {
+                Assembly assembly = pending.Dequeue();
+                string file = Path.Combine(output, Path.GetFileName(FileOf(assembly)));
+                if (!File.Exists(file) || !copied.Add(file)) continue;
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+                foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+                {
+                    if (File.Exists(Path.Combine(output, reference.Name + ".dll")))
+                        pending.Enqueue(Assembly.Load(reference));
+                }
+            }
+            File.Copy(FileOf(typeof(WebHost).Assembly), Path.Combine(bin, "AspMap.Tests.dll"));
+
+            foreach (string file in Directory.GetFiles(Path.Combine(RepositoryRoot(), "example", "App_Data")))
+                File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
+
+            File.WriteAllText(Path.Combine(Dir, "web.config"), WebConfig);
+            File.WriteAllText(Path.Combine(Dir, "Map.aspx"), Page(string.Empty, string.Empty));
+            File.WriteAllText(Path.Combine(Dir, "Session.aspx"), Page("EnableSession=\"true\"", string.Empty));
+            File.WriteAllText(Path.Combine(Dir, "Levels.aspx"), Page(string.Empty,
+                "foreach (double scale in new double[] { 2e6, 1e6, 5e5, 2.5e5 }) map.ZoomLevels.Add(scale);"));
+
+            // Mono recompiles a page whose file looks newer than its first compilation, which
+            // changes the page's view-state key between the first two requests: date them back.
+            foreach (string file in Directory.GetFiles(Dir, "*", SearchOption.AllDirectories))
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
+
+            Host = WebHost.Create(Dir);
+        }
+
+        public static void AssertOk(WebResponse page)
+        {
+            Assert.True(page.Status == 200, "HTTP " + page.Status + ": " + page.Text);
+        }
+
+        /// <summary>Adds a page to the site (once, dated back as the fixture's own pages).</summary>
+        public void AddPage(string name, string text)
+        {
+            string path = Path.Combine(Dir, name);
+            if (File.Exists(path)) return;
+            File.WriteAllText(path, text);
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddHours(-1));
+        }
+
+        private static string Page(string mapAttributes, string loadCode)
+        {
+            return PageTemplate.Replace("{0}", mapAttributes).Replace("{1}", loadCode);
+        }
+
+        private static string FileOf(Assembly assembly)
+        {
+            return new Uri(assembly.CodeBase).LocalPath;   // not a shadow copy
+        }
+
+        /// <summary>The repository this file was compiled from (holding example/App_Data).</summary>
+        public static string RepositoryRoot([System.Runtime.CompilerServices.CallerFilePath] string source = null)
+        {
+            return Path.GetDirectoryName(Path.GetDirectoryName(source));
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Dir, true); } catch (Exception) { }
         }
     }
 }

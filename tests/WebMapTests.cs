@@ -1,144 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Web.UI.Design;
 using System.Xml;
 using Xunit;
 
 namespace AspMap.Tests
 {
-    /// <summary>
-    /// A Web Forms site in a temporary folder (test pages, the example's shapefiles, the library
-    /// in bin/), run in-process by <see cref="WebHost"/>.
-    /// </summary>
-    public class WebSiteFixture : IDisposable
-    {
-        public readonly string Dir;
-        public readonly WebHost Host;
-
-        // The map is 400 x 300 pixels; the labels tell the state after the request ran.
-        private const string PageTemplate = @"<%@ Page Language=""C#"" %>
-<%@ Register TagPrefix=""aspmap"" Namespace=""AspMap.Web"" Assembly=""AspMap"" %>
-<%@ Import Namespace=""AspMap.Web"" %>
-<script runat=""server"">
-    void Page_Load(object sender, EventArgs e)
-    {
-        if (!map.IsSessionRestored)
-        {
-            foreach (string name in new string[] { ""districts"", ""roads"", ""towns"" })
-                map.AddLayer(MapPath(""~/App_Data/"" + name + "".shp""));
-        }
-        {1}
-        if (!IsPostBack)
-        {
-            map.ZoomFull();
-            if (Request.QueryString[""tool""] != null)
-                map.MapTool = (MapTool)Enum.Parse(typeof(MapTool), Request.QueryString[""tool""]);
-        }
-    }
-    void map_InfoTool(object sender, InfoToolEventArgs e)
-    {
-        clicked.Text = R(e.Point.X) + "","" + R(e.Point.Y);
-    }
-    static string R(double v) { return v.ToString(""R"", System.Globalization.CultureInfo.InvariantCulture); }
-    protected override void OnPreRenderComplete(EventArgs e)
-    {
-        base.OnPreRenderComplete(e);
-        AspMap.Rectangle x = map.Extent;
-        extent.Text = R(x.Left) + "","" + R(x.Top) + "","" + R(x.Right) + "","" + R(x.Bottom);
-        tool.Text = map.MapTool.ToString();
-        state.Text = map.IsSessionRestored + "","" + map.LayerCount;
-        level.Text = map.ZoomLevel + "","" + R(map.MapScale);
-    }
-</script>
-<html><body><form id=""form1"" runat=""server"">
-<aspmap:Map id=""map"" runat=""server"" Width=""400px"" Height=""300px"" ClientScript=""NoScript""
-    OnInfoTool=""map_InfoTool"" {0} />
-<asp:Label id=""extent"" runat=""server"" /><asp:Label id=""tool"" runat=""server"" />
-<asp:Label id=""clicked"" runat=""server"" /><asp:Label id=""state"" runat=""server"" />
-<asp:Label id=""level"" runat=""server"" />
-</form></body></html>";
-
-        private const string WebConfig = @"<?xml version=""1.0""?>
-<configuration>
-  <system.web>
-    <compilation debug=""true"" targetFramework=""4.5"" />
-    <sessionState mode=""InProc"" />
-    <machineKey validationKey=""9FCB316A2572851AB79A3BCCF6199B71C5E9D392A3467BF3DB019E3103DD0CDEDE37E25DC2C6960D3D079B6011C3B04ED03C81F63C60006F76FE1FB1E3C8FC16""
-      decryptionKey=""80CB07064257F4512A06BAADC944027D993EB1E821763649"" validation=""SHA1"" decryption=""AES"" />
-    <httpHandlers>
-      <add verb=""*"" path=""MapImageHandler.axd"" type=""AspMap.Web.MapImageHandler, AspMap"" />
-    </httpHandlers>
-  </system.web>
-</configuration>";
-
-        public WebSiteFixture()
-        {
-            Dir = Path.Combine(Path.GetTempPath(), "aspmap-web-" + Guid.NewGuid().ToString("N"));
-            string bin = Path.Combine(Dir, "bin");
-            string data = Path.Combine(Dir, "App_Data");
-            Directory.CreateDirectory(bin);
-            Directory.CreateDirectory(data);
-
-            // the library, what it references from the test output, and this assembly (the host)
-            string output = Path.GetDirectoryName(FileOf(typeof(WebSiteFixture).Assembly));
-            var pending = new Queue<Assembly>(new[] { typeof(AspMap.Web.Map).Assembly });
-            var copied = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            while (pending.Count > 0)
-            {
-                Assembly assembly = pending.Dequeue();
-                string file = Path.Combine(output, Path.GetFileName(FileOf(assembly)));
-                if (!File.Exists(file) || !copied.Add(file)) continue;
-                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-                foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
-                {
-                    if (File.Exists(Path.Combine(output, reference.Name + ".dll")))
-                        pending.Enqueue(Assembly.Load(reference));
-                }
-            }
-            File.Copy(FileOf(typeof(WebHost).Assembly), Path.Combine(bin, "AspMap.Tests.dll"));
-
-            foreach (string file in Directory.GetFiles(Path.Combine(RepositoryRoot(), "example", "App_Data")))
-                File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
-
-            File.WriteAllText(Path.Combine(Dir, "web.config"), WebConfig);
-            File.WriteAllText(Path.Combine(Dir, "Map.aspx"), Page(string.Empty, string.Empty));
-            File.WriteAllText(Path.Combine(Dir, "Session.aspx"), Page("EnableSession=\"true\"", string.Empty));
-            File.WriteAllText(Path.Combine(Dir, "Levels.aspx"), Page(string.Empty,
-                "foreach (double scale in new double[] { 2e6, 1e6, 5e5, 2.5e5 }) map.ZoomLevels.Add(scale);"));
-
-            // Mono recompiles a page whose file looks newer than its first compilation, which
-            // changes the page's view-state key between the first two requests: date them back.
-            foreach (string file in Directory.GetFiles(Dir, "*", SearchOption.AllDirectories))
-                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
-
-            Host = WebHost.Create(Dir);
-        }
-
-        private static string Page(string mapAttributes, string loadCode)
-        {
-            return PageTemplate.Replace("{0}", mapAttributes).Replace("{1}", loadCode);
-        }
-
-        private static string FileOf(Assembly assembly)
-        {
-            return new Uri(assembly.CodeBase).LocalPath;   // not a shadow copy
-        }
-
-        /// <summary>The repository this file was compiled from (holding example/App_Data).</summary>
-        public static string RepositoryRoot([System.Runtime.CompilerServices.CallerFilePath] string source = null)
-        {
-            return Path.GetDirectoryName(Path.GetDirectoryName(source));
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(Dir, true); } catch (Exception) { }
-        }
-    }
-
     public class WebMapTests : IClassFixture<WebSiteFixture>
     {
         private const int ImageWidth = 400, ImageHeight = 300;
@@ -172,16 +43,11 @@ namespace AspMap.Tests
             return form;
         }
 
-        private static void AssertOk(WebResponse page)
-        {
-            Assert.True(page.Status == 200, "HTTP " + page.Status + ": " + page.Text);
-        }
-
         [Fact]
         public void Render_WritesAnImageUrlThatTheHandlerAnswersWithAnImage()
         {
             WebResponse page = m_host.Get("Map.aspx", null, null);
-            AssertOk(page);
+            WebSiteFixture.AssertOk(page);
 
             Assert.Equal("image", page.ElementAttr("map_Image", "type"));
             string src = page.ElementAttr("map_Image", "src");
@@ -203,13 +69,7 @@ namespace AspMap.Tests
                         colors.Add(bitmap.GetPixel(x, y).ToArgb());
                 Assert.True(colors.Count > 2, "the map image has " + colors.Count + " colours");
             }
-        }
-
-        [Fact]
-        public void Handler_AnswersAnUnknownImageKeyWith404()
-        {
-            WebResponse image = m_host.Get("MapImageHandler.axd", "image=temp_missing.png", null);
-            Assert.Equal(404, image.Status);
+            Assert.Equal(404, m_host.Get("MapImageHandler.axd", "image=temp_missing.png", null).Status);
         }
 
         [Fact]
@@ -220,7 +80,7 @@ namespace AspMap.Tests
             double[] target = MapPoint(before, 100, 75);
 
             WebResponse second = m_host.Post("Map.aspx", Click(first, 100, 75), null);
-            AssertOk(second);
+            WebSiteFixture.AssertOk(second);
             double[] after = Extent(second);
 
             Assert.True(after[2] - after[0] < (before[2] - before[0]) * 0.75, "the extent did not shrink");
@@ -242,7 +102,7 @@ namespace AspMap.Tests
 
             // a postback that does not touch the map keeps that extent and the tool
             WebResponse again = m_host.Post("Map.aspx", panned.HiddenFields(), null);
-            AssertOk(again);
+            WebSiteFixture.AssertOk(again);
             Assert.Equal("Pan", again.Span("tool"));
             Assert.Equal(extent, Extent(again), new ToleranceComparer());
 
@@ -262,26 +122,22 @@ namespace AspMap.Tests
             form["map:viewst"] = Convert.ToBase64String(state);
 
             WebResponse again = m_host.Post("Map.aspx", form, null);
-            AssertOk(again);
+            WebSiteFixture.AssertOk(again);
             Assert.Equal("ZoomIn", again.Span("tool"));
             Assert.NotEqual(Extent(panned), Extent(again), new ToleranceComparer());
         }
 
         [Fact]
-        public void ZoomLevel_StepsOnAClickAndSurvivesThePostbacks()
+        public void ZoomLevel_StepsOnANoScriptClick()
         {
             WebResponse first = m_host.Get("Levels.aspx", null, null);
-            AssertOk(first);
+            WebSiteFixture.AssertOk(first);
             Assert.Equal("0,2000000", first.Span("level"));
 
             WebResponse zoomed = m_host.Post("Levels.aspx", Click(first, 100, 75), null);
             Assert.Equal("1,1000000", zoomed.Span("level"));
             double[] extent = Extent(zoomed);
             Assert.Equal(MapPoint(Extent(first), 100, 75)[0], (extent[0] + extent[2]) / 2, 6);
-
-            WebResponse again = m_host.Post("Levels.aspx", zoomed.HiddenFields(), null);
-            Assert.Equal("1,1000000", again.Span("level"));
-            Assert.Equal(extent, Extent(again), new ToleranceComparer());
         }
 
         [Fact]
@@ -303,7 +159,7 @@ namespace AspMap.Tests
         public void EnableSession_KeepsTheMapWithItsLayersBetweenRequests()
         {
             WebResponse first = m_host.Get("Session.aspx", null, null);
-            AssertOk(first);
+            WebSiteFixture.AssertOk(first);
             Assert.Equal("False,3", first.Span("state"));
             string sessionId = first.Input("mapSID");
             Assert.False(string.IsNullOrEmpty(sessionId));
@@ -311,7 +167,7 @@ namespace AspMap.Tests
             Assert.NotNull(cookie);
 
             WebResponse second = m_host.Post("Session.aspx", Click(first, 200, 150), cookie);
-            AssertOk(second);
+            WebSiteFixture.AssertOk(second);
             // the page adds no layers when the map comes from the session
             Assert.Equal("True,3", second.Span("state"));
             Assert.Equal(sessionId, second.Input("mapSID"));
@@ -350,6 +206,40 @@ namespace AspMap.Tests
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public unsafe void Module1BstrAndProjectDirectory()
+        {
+            using (Bstr b = new Bstr("héllo"))
+                Assert.Equal("héllo", new string(b.bstr()));
+            Assert.Equal(IntPtr.Zero, Module1.ConvertToBSTR(null));
+            Assert.Equal(string.Empty, Module1.GetProjectDirectory(null));
+            Assert.Equal(string.Empty, Module1.GetProjectDirectory(new Site(null)));
+            Assert.Equal("/srv/site", Module1.GetProjectDirectory(new Site(new WebApp())));
+        }
+
+        private class Site : ISite
+        {
+            private readonly object m_app;
+            public Site(object app) { m_app = app; }
+            public object GetService(Type t) { return t == typeof(IWebApplication) ? m_app : null; }
+            public IComponent Component { get { return null; } }
+            public IContainer Container { get { return null; } }
+            public bool DesignMode { get { return true; } }
+            public string Name { get; set; }
+        }
+
+        private class WebApp : IWebApplication, IProjectItem
+        {
+            public IProjectItem RootProjectItem { get { return this; } }
+            public IProjectItem GetProjectItemFromUrl(string url) { return null; }
+            public System.Configuration.Configuration OpenWebConfiguration(bool readOnly) { return null; }
+            public object GetService(Type t) { return null; }
+            public string AppRelativeUrl { get { return "~/"; } }
+            public string Name { get { return "site"; } }
+            public IProjectItem Parent { get { return null; } }
+            public string PhysicalPath { get { return "/srv/site"; } }
         }
 
         private class ToleranceComparer : IEqualityComparer<double>

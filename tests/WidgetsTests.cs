@@ -12,80 +12,6 @@ using Xunit;
 
 namespace AspMap.Tests
 {
-    /// <summary>
-    /// The web test site with two more pages: Zoom.aspx (a JavaScript map with five zoom levels
-    /// and a zoom bar) and Wms.aspx (a WmsService over the example layers, and a map "viewer"
-    /// whose only layer is a WmsLayer).
-    /// </summary>
-    public class WidgetsSiteFixture : WebSiteFixture
-    {
-        private const string ZoomPage = @"<%@ Page Language=""C#"" %>
-<%@ Register TagPrefix=""aspmap"" Namespace=""AspMap.Web"" Assembly=""AspMap"" %>
-<script runat=""server"">
-    void Page_Load(object sender, EventArgs e)
-    {
-        foreach (string name in new string[] { ""districts"", ""roads"", ""towns"" })
-            map.AddLayer(MapPath(""~/App_Data/"" + name + "".shp""));
-        double full = map.CalculateScale(map.FullExtent.Width, map.MapUnit, 400);
-        for (int i = 0; i < 5; i++)
-            map.ZoomLevels.Add(full / Math.Pow(2, i));
-        if (!IsPostBack)
-            map.ZoomFull();
-    }
-    protected override void OnPreRenderComplete(EventArgs e)
-    {
-        base.OnPreRenderComplete(e);
-        AspMap.Point c = map.Extent.Center;
-        state.Text = map.ZoomLevel + "";"" + c.X.ToString(""R"", System.Globalization.CultureInfo.InvariantCulture)
-            + "";"" + c.Y.ToString(""R"", System.Globalization.CultureInfo.InvariantCulture)
-            + "";"" + map.Extent.Width.ToString(""R"", System.Globalization.CultureInfo.InvariantCulture);
-    }
-</script>
-<html><body><form id=""form1"" runat=""server"">
-<aspmap:Map id=""map"" runat=""server"" Width=""400px"" Height=""300px"" />
-<aspmap:ZoomBar id=""zb"" runat=""server"" Map=""map"" Position=""TopRight"" PanPercentage=""50"" />
-<asp:Label id=""state"" runat=""server"" />
-</form></body></html>";
-
-        private const string WmsPage = @"<%@ Page Language=""C#"" %>
-<%@ Register TagPrefix=""aspmap"" Namespace=""AspMap.Web"" Assembly=""AspMap"" %>
-<%@ Import Namespace=""AspMap"" %>
-<script runat=""server"">
-    void Page_Load(object sender, EventArgs e)
-    {
-        source.CoordinateSystem = CoordSystem.WGS1984;
-        foreach (string name in new string[] { ""districts"", ""roads"", ""towns"" })
-            source.AddLayer(MapPath(""~/App_Data/"" + name + "".shp""));
-        source[0].Symbol.FillColor = System.Drawing.Color.FromArgb(0, 128, 0);
-        wms.CoordinateSystems.Add((CoordSystemCode)3857);
-        if (wms.IsWmsRequest)
-        {
-            wms.ProcessRequest(source);
-            Response.End();
-            return;
-        }
-        viewer.CoordinateSystem = CoordSystem.WGS1984;
-        viewer.AddLayer(new AspMap.Web.WmsLayer(""http://wms.test/wms?map=demo"", ""roads,towns""));
-        viewer.Extent = new AspMap.Rectangle(10.5, 46.5, 11.5, 45.5);
-        AspMap.Rectangle x = viewer.Extent;
-        extent.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture,
-            ""{0:R},{1:R},{2:R},{3:R}"", x.Left, x.Bottom, x.Right, x.Top);
-    }
-</script>
-<html><body><form id=""form1"" runat=""server"">
-<aspmap:WmsService id=""wms"" runat=""server"" Title=""Demo"" MaxWidth=""800"" MaxHeight=""600"" />
-<aspmap:Map id=""source"" runat=""server"" Width=""400px"" Height=""300px"" />
-<aspmap:Map id=""viewer"" runat=""server"" Width=""320px"" Height=""240px"" ClientScript=""NoScript"" />
-<asp:Label id=""extent"" runat=""server"" />
-</form></body></html>";
-
-        public WidgetsSiteFixture()
-        {
-            File.WriteAllText(Path.Combine(Dir, "Zoom.aspx"), ZoomPage);
-            File.WriteAllText(Path.Combine(Dir, "Wms.aspx"), WmsPage);
-        }
-    }
-
     public class WidgetsLegendTests
     {
         private static AspMap.Web.Map SampleMap(out string dir)
@@ -148,11 +74,6 @@ namespace AspMap.Tests
             Directory.Delete(dir, true);
         }
 
-        private static Bitmap Decode(object image)
-        {
-            return new Bitmap(new MemoryStream((byte[])image));
-        }
-
         [Fact]
         public void LegendImage_HasTheSizeCalculateSizeGives()
         {
@@ -168,7 +89,7 @@ namespace AspMap.Tests
             Assert.True(legend.Width > w1, "width " + legend.Width + " <= " + w1);
             Assert.True(legend.Height >= h1 + legend.IconHeight, "height " + legend.Height);
 
-            using (Bitmap bmp = Decode(legend.Image))
+            using (Bitmap bmp = TestShapefiles.Decode(legend.Image))
             {
                 Assert.Equal(legend.Width, bmp.Width);
                 Assert.Equal(legend.Height, bmp.Height);
@@ -188,7 +109,7 @@ namespace AspMap.Tests
             legend.ImageFormat = ImageFormat.Jpeg;
             byte[] jpeg = (byte[])legend.Image;
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg.Take(2).ToArray());
-            using (Bitmap bmp = Decode(jpeg))
+            using (Bitmap bmp = TestShapefiles.Decode(jpeg))
                 Assert.Equal(new Size(150, 40), bmp.Size);
 
             string dir = TestShapefiles.NewDir();
@@ -212,18 +133,80 @@ namespace AspMap.Tests
         }
     }
 
-    public class WidgetsWebTests : IClassFixture<WidgetsSiteFixture>
+    /// <summary>
+    /// Two more pages in the web test site: Zoom.aspx (a JavaScript map with five zoom levels
+    /// and a zoom bar) and Wms.aspx (a WmsService over the example layers, and a map "viewer"
+    /// whose only layer is a WmsLayer).
+    /// </summary>
+    public class WidgetsWebTests : IClassFixture<WebSiteFixture>
     {
+        private const string ZoomPage = @"<%@ Page Language=""C#"" %>
+<%@ Register TagPrefix=""aspmap"" Namespace=""AspMap.Web"" Assembly=""AspMap"" %>
+<script runat=""server"">
+    void Page_Load(object sender, EventArgs e)
+    {
+        foreach (string name in new string[] { ""districts"", ""roads"", ""towns"" })
+            map.AddLayer(MapPath(""~/App_Data/"" + name + "".shp""));
+        double full = map.CalculateScale(map.FullExtent.Width, map.MapUnit, 400);
+        for (int i = 0; i < 5; i++)
+            map.ZoomLevels.Add(full / Math.Pow(2, i));
+        if (!IsPostBack)
+            map.ZoomFull();
+    }
+    protected override void OnPreRenderComplete(EventArgs e)
+    {
+        base.OnPreRenderComplete(e);
+        AspMap.Point c = map.Extent.Center;
+        state.Text = map.ZoomLevel + "";"" + c.X.ToString(""R"", System.Globalization.CultureInfo.InvariantCulture)
+            + "";"" + c.Y.ToString(""R"", System.Globalization.CultureInfo.InvariantCulture)
+            + "";"" + map.Extent.Width.ToString(""R"", System.Globalization.CultureInfo.InvariantCulture);
+    }
+</script>
+<html><body><form id=""form1"" runat=""server"">
+<aspmap:Map id=""map"" runat=""server"" Width=""400px"" Height=""300px"" />
+<aspmap:ZoomBar id=""zb"" runat=""server"" Map=""map"" Position=""TopRight"" PanPercentage=""50"" />
+<asp:Label id=""state"" runat=""server"" />
+</form></body></html>";
+
+        private const string WmsPage = @"<%@ Page Language=""C#"" %>
+<%@ Register TagPrefix=""aspmap"" Namespace=""AspMap.Web"" Assembly=""AspMap"" %>
+<%@ Import Namespace=""AspMap"" %>
+<script runat=""server"">
+    void Page_Load(object sender, EventArgs e)
+    {
+        source.CoordinateSystem = CoordSystem.WGS1984;
+        foreach (string name in new string[] { ""districts"", ""roads"", ""towns"" })
+            source.AddLayer(MapPath(""~/App_Data/"" + name + "".shp""));
+        source[0].Symbol.FillColor = System.Drawing.Color.FromArgb(0, 128, 0);
+        wms.CoordinateSystems.Add((CoordSystemCode)3857);
+        if (wms.IsWmsRequest)
+        {
+            wms.ProcessRequest(source);
+            Response.End();
+            return;
+        }
+        viewer.CoordinateSystem = CoordSystem.WGS1984;
+        viewer.AddLayer(new AspMap.Web.WmsLayer(""http://wms.test/wms?map=demo"", ""roads,towns""));
+        viewer.Extent = new AspMap.Rectangle(10.5, 46.5, 11.5, 45.5);
+        AspMap.Rectangle x = viewer.Extent;
+        extent.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            ""{0:R},{1:R},{2:R},{3:R}"", x.Left, x.Bottom, x.Right, x.Top);
+    }
+</script>
+<html><body><form id=""form1"" runat=""server"">
+<aspmap:WmsService id=""wms"" runat=""server"" Title=""Demo"" MaxWidth=""800"" MaxHeight=""600"" />
+<aspmap:Map id=""source"" runat=""server"" Width=""400px"" Height=""300px"" />
+<aspmap:Map id=""viewer"" runat=""server"" Width=""320px"" Height=""240px"" ClientScript=""NoScript"" />
+<asp:Label id=""extent"" runat=""server"" />
+</form></body></html>";
+
         private readonly WebHost m_host;
 
-        public WidgetsWebTests(WidgetsSiteFixture site)
+        public WidgetsWebTests(WebSiteFixture site)
         {
+            site.AddPage("Zoom.aspx", ZoomPage);
+            site.AddPage("Wms.aspx", WmsPage);
             m_host = site.Host;
-        }
-
-        private static void AssertOk(WebResponse page)
-        {
-            Assert.True(page.Status == 200, "HTTP " + page.Status + ": " + page.Text);
         }
 
         /// <summary>The level images of the zoom bar: level number -> src.</summary>
@@ -266,7 +249,7 @@ namespace AspMap.Tests
         public void ZoomBar_RendersOneImagePerZoomLevelAndTheClientObject()
         {
             WebResponse page = m_host.Get("Zoom.aspx", null, null);
-            AssertOk(page);
+            WebSiteFixture.AssertOk(page);
             Dictionary<int, string> levels = Levels(page);
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, levels.Keys.OrderBy(k => k));
             Assert.Equal(0, Current(levels));
@@ -290,7 +273,7 @@ namespace AspMap.Tests
             WebResponse first = m_host.Get("Zoom.aspx", null, null);
 
             WebResponse level = m_host.Post("Zoom.aspx", PanZoom(first, 104, "3", "", ""), null);
-            AssertOk(level);
+            WebSiteFixture.AssertOk(level);
             Assert.Equal(3, State(level)[0]);
             Assert.Equal(3, Current(Levels(level)));
 
@@ -320,7 +303,7 @@ namespace AspMap.Tests
         public void GetCapabilities_ListsTheSrsAndBounds()
         {
             WebResponse caps = m_host.Get("Wms.aspx", "SERVICE=WMS&REQUEST=GetCapabilities&VERSION=1.1.1", null);
-            AssertOk(caps);
+            WebSiteFixture.AssertOk(caps);
             Assert.StartsWith("text/xml", caps.ContentType);
             XElement layer = XDocument.Parse(caps.Text).Descendants("Layer").Single();
             Assert.Equal("Demo", (string)layer.Element("Name"));
@@ -333,7 +316,7 @@ namespace AspMap.Tests
         private Bitmap GetMap(string query, out WebResponse answer)
         {
             answer = m_host.Get("Wms.aspx", "SERVICE=WMS&VERSION=1.1.1&REQUEST=GetMap&LAYERS=Demo&STYLES=&SRS=EPSG:4326&" + query, null);
-            AssertOk(answer);
+            WebSiteFixture.AssertOk(answer);
             return new Bitmap(new MemoryStream(answer.Body));
         }
 
@@ -382,7 +365,7 @@ namespace AspMap.Tests
         public void WmsLayer_UrlCarriesTheMapsBboxSizeAndSrs()
         {
             WebResponse page = m_host.Get("Wms.aspx", null, null);
-            AssertOk(page);
+            WebSiteFixture.AssertOk(page);
             string src = page.ElementAttr("viewerwms0", "src");
             Assert.NotNull(src);
             Assert.StartsWith("http://wms.test/wms?map=demo&", src);

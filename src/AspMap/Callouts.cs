@@ -9,8 +9,8 @@ namespace AspMap
     /// </summary>
     public class Callout
     {
-        private Point m_location;
-        private string m_text;
+        private readonly Point m_location;
+        private readonly string m_text;
 
         internal Callout(Point location, string text)
         {
@@ -21,13 +21,11 @@ namespace AspMap
         public Point Location
         {
             get { return m_location; }
-            set { if (value != null) m_location = value; }
         }
 
         public string Text
         {
             get { return m_text; }
-            set { m_text = value ?? string.Empty; }
         }
     }
 

@@ -124,7 +124,6 @@ namespace AspMap
         public Shape Shape
         {
             get { DynamicLayer.Item i = m_layer.FindItem(m_id); return i == null ? null : i.Shape; }
-            set { if (value != null) Get().Shape = value; }
         }
 
         public Symbol Symbol

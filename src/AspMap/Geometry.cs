@@ -105,8 +105,8 @@ namespace AspMap
 
     /// <summary>
     /// An axis-aligned rectangle in map coordinates; Top is the larger Y, Bottom the smaller.
-    /// A rectangle made with the empty constructor is empty until a coordinate is set or a point
-    /// is added with Union.
+    /// A rectangle made with the empty constructor is empty until a point is added with Union (or
+    /// Read fills it).
     /// </summary>
     [Serializable]
     public class Rectangle
@@ -134,25 +134,21 @@ namespace AspMap
         public double Left
         {
             get { return m_left; }
-            set { m_left = value; m_empty = false; }
         }
 
         public double Top
         {
             get { return m_top; }
-            set { m_top = value; m_empty = false; }
         }
 
         public double Right
         {
             get { return m_right; }
-            set { m_right = value; m_empty = false; }
         }
 
         public double Bottom
         {
             get { return m_bottom; }
-            set { m_bottom = value; m_empty = false; }
         }
 
         public double Width

@@ -126,7 +126,11 @@ namespace AspMap
         /// </summary>
         public Rectangle Extent
         {
-            get { return m_source == null || m_source.Extent == null ? null : m_source.Extent.Clone(); }
+            get
+            {
+                Rectangle e = m_source == null ? null : m_source.Extent;
+                return e == null ? null : e.Clone();
+            }
         }
 
         /// <summary>
@@ -167,13 +171,15 @@ namespace AspMap
 
         internal bool IsVisibleAt(double scale)
         {
-            if (!m_visible)
-                return false;
-            if (scale > 0 && m_minScale > 0 && scale < m_minScale)
-                return false;
-            if (scale > 0 && m_maxScale > 0 && scale > m_maxScale)
-                return false;
-            return true;
+            return m_visible && InScaleRange(scale, m_minScale, m_maxScale);
+        }
+
+        /// <summary>
+        /// False only when a positive scale lies below a positive min or above a positive max.
+        /// </summary>
+        internal static bool InScaleRange(double scale, double min, double max)
+        {
+            return !(scale > 0 && ((min > 0 && scale < min) || (max > 0 && scale > max)));
         }
 
         /// <summary>
@@ -183,7 +189,7 @@ namespace AspMap
         {
             Feature f = m_renderer.Match(m_source, rec);
             if (f != null)
-                return f.IsVisibleAt(scale) ? f.Symbol : null;
+                return InScaleRange(scale, f.MinScale, f.MaxScale) ? f.Symbol : null;
             return m_useDefaultSymbol ? m_symbol : null;
         }
     }
@@ -284,11 +290,6 @@ namespace AspMap
         public bool IsScaleBased
         {
             get { return MinScale > 0 || MaxScale > 0; }
-        }
-
-        internal bool IsVisibleAt(double scale)
-        {
-            return scale <= 0 || ((MinScale <= 0 || scale >= MinScale) && (MaxScale <= 0 || scale <= MaxScale));
         }
     }
 }

@@ -194,8 +194,7 @@ namespace AspMap
 		/// </summary>
 		public string SaveTempImage(string folder)
 		{
-			string ext = m_format == ImageFormat.Jpeg ? ".jpg" : "." + m_format.ToString().ToLowerInvariant();
-			string name = "legend_" + Guid.NewGuid().ToString("N") + ext;
+			string name = "legend_" + Guid.NewGuid().ToString("N") + "." + Map.FileExtension(m_format);
 			SaveImage(Path.Combine(folder, name));
 			return name;
 		}
@@ -204,24 +203,14 @@ namespace AspMap
 		{
 			using (Bitmap bmp = Draw())
 			{
-				switch (m_format)
+				if (m_format == ImageFormat.Jpeg)
 				{
-					case ImageFormat.Jpeg:
-						ImageCodecInfo codec = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
-						EncoderParameters ps = new EncoderParameters(1);
-						ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)m_quality);
-						bmp.Save(stream, codec, ps);
-						break;
-					case ImageFormat.Bmp:
-						bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
-						break;
-					case ImageFormat.Gif:
-						bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Gif);
-						break;
-					default:
-						bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-						break;
+					EncoderParameters ps = new EncoderParameters(1);
+					ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)m_quality);
+					bmp.Save(stream, Map.JpegEncoder(), ps);
 				}
+				else
+					bmp.Save(stream, Map.GdiFormat(m_format));
 			}
 		}
 	}

@@ -83,9 +83,8 @@ namespace AspMap
                 pos += 8;
                 if (len < 4 || pos + len > b.Length)
                     break;
-                byte[] content = new byte[len];
-                Buffer.BlockCopy(b, pos, content, 0, len);
-                shapes.Add(ShapeCodec.Read(content));
+                using (BinaryReader r = new BinaryReader(new MemoryStream(b, pos, len, false)))
+                    shapes.Add(ShapeCodec.Read(r));
                 pos += len;
             }
             return shapes;

@@ -22,12 +22,14 @@ function __aspmapFlag(mapId, name) {
 }
 
 // Sets the posted fields and posts the page back (__submitMapToolCmd is written by the server).
+// The server reads a post only with a tool, so an API call without one posts ZoomIn.
 function __aspmapSubmit(mapId, xs, ys, arg, otool, api) {
-    var m = __aspmaps[mapId];
+    var m = __aspmaps[mapId], t = parseInt(__aspmapGet(mapId, 'tool'), 10);
     if (m) {
         if (m.posting) return;
         m.posting = true;
     }
+    if (api && !(t >= AspMapTool.ZoomIn && t <= AspMapTool.PolygonTool)) __aspmapSet(mapId, 'tool', AspMapTool.ZoomIn);
     __aspmapSet(mapId, 'x', xs.join(';'));
     __aspmapSet(mapId, 'y', ys.join(';'));
     __aspmapSet(mapId, 'arg', arg || 0);
@@ -308,18 +310,14 @@ function __aspmapAnimError(message, mapId) {
 function AspMapZoomBar(id, mapId, levelCount, levelHeight, showLevels, position) {
     this.id = id;
     this.mapId = mapId;
-    this.levelCount = levelCount;
-    this.levelHeight = levelHeight;
-    this.showLevels = showLevels;
     this.position = position;
     this.margin = 10;
     var self = this;
     if (position > 0) {
         var place = function () { self.place(); };
         if (document.readyState == "complete") place();
-        else if (window.addEventListener) window.addEventListener("load", place, false);
-        else if (window.attachEvent) window.attachEvent("onload", place);
-        if (window.addEventListener) window.addEventListener("resize", place, false);
+        else window.addEventListener("load", place, false);
+        window.addEventListener("resize", place, false);
     }
 }
 
@@ -351,30 +349,15 @@ AspMapZoomBar.prototype.place = function () {
 // in/out zoom one level, level sets the zoom level arg.
 function __doPanZoom(zoomBarVar, mapId, cmd, arg) {
     var tools = { home: 100, n: 101, s: 101, e: 101, w: 101, "in": 102, out: 103, level: 104 };
-    var otool = tools[cmd];
-    if (!otool) return false;
-    var field = function (name) { return document.getElementById(mapId + "_" + name); };
-    var set = function (name, value) { var f = field(name); if (f) f.value = value; return f; };
-    var tool = field("tool");
-    if (!tool) return false;
-    var t = parseInt(tool.value, 10);
-    if (!(t >= 1 && t <= 12)) tool.value = "1";
-    set("api", "1");
-    set("otool", String(otool));
-    set("arg", cmd == "level" ? String(arg) : "0");
-    var x = "", y = "";
+    var otool = tools[cmd], map = document.getElementById(mapId);
+    if (!otool || !map) return false;
+    var x = 0, y = 0;
     if (otool == 101) {
-        var map = document.getElementById(mapId);
-        var w = map ? (map.offsetWidth || map.width || 0) : 0;
-        var h = map ? (map.offsetHeight || map.height || 0) : 0;
-        var dx = Math.round(w * arg / 100), dy = Math.round(h * arg / 100);
+        var dx = Math.round(map.offsetWidth * arg / 100), dy = Math.round(map.offsetHeight * arg / 100);
         x = cmd == "e" ? dx : (cmd == "w" ? -dx : 0);
         y = cmd == "s" ? dy : (cmd == "n" ? -dy : 0);
     }
-    set("x", String(x));
-    set("y", String(y));
-    var form = tool.form || document.forms[0];
-    if (form) form.submit();
+    __aspmapSubmit(mapId, [x], [y], cmd == "level" ? arg : 0, otool, true);
     return false;
 }
 /* end zoom bar */

@@ -10,18 +10,28 @@ namespace AspMap
 {
     public partial class Map
     {
-        private System.Drawing.Imaging.ImageFormat GdiFormat
+        internal static System.Drawing.Imaging.ImageFormat GdiFormat(ImageFormat format)
         {
-            get
+            switch (format)
             {
-                switch (m_imageFormat)
-                {
-                    case ImageFormat.Bmp: return System.Drawing.Imaging.ImageFormat.Bmp;
-                    case ImageFormat.Jpeg: return System.Drawing.Imaging.ImageFormat.Jpeg;
-                    case ImageFormat.Gif: return System.Drawing.Imaging.ImageFormat.Gif;
-                    default: return System.Drawing.Imaging.ImageFormat.Png;
-                }
+                case ImageFormat.Bmp: return System.Drawing.Imaging.ImageFormat.Bmp;
+                case ImageFormat.Jpeg: return System.Drawing.Imaging.ImageFormat.Jpeg;
+                case ImageFormat.Gif: return System.Drawing.Imaging.ImageFormat.Gif;
+                default: return System.Drawing.Imaging.ImageFormat.Png;
             }
+        }
+
+        internal static ImageCodecInfo JpegEncoder()
+        {
+            return Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
+        }
+
+        /// <summary>
+        /// The file extension of the format, without the dot ("jpg" for JPEG).
+        /// </summary>
+        internal static string FileExtension(ImageFormat format)
+        {
+            return format == ImageFormat.Jpeg ? "jpg" : format.ToString().ToLowerInvariant();
         }
 
         private ImageFormat m_imageFormat = ImageFormat.Png;
@@ -129,8 +139,7 @@ namespace AspMap
         /// </summary>
         public string SaveTempImage(string tempDir)
         {
-            string ext = m_imageFormat == ImageFormat.Jpeg ? "jpg" : m_imageFormat.ToString().ToLowerInvariant();
-            string name = "map_" + Guid.NewGuid().ToString("N") + "." + ext;
+            string name = "map_" + Guid.NewGuid().ToString("N") + "." + FileExtension(m_imageFormat);
             Directory.CreateDirectory(tempDir);
             File.WriteAllBytes(Path.Combine(tempDir, name), (byte[])Image);
             return name;
@@ -228,7 +237,7 @@ namespace AspMap
             if (p != null)
             {
                 s = new Shape { ShapeType = p.ShapeType };
-                s.m_parts.Add(p.Clone(p.ShapeType));
+                s.Add(p);
                 return s;
             }
             throw new ArgumentException("A Shape or Points is expected.", "shape");
@@ -253,11 +262,12 @@ namespace AspMap
          * Rendering
          */
 
-        private double m_rLeft, m_rTop, m_rSx, m_rSy;
+        private Rectangle m_rExtent;
+        private double m_rSx, m_rSy;
 
         private PointF ToPixel(double x, double y)
         {
-            return new PointF((float)((x - m_rLeft) * m_rSx), (float)((m_rTop - y) * m_rSy));
+            return new PointF((float)((x - m_rExtent.Left) * m_rSx), (float)((m_rExtent.Top - y) * m_rSy));
         }
 
         private float SizePixels(int size)
@@ -268,8 +278,7 @@ namespace AspMap
         internal Bitmap Render()
         {
             Rectangle e = Extent;
-            m_rLeft = e.Left;
-            m_rTop = e.Top;
+            m_rExtent = e;
             m_rSx = m_width / e.Width;
             m_rSy = m_height / e.Height;
             m_painted = false;
@@ -282,7 +291,7 @@ namespace AspMap
                 g.TextRenderingHint = m_fontQuality == FontQuality.SimpleType ? TextRenderingHint.SingleBitPerPixelGridFit :
                     m_fontQuality == FontQuality.AntiAlias ? TextRenderingHint.AntiAliasGridFit :
                     m_fontQuality == FontQuality.ClearType ? TextRenderingHint.ClearTypeGridFit : TextRenderingHint.SystemDefault;
-                double scale = MapScale;
+                double scale = ScaleOf(e);
                 foreach (Layer l in m_layers)
                 {
                     if (l.m_source == null || !l.IsVisibleAt(scale))
@@ -320,7 +329,7 @@ namespace AspMap
             if (s == null || s.m_parts.Count == 0)
                 return;
             bool pointLike = s.ShapeType == ShapeType.Point || s.ShapeType == ShapeType.MultiPoint;
-            if (!pointLike && !s.Extent.Intersects(ExtentOfRender()))
+            if (!pointLike && !s.Extent.Intersects(m_rExtent))
                 return;
             float size = SizePixels(sym.Size);
             using (SolidBrush fill = new SolidBrush(Fade(sym.FillColor, opacity)))
@@ -368,11 +377,6 @@ namespace AspMap
                         break;
                 }
             }
-        }
-
-        private Rectangle ExtentOfRender()
-        {
-            return new Rectangle(m_rLeft, m_rTop, m_rLeft + m_width / m_rSx, m_rTop - m_height / m_rSy);
         }
 
         private PointF[] Pixels(Points part)
@@ -483,7 +487,7 @@ namespace AspMap
             {
                 if (m_imageFormat == ImageFormat.Jpeg)
                 {
-                    ImageCodecInfo codec = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
+                    ImageCodecInfo codec = JpegEncoder();
                     using (EncoderParameters ps = new EncoderParameters(1))
                     {
                         ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)m_imageQuality);
@@ -499,7 +503,7 @@ namespace AspMap
                 else if (m_imageFormat == ImageFormat.Png && m_interlaced)
                     WriteInterlacedPng(bmp, ms);
                 else
-                    bmp.Save(ms, GdiFormat);
+                    bmp.Save(ms, GdiFormat(m_imageFormat));
                 return SetResolution(ms.ToArray());
             }
         }

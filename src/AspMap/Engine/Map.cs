@@ -421,12 +421,16 @@ namespace AspMap
         /// </summary>
         public double MapScale
         {
-            get
-            {
-                Rectangle e = Extent;
-                return e.Width / m_width * MetersPerUnit(e.Center.Y) * m_ppi / 0.0254;
-            }
+            get { return ScaleOf(Extent); }
             set { ZoomScale(Extent.Center, value); }
+        }
+
+        /// <summary>
+        /// The MapScale of the view e.
+        /// </summary>
+        private double ScaleOf(Rectangle e)
+        {
+            return e.Width / m_width * MetersPerUnit(e.Center.Y) * m_ppi / 0.0254;
         }
 
         /// <summary>

@@ -17,8 +17,8 @@ namespace AspMap.Web
     ///   div#ClientID_Canvas                 tool drawing surface (JavaScript only), z-index 500
     ///   hidden inputs: the named fields posted back (_tool, _otool, _x, _y, _arg, _targ, _tbutt,
     ///     _vis, at, animint, _animarg, _viewst, _api, _curs, _curspan, _mpp) and the id-only
-    ///     fields the client script reads (_dpp, _xd, _yd, _upp, _xu, _yu, _tlw, _tlc, _mis, _fts,
-    ///     _kms, _mts, _rf, _enpan, _emw, zoom, zlct, scl, blservice, bltype, blkey, blvisible)
+    ///     fields Map.cs names, for client scripts (_dpp, _xd, _yd, _upp, _xu, _yu, _tlw, _tlc, _mis,
+    ///     _fts, _kms, _mts, _rf, _enpan, _emw, zoom, zlct, scl, blservice, bltype, blkey, blvisible)
     /// </code>
     /// Numbers are written with the invariant culture; flags are "1" or "0".
     /// </summary>

@@ -47,7 +47,7 @@ namespace AspMap.Web
         }
 
         /// <summary>The MIME type of an image named by its key's extension.</summary>
-        internal static string GetContentType(string key)
+        private static string GetContentType(string key)
         {
             switch (Path.GetExtension(key).ToLowerInvariant())
             {

@@ -24,13 +24,10 @@ namespace AspMap.Web
         /// </summary>
         private void Render()
         {
-            if (!this.DesignMode)
+            // m_map is set at PreRender (SetMapZoomBar).
+            if (!this.DesignMode && m_map == null)
             {
-                m_map = m_map ?? GetMap();
-                if (m_map == null)
-                {
-                    return;
-                }
+                return;
             }
             Size div = CalcDivSize();
             int top = 0;
