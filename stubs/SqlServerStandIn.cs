@@ -14,6 +14,9 @@ namespace AspMap.Stubs
             sql = Regex.Replace(sql, @"([\w.]+)\.STGeometryType\(\)", "GeometryType($1)");
             sql = Regex.Replace(sql, @"([\w.]+)\.STSrid\b", "ST_SRID($1)");
             sql = Regex.Replace(sql, @"([\w.]+)\.STAsBinary\(\)", "ST_AsBinary($1)");
+            sql = Regex.Replace(sql, @"\b(geometry|geography)::STGeomFromWKB\(", "ST_GeomFromWKB(");
+            // The identity read-back: T-SQL needs no ";" between statements.
+            sql = sql.Replace("\r\nSELECT ", "; SELECT ").Replace("SCOPE_IDENTITY()", "lastval()");
             sql = Regex.Replace(sql, @"SERVERPROPERTY\('productversion'\)", "current_setting('server_version')");
             Match top = Regex.Match(sql, @"^\s*SELECT\s+TOP\s+(\d+)\s", RegexOptions.IgnoreCase);
             if (top.Success)

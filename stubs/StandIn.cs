@@ -4,6 +4,8 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Npgsql;
 
 namespace AspMap.Stubs
@@ -60,19 +62,37 @@ namespace AspMap.Stubs
         public override void Prepare() { }
         protected override DbParameter CreateDbParameter() { return m_inner.CreateParameter(); }
 
-        /// <summary>Translates the text and the ":"/"@" parameter names, then binds the inner command.</summary>
+        /// <summary>Translates the text and strips the ":"/"@" of parameter names, then binds the inner command.</summary>
         NpgsqlCommand Bind()
         {
             m_inner.CommandText = m_factory.Translate(CommandText);
             m_inner.Connection = m_conn != null ? m_conn.Inner : null;
             foreach (NpgsqlParameter p in m_inner.Parameters)
             {
-                p.ParameterName = p.ParameterName.TrimStart(':', '@');
+                if (p.ParameterName.StartsWith(":") || p.ParameterName.StartsWith("@"))
+                    p.ParameterName = p.ParameterName.Substring(1);
             }
             return m_inner;
         }
         public override int ExecuteNonQuery() { return Bind().ExecuteNonQuery(); }
         public override object ExecuteScalar() { return Bind().ExecuteScalar(); }
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) { return Bind().ExecuteReader(behavior); }
+
+        /// <summary>
+        /// Oracle's "... RETURNING cols INTO :vars" runs here as RETURNING cols; Npgsql fills the
+        /// output parameters from the returned row. A name in INTO that is no parameter throws.
+        /// </summary>
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+        {
+            NpgsqlCommand cmd = Bind();
+            Match into = Regex.Match(cmd.CommandText, @"\s+INTO\s+(@\w+(?:\s*,\s*@\w+)*)\s*$");
+            if (into.Success)
+            {
+                foreach (string name in into.Groups[1].Value.Split(','))
+                    cmd.Parameters.Single(p => p.ParameterName == name.Trim().Substring(1)).Direction = ParameterDirection.Output;
+                cmd.CommandText = cmd.CommandText.Substring(0, into.Index);
+                behavior &= ~CommandBehavior.SequentialAccess; // the row is read twice
+            }
+            return cmd.ExecuteReader(behavior);
+        }
     }
 }

@@ -70,14 +70,18 @@ namespace AspMap.Tests
         }
 
         [Fact]
-        public void CodesWithoutParametersAreUnknown()
+        public void CodesWithoutParametersAreKeptButLeavePointsUnchanged()
         {
-            Assert.Equal(CoordSystemCode.Unknown, new CoordSystem((CoordSystemCode)123456).Code);
-            Assert.Equal(CoordSystemCode.Unknown, new CoordSystem(CoordSystemCode.GCS_Tokyo).Code);
-            Assert.Equal(CoordSystemCode.Unknown, new CoordSystem(CoordSystemCode.PCS_WGS84UTMNorthern).Code);
-            CoordSystem cs = new CoordSystem(CoordSystemCode.GCS_WGS84);
-            cs.Code = CoordSystemCode.PCS_NAD83OregonLambert;
-            Assert.Equal(CoordSystemCode.Unknown, cs.Code);
+            CoordSystem bng = new CoordSystem(CoordSystemCode.PCS_OSGB1936BritishNationalGrid);
+            Assert.Equal(CoordSystemCode.PCS_OSGB1936BritishNationalGrid, bng.Code);
+            Assert.Equal((CoordSystemCode)123456, new CoordSystem((CoordSystemCode)123456).Code);
+            Point p = CoordSystem.WGS1984.TransformPoint(bng, new Point(530000, 180000));
+            Assert.Equal(530000, p.X);
+            Assert.Equal(-1.0, bng.FromWgs84(-1, 51).X);
+            // The map unit stays as it was: the code does not say what the system's unit is.
+            Map map = new Map { CoordinateSystem = new CoordSystem(CoordSystemCode.PCS_WGS84UTM_33N) };
+            map.CoordinateSystem = bng;
+            Assert.Equal(MeasureUnit.Meter, map.MapUnit);
         }
 
         [Fact]

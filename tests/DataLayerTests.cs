@@ -25,6 +25,7 @@ namespace AspMap.Tests
                 "(2,'b',ST_GeomFromText('POINT(15 12)',4269))");
             MySqlLayer layer = new MySqlLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_points", "g");
             layer.FieldList = "id,name";
+            layer.FilterExpression = ""; // adds no condition
             Map map = new Map();
             map.AddLayer(layer);
             Assert.Equal(ShapeType.Point, layer.ShapeType);
@@ -43,6 +44,7 @@ namespace AspMap.Tests
                 "(2,'high',ST_GeomFromText('LINESTRING(2 15,18 15)',4269))");
             PostgreSqlLayer layer = new PostgreSqlLayer(Db.PgProvider, Db.PgSql, "aspmap_pg_lines", "geom");
             layer.FieldList = "id,name";
+            layer.FilterExpression = ""; // adds no condition
             Map map = new Map();
             map.AddLayer(layer);
             Assert.Equal(ShapeType.Line, layer.ShapeType);
@@ -179,16 +181,65 @@ namespace AspMap.Tests
         }
 
         [Fact]
-        public void MariaDbEditRoundTrip()
+        public void MariaDbEditRoundTrip_KeepsTheTableSrid()
         {
             Db.My("DROP TABLE IF EXISTS aspmap_my_edit",
                 "CREATE TABLE aspmap_my_edit (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20), g GEOMETRY NOT NULL)",
-                "INSERT INTO aspmap_my_edit (name, g) VALUES ('first',ST_GeomFromText('POINT(5 5)',4326))");
+                "INSERT INTO aspmap_my_edit (name, g) VALUES ('first',ST_GeomFromText('POINT(5 5)',27700))");
             MySqlLayer layer = new MySqlLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_edit", "g");
             layer.FieldList = "id,name";
             EditRoundTrip(layer, TestShapefiles.Pt(14, 14), Db.MySqlProvider, Db.MySql,
-                "SELECT CONCAT(name, ' ', ST_AsText(g)) FROM aspmap_my_edit WHERE id = @a0",
-                "SELECT count(*) FROM aspmap_my_edit WHERE id = @a0", "POINT(14 14)");
+                "SELECT CONCAT(name, ' ', ST_AsText(g), ' ', ST_SRID(g)) FROM aspmap_my_edit WHERE id = @a0",
+                "SELECT count(*) FROM aspmap_my_edit WHERE id = @a0", "POINT(14 14) 27700");
+        }
+
+        [Fact]
+        public void PointDataLayerEditRoundTrip_KeyColumnLast()
+        {
+            Db.My("DROP TABLE IF EXISTS aspmap_my_xyedit",
+                "CREATE TABLE aspmap_my_xyedit (name VARCHAR(20), x DOUBLE, y DOUBLE, id INT AUTO_INCREMENT PRIMARY KEY)",
+                "INSERT INTO aspmap_my_xyedit (name, x, y) VALUES ('first',5,5)");
+            PointDataLayer layer = new PointDataLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_xyedit", "x", "y");
+            EditRoundTrip(layer, TestShapefiles.Pt(14, 14), Db.MySqlProvider, Db.MySql,
+                "SELECT CONCAT(name, ' ', x, ' ', y) FROM aspmap_my_xyedit WHERE id = @a0",
+                "SELECT count(*) FROM aspmap_my_xyedit WHERE id = @a0", "14 14");
+        }
+
+        [Fact]
+        public void SqlServerEditRoundTripOnTheStandIn()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_sqlsrv_edit",
+                "CREATE TABLE aspmap_sqlsrv_edit (id serial PRIMARY KEY, name text, g geometry)",
+                "INSERT INTO aspmap_sqlsrv_edit (name, g) VALUES ('first',ST_GeomFromText('POLYGON((2 2,8 2,8 8,2 8,2 2))',4326))");
+            SqlServerLayer layer = new SqlServerLayer(Db.PgSql, "aspmap_sqlsrv_edit", "g");
+            layer.m_providerFactory = AspMap.Stubs.SqlServerStandInFactory.Instance;
+            layer.FieldList = "id,name";
+            StandInEditRoundTrip(layer, "aspmap_sqlsrv_edit");
+        }
+
+        /// <summary>
+        /// Oracle fills keys with a sequence trigger and returns them with RETURNING ... INTO.
+        /// </summary>
+        [Fact]
+        public void OracleEditRoundTripOnTheStandIn()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_ora_edit", "DROP SEQUENCE IF EXISTS aspmap_ora_seq",
+                "CREATE SEQUENCE aspmap_ora_seq",
+                "CREATE TABLE aspmap_ora_edit (id int PRIMARY KEY, name text, g geometry)",
+                "CREATE OR REPLACE FUNCTION aspmap_ora_key() RETURNS trigger AS $$ BEGIN " +
+                "NEW.id := nextval('aspmap_ora_seq'); RETURN NEW; END $$ LANGUAGE plpgsql",
+                "CREATE TRIGGER aspmap_ora_key BEFORE INSERT ON aspmap_ora_edit FOR EACH ROW EXECUTE FUNCTION aspmap_ora_key()",
+                "INSERT INTO aspmap_ora_edit (name, g) VALUES ('first',ST_GeomFromText('POLYGON((2 2,8 2,8 8,2 8,2 2))',4326))");
+            OracleLayer layer = new OracleLayer(Db.OracleProvider, Db.PgSql, "aspmap_ora_edit", "g");
+            layer.FieldList = "id,name";
+            StandInEditRoundTrip(layer, "aspmap_ora_edit");
+        }
+
+        private static void StandInEditRoundTrip(SpatialDatabaseLayer layer, string table)
+        {
+            EditRoundTrip(layer, TestShapefiles.Box(12, 12, 16, 16), Db.PgProvider, Db.PgSql,
+                "SELECT name || ' ' || ST_AsText(ST_Centroid(g)) || ' ' || ST_SRID(g) FROM " + table + " WHERE id = @a0",
+                "SELECT count(*) FROM " + table + " WHERE id = @a0", "POINT(14 14) 4326");
         }
 
         /// <summary>

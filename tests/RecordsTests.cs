@@ -34,7 +34,8 @@ namespace AspMap.Tests
         private static List<string> Names(Recordset rs)
         {
             List<string> names = new List<string>();
-            for (rs.MoveFirst(); !rs.EOF; rs.MoveNext())
+            if (rs.RecordCount > 0) // MoveFirst throws when there is no record
+                for (rs.MoveFirst(); !rs.EOF; rs.MoveNext())
                 names.Add((string)rs.get_FieldValue(0));
             return names;
         }
@@ -104,6 +105,19 @@ namespace AspMap.Tests
                 rows.Add(props["NAME"].GetValue(e.Current) + "=" + props["POP"].GetValue(e.Current));
             }
             Assert.Equal(new[] { "p1=10", "p2=20", "p3=30" }, rows);
+        }
+
+        [Fact]
+        public void DataGridShowsNoRowsForAnEmptyRecordsetAndOneARecord()
+        {
+            System.Web.UI.WebControls.DataGrid grid = new System.Web.UI.WebControls.DataGrid();
+            grid.DataSource = m_points.SearchShape(new Rectangle(0, 50, 20, 30), SearchMethod.Intersect);
+            grid.DataBind();
+            Assert.Equal(0, grid.Items.Count);
+            grid.DataSource = m_points.SearchShape(new Rectangle(0, 50, 100, 20), SearchMethod.Intersect);
+            grid.DataBind();
+            Assert.Equal(2, grid.Items.Count);
+            Assert.Equal("p2", grid.Items[1].Cells[0].Text);
         }
 
         [Fact]

@@ -10,8 +10,9 @@ namespace AspMap
     /// <summary>
     /// A coordinate system named by its code, with the math done by ProjNET. Codes that work:
     /// geographic GCS_ codes of the datums below, PCS_PopularVisualisationMercator, and the UTM
-    /// zone families (PCS_datumUTM_zoneN/S, PCS_GDA94MGA_zone) of those datums. Any other code
-    /// leaves Code == CoordSystemCode.Unknown.
+    /// zone families (PCS_datumUTM_zoneN/S, PCS_GDA94MGA_zone) of those datums. Any other code is
+    /// kept as given (a table's SRID round-trips), but its transforms leave points unchanged, as
+    /// Unknown's do.
     /// </summary>
     [Serializable]
     public class CoordSystem
@@ -58,7 +59,7 @@ namespace AspMap
         }
 
         /// <summary>
-        /// A coordinate system for code; Code reads Unknown when the code gives no system.
+        /// A coordinate system for code.
         /// </summary>
         public CoordSystem(CoordSystemCode code)
         {
@@ -74,17 +75,26 @@ namespace AspMap
         }
 
         /// <summary>
-        /// The code; setting a code that gives no system sets Unknown.
+        /// The code, as it was set.
         /// </summary>
         public CoordSystemCode Code
         {
             get { return m_code; }
-            set { m_code = GetSystem(value) != null ? value : CoordSystemCode.Unknown; }
+            set { m_code = value; }
+        }
+
+        /// <summary>
+        /// True when the code gives a system to transform with (false for Unknown and for codes
+        /// kept as given).
+        /// </summary>
+        internal bool IsKnown
+        {
+            get { return GetSystem(m_code) != null; }
         }
 
         /// <summary>
         /// Converts p from source's coordinate system into this one. The same code, or Unknown or
-        /// null on either side, gives an unchanged copy.
+        /// null on either side, or a code that gives no system, gives an unchanged copy.
         /// </summary>
         public Point TransformPoint(CoordSystem source, Point p)
         {
@@ -152,7 +162,7 @@ namespace AspMap
         /// </summary>
         internal bool IsProjected
         {
-            get { return m_code != CoordSystemCode.Unknown && GetSystem(m_code) is ProjectedCoordinateSystem; }
+            get { return GetSystem(m_code) is ProjectedCoordinateSystem; }
         }
 
         /// <summary>
@@ -169,8 +179,7 @@ namespace AspMap
         /// </summary>
         private MathTransform GetTransform(CoordSystem source)
         {
-            if (source == null || source.m_code == CoordSystemCode.Unknown ||
-                m_code == CoordSystemCode.Unknown || source.m_code == m_code)
+            if (source == null || !source.IsKnown || !IsKnown || source.m_code == m_code)
                 return null;
             long key = ((long)source.m_code << 32) | (uint)m_code;
             lock (s_transforms)

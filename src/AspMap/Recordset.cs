@@ -43,9 +43,14 @@ namespace AspMap
             get { return m_pos >= m_records.Count; }
         }
 
+        /// <summary>
+        /// Moves to the first record; throws InvalidOperationException when there is none.
+        /// </summary>
         public void MoveFirst()
         {
             m_pos = 0;
+            if (EOF)
+                throw new InvalidOperationException("No current record.");
         }
 
         /// <summary>

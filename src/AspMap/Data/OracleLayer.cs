@@ -120,6 +120,14 @@ namespace AspMap.Data
                 m_isInited = true;
             }
         }
+        /// <summary>
+        /// The geometry parameter p0 (WKB) as an SDO_GEOMETRY in the layer's SRID, for INSERT and
+        /// UPDATE.
+        /// </summary>
+        internal override string GetInsertUpdateCode()
+        {
+            return GeomFromWkbCode("SDO_GEOMETRY");
+        }
         override internal string GetTableName(string originalTableName)
         {
             return originalTableName + " t";
@@ -170,7 +178,7 @@ namespace AspMap.Data
                                 }
                                 DbParameter param = cmd.CreateParameter();
                                 param.DbType = ToDbType(dc.DataType);
-                                param.ParameterName = string.Format("{0}:key{1}",
+                                param.ParameterName = string.Format("{0}key{1}",
                                     GetParamPrefix(), i);
                                 param.SourceColumn = dc.ColumnName;
                                 param.Direction = ParameterDirection.Output;

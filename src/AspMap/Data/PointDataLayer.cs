@@ -221,9 +221,8 @@ namespace AspMap.Data
                 if (!this.IsOutputColumn(dt, i))
                 {
                     sb.Append(dt.Columns[i].ColumnName);
-                    // The comma test uses the last column of the table and not the last included
-                    // column, so a trailing output column leaves a dangling comma.
-                    if (i < dt.Columns.Count - 1)
+                    // A comma follows only when a later column is written too.
+                    if (HasNextWrittenColumn(dt, i))
                     {
                         sb.Append(",");
                     }
@@ -239,7 +238,7 @@ namespace AspMap.Data
                     string param = m_isOleDb ? "?" : this.GetParam("p", i);
 
                     sb.Append(param);
-                    if (i < dt.Columns.Count - 1)
+                    if (HasNextWrittenColumn(dt, i))
                     {
                         sb.Append(",");
                     }
@@ -267,6 +266,21 @@ namespace AspMap.Data
 
             return result;
         }       
+
+        /// <summary>
+        /// True when a column after i is written too (output columns are not).
+        /// </summary>
+        private bool HasNextWrittenColumn(DataTable dt, int i)
+        {
+            for (int j = i + 1; j < dt.Columns.Count; ++j)
+            {
+                if (!this.IsOutputColumn(dt, j))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
 
         internal override DbCommand CreateDelete(DbConnection db, DataTable dt)
         {
@@ -354,7 +368,7 @@ namespace AspMap.Data
                     string param = m_isOleDb ? "?" : this.GetParam("p", i);
                     sb.Append(param);
 
-                    if (i < dt.Columns.Count - 1)
+                    if (HasNextWrittenColumn(dt, i))
                     {
                         sb.Append(",");
                     }

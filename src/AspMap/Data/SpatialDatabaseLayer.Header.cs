@@ -63,13 +63,13 @@ namespace AspMap.Data
         }
 
         /// <summary>
-        /// ST_GeomFromWKB of parameter p0 with the SRID of the layer's coordinate system (0 when
-        /// it has no known code).
+        /// The function (ST_GeomFromWKB unless named) of parameter p0 with the SRID of the layer's
+        /// coordinate system (0 when it has none).
         /// </summary>
-        internal string GeomFromWkbCode()
+        internal string GeomFromWkbCode(string function = "ST_GeomFromWKB")
         {
             int srid = m_cs == null ? 0 : (int)m_cs.Code;
-            return string.Format("ST_GeomFromWKB({0}p0,{1})", GetParamPrefix(), srid);
+            return string.Format("{0}({1}p0,{2})", function, GetParamPrefix(), srid);
         }
 
         /// <summary>

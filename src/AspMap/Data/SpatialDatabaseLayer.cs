@@ -81,10 +81,9 @@ namespace AspMap.Data
                 sb.Append(" WHERE ");
                 isWhereScript = true;
                 // The spatial filter and FilterExpression are joined with AND only when both are
-                // non-null. An empty FilterExpression paired with a spatial filter still appends a
-                // trailing " AND ".
+                // given; an empty FilterExpression adds nothing.
                 if (spatialFilterCode != null) { sb.Append(spatialFilterCode); }
-                if (m_optWhere != null)
+                if (!string.IsNullOrEmpty(m_optWhere))
                 {
                     if (spatialFilterCode != null) { sb.Append(" AND "); }
                     sb.Append(m_optWhere);
@@ -248,8 +247,7 @@ namespace AspMap.Data
                 }
             }
             sb.Append(") VALUES (");
-            // Each provider wraps the p0 value here. The base class returns empty, which leaves p0
-            // out of the VALUES list.
+            // Each provider wraps the p0 value here, in its own SQL (GetInsertUpdateCode).
             sb.Append(GetInsertUpdateCode());
             for (i = 1; i < dt.Columns.Count; i++)
             {

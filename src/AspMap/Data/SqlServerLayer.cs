@@ -136,6 +136,15 @@ namespace AspMap.Data
             return sb.ToString();
         }
         /// <summary>
+        /// The geometry parameter p0 (WKB) as the layer's DataType in its SRID, for INSERT and
+        /// UPDATE.
+        /// </summary>
+        internal override string GetInsertUpdateCode()
+        {
+            return GeomFromWkbCode(m_spatialDataType == SqlServerDataType.Geography ?
+                "geography::STGeomFromWKB" : "geometry::STGeomFromWKB");
+        }
+        /// <summary>
         /// Appends a second statement that reads back the new identity value from the same scope,
         /// so the adapter can refresh the row.
         /// </summary>

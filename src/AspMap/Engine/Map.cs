@@ -94,7 +94,7 @@ namespace AspMap
             set
             {
                 m_coordSys = value;
-                if (value != null && value.Code != CoordSystemCode.Unknown)
+                if (value != null && value.IsKnown)
                     m_mapUnit = value.IsProjected ? MeasureUnit.Meter : MeasureUnit.Degree;
             }
         }

@@ -807,12 +807,12 @@ namespace AspMap.Web
                 System.Web.UI.WebControls.Unit newHeight = new System.Web.UI.WebControls.Unit(m_height);
                 map.Height = newHeight;
                 int srs = m_srs;
-                // An SRS of zero means none was requested; a code that yields an Unknown
-                // coordinate system is ignored and the map keeps its own.
+                // An SRS of zero means none was requested; a code that gives no coordinate
+                // system to transform with is ignored and the map keeps its own.
                 if (srs != 0)
                 {
                     CoordSystem newCrs = new CoordSystem((CoordSystemCode)srs);    
-                    if (newCrs.Code != CoordSystemCode.Unknown)
+                    if (newCrs.IsKnown)
                     {
                         map.CoordinateSystem = newCrs;
                     }
