@@ -175,6 +175,13 @@ namespace AspMap.Tests
         }
 
         [Fact]
+        public void SetLicenseKey_KeepsTheKeyForTheProcess()
+        {
+            AspMap.License.SetLicenseKey("key-15");
+            Assert.Equal("key-15", AspMap.Map.m_licenseKey);
+        }
+
+        [Fact]
         public void DesignMode_RendersAPlaceholderBox()
         {
             string html = m_host.RenderInDesignMode("map1");

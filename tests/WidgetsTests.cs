@@ -58,7 +58,7 @@ namespace AspMap.Tests
         }
 
         [Fact]
-        public void Populate_LeavesOutTheDefaultSymbolAfterAScaleBasedFeature()
+        public void Populate_LeavesOutTheDefaultSymbolWhenAVisibleFeatureIsScaleBased()
         {
             string dir;
             AspMap.Web.Map map = SampleMap(out dir);
@@ -66,11 +66,12 @@ namespace AspMap.Tests
             Feature f = map[0].Renderer.Add();
             f.Description = "Near";
             f.MaxScale = map.MapScale * 2;
+            map[0].Renderer.Add().Description = "Plain";   // after the scale-based one
 
             AspMap.Web.Legend legend = new AspMap.Web.Legend();
             legend.Populate(map);
 
-            Assert.Equal(new[] { "Near" }, Texts(legend));
+            Assert.Equal(new[] { "Near", "Plain" }, Texts(legend));
             Directory.Delete(dir, true);
         }
 
@@ -134,9 +135,9 @@ namespace AspMap.Tests
     }
 
     /// <summary>
-    /// Two more pages in the web test site: Zoom.aspx (a JavaScript map with five zoom levels
-    /// and a zoom bar) and Wms.aspx (a WmsService over the example layers, and a map "viewer"
-    /// whose only layer is a WmsLayer).
+    /// Two more pages in the web test site: Zoom.aspx (a JavaScript map with five zoom levels,
+    /// a zoom bar and a tool button) and Wms.aspx (a WmsService over the example layers, and a
+    /// map "viewer" whose only layer is a WmsLayer).
     /// </summary>
     public class WidgetsWebTests : IClassFixture<WebSiteFixture>
     {
@@ -152,6 +153,7 @@ namespace AspMap.Tests
             map.ZoomLevels.Add(full / Math.Pow(2, i));
         if (!IsPostBack)
             map.ZoomFull();
+        tb.MapCursor = null;
     }
     protected override void OnPreRenderComplete(EventArgs e)
     {
@@ -165,6 +167,7 @@ namespace AspMap.Tests
 <html><body><form id=""form1"" runat=""server"">
 <aspmap:Map id=""map"" runat=""server"" Width=""400px"" Height=""300px"" />
 <aspmap:ZoomBar id=""zb"" runat=""server"" Map=""map"" Position=""TopRight"" PanPercentage=""50"" />
+<aspmap:MapToolButton id=""tb"" runat=""server"" Map=""map"" MapTool=""InfoTool"" MapCursor=""help"" Argument=""O'Brien"" />
 <asp:Label id=""state"" runat=""server"" />
 </form></body></html>";
 
@@ -174,6 +177,7 @@ namespace AspMap.Tests
 <script runat=""server"">
     void Page_Load(object sender, EventArgs e)
     {
+        wms.Abstract = ""Towns < 1000 & roads"";
         source.CoordinateSystem = CoordSystem.WGS1984;
         foreach (string name in new string[] { ""districts"", ""roads"", ""towns"" })
             source.AddLayer(MapPath(""~/App_Data/"" + name + "".shp""));
@@ -194,7 +198,7 @@ namespace AspMap.Tests
     }
 </script>
 <html><body><form id=""form1"" runat=""server"">
-<aspmap:WmsService id=""wms"" runat=""server"" Title=""Demo"" MaxWidth=""800"" MaxHeight=""600"" />
+<aspmap:WmsService id=""wms"" runat=""server"" Title=""Roads & towns"" MaxWidth=""800"" MaxHeight=""600"" />
 <aspmap:Map id=""source"" runat=""server"" Width=""400px"" Height=""300px"" />
 <aspmap:Map id=""viewer"" runat=""server"" Width=""320px"" Height=""240px"" ClientScript=""NoScript"" />
 <asp:Label id=""extent"" runat=""server"" />
@@ -268,6 +272,15 @@ namespace AspMap.Tests
         }
 
         [Fact]
+        public void MapToolButton_KeepsItsCursorAndEscapesItsArgument()
+        {
+            WebResponse page = m_host.Get("Zoom.aspx", null, null);
+            WebSiteFixture.AssertOk(page);
+            Assert.Equal("help", page.ElementAttr("tb", "curs"));
+            Assert.Equal("__selectMapTool('map', " + (int)AspMap.Web.MapTool.InfoTool + ", this, 'O\\'Brien');", page.ElementAttr("tb", "onclick"));
+        }
+
+        [Fact]
         public void ZoomBarPostback_SetsTheZoomLevelAndZoomsInAndOut()
         {
             WebResponse first = m_host.Get("Zoom.aspx", null, null);
@@ -300,13 +313,14 @@ namespace AspMap.Tests
         }
 
         [Fact]
-        public void GetCapabilities_ListsTheSrsAndBounds()
+        public void GetCapabilities_ListsTheSrsAndBoundsAndEscapesTheTexts()
         {
             WebResponse caps = m_host.Get("Wms.aspx", "SERVICE=WMS&REQUEST=GetCapabilities&VERSION=1.1.1", null);
             WebSiteFixture.AssertOk(caps);
             Assert.StartsWith("text/xml", caps.ContentType);
             XElement layer = XDocument.Parse(caps.Text).Descendants("Layer").Single();
-            Assert.Equal("Demo", (string)layer.Element("Name"));
+            Assert.Equal("Roads & towns", (string)layer.Element("Name"));
+            Assert.Equal("Towns < 1000 & roads", (string)layer.Element("Abstract"));
             Assert.Equal(new[] { "EPSG:4326", "EPSG:3857" }, layer.Elements("SRS").Select(e => e.Value));
             XElement box = layer.Element("LatLonBoundingBox");
             Assert.Equal(new[] { 10.0, 45.0, 12.0, 47.0 }, new[] { "minx", "miny", "maxx", "maxy" }

@@ -28,7 +28,7 @@ namespace AspMap
         private ScaleBar m_scaleBar;
         private MapShapes m_mapShapes;
         private readonly Callouts m_callouts = new Callouts();
-        private string m_licenseKey;
+        internal static string m_licenseKey;
         private int m_layerSeq;
 
         public Map() { }

@@ -147,13 +147,10 @@ namespace AspMap.Web
                                 string featDesc = f.Description;
                                 featDesc = (featDesc.Length != 0) ? featDesc : layerDesc;
                                 this.Add(featDesc, layer.LayerType, f.Symbol);
-                                // Only the last visible feature decides this, because each visible
-                                // feature overwrites the flag. It controls whether the layer's
-                                // default symbol is added below.
-                                bScaleDepFeat = f.IsScaleBased;
+                                bScaleDepFeat |= f.IsScaleBased;
                             }
                         }
-                        // The default symbol gets its own item unless the last visible feature was
+                        // The default symbol gets its own item unless a visible feature is
                         // scale-based.
                         if (layer.UseDefaultSymbol && !bScaleDepFeat)
                         {

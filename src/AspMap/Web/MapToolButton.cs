@@ -150,9 +150,8 @@ namespace AspMap.Web
 			}
 			set
 			{
-				// The field being tested is m_cursor, not value. m_cursor starts as an empty
-				// string, so it is never null and every value is stored, null included.
-				if (m_cursor != null) 
+				// A null value is ignored, so the button keeps its cursor.
+				if (value != null) 
 				{
 					m_cursor = value;
 				} 
@@ -284,14 +283,13 @@ namespace AspMap.Web
 
 					if (map.ClientScript != ClientScriptType.NoScript)
 					{
-						// MapTool is sent as its integer value. m_arg is put inside quotes without
-						// escaping, so an apostrophe in it breaks the script.
+						// MapTool is sent as its integer value.
 						writer.AddAttribute("onclick", 
 							String.Format(
-								"__selectMapTool('{0}', {1}, this, '{2}');", 
+								"__selectMapTool('{0}', {1}, this, {2});", 
 								map.ClientID, 
 								Convert.ToString((int)MapTool), 
-								m_arg)
+								AspMap.Web.Map.JsString(m_arg))
 							);
 					}
 				} 

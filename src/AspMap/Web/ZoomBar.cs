@@ -278,7 +278,7 @@ namespace AspMap.Web
         internal void RenderScript()
         {
             // The script variable is written only at run time and only when the map renders
-            // client-side UI; m_map must be assigned before this runs or the check throws.
+            // client-side UI; Render calls this only once m_map is set (SetMapZoomBar).
             if (!this.DesignMode && m_map.RenderClientSideUI)
             {
                 // Arguments passed to the client constructor: script variable, zoom bar client ID,
@@ -710,7 +710,7 @@ namespace AspMap.Web
             {
                 title = m_title;
             }
-            args[0] = title;
+            args[0] = System.Security.SecurityElement.Escape(title);
 
             Uri url = HttpContext.Current.Request.Url;
             int port = url.Port;
@@ -754,7 +754,7 @@ namespace AspMap.Web
             {
                 abs = m_abstract;
             }
-            args[11] = abs;
+            args[11] = System.Security.SecurityElement.Escape(abs);
 
             System.Text.StringBuilder sb = new System.Text.StringBuilder(string.Empty);
             if (CoordinateSystems.Count > 0)
