@@ -6,14 +6,18 @@ using System.IO;
 using System.Web;
 
 // A stand-in xyz tile service on this machine: a 256 x 256 PNG per ?z=&x=&y=, in alternating
-// colours with a grid line and its z/x/y written in it.
+// colours with a grid line and its z/x/y written in it. libgdiplus text drawing is not safe
+// across threads, so the tiles are drawn one at a time.
 public class XyzTile : IHttpHandler
 {
+    private static readonly object s_draw = new object();
+
     public bool IsReusable { get { return true; } }
 
     public void ProcessRequest(HttpContext context)
     {
         int z = int.Parse(context.Request["z"]), x = int.Parse(context.Request["x"]), y = int.Parse(context.Request["y"]);
+        lock (s_draw)
         using (Bitmap bmp = new Bitmap(256, 256))
         using (Graphics g = Graphics.FromImage(bmp))
         using (System.Drawing.Font font = new System.Drawing.Font(FontFamily.GenericSansSerif, 14))
