@@ -1,4 +1,5 @@
-/* AspMap client script: the map tools, tool buttons, info window and animation layer.
+/* AspMap client script: the map tools, tool buttons, info window, animation layer and the Bing
+   Maps background layer.
    The map's hidden fields are named <mapId>_<name> (tool, otool, x, y, arg, targ, tbutt, api,
    curs, curspan, tlw, tlc, enpan, emw, animarg); points are pixels of the map image. */
 
@@ -54,6 +55,36 @@ function __aspmapInit(mapId, callback, interval, animArg) {
     document.addEventListener('keydown', function (e) { if (e.keyCode == 27) __aspmapCancel(m); });
     __aspmapSet(mapId, 'animarg', animArg || '');
     if (callback) setTimeout(function () { __aspmapAnimate(m); }, interval);
+    var bl = document.getElementById(mapId + 'blservice');
+    if (bl && bl.value == 'bm') window.addEventListener('load', function () { __aspmapBing(m); });
+}
+
+// A BingMapsLayer (blservice "bm"): a Bing Maps V8 control in a div under the map image, made
+// once the page (and the control's script) has loaded, set to the map's view on every new image.
+function __aspmapBing(m) {
+    var M = window.Microsoft && Microsoft.Maps, img = document.getElementById(m.id + '_Image');
+    if (!M || !img) return;
+    var f = function (name) { return document.getElementById(m.id + name).value; };
+    var box = document.createElement('div');
+    box.id = m.id + '_bm';
+    box.style.cssText = 'position:absolute;left:0px;top:0px;z-index:50;width:' + img.width +
+        'px;height:' + img.height + 'px';
+    m.div.insertBefore(box, m.div.firstChild);
+    // No input of its own: the map image above it takes the mouse, the map posts the views.
+    var bm = new M.Map(box, { credentials: f('blkey'), showDashboard: false,
+        disablePanning: true, disableZooming: true });
+    var view = function () {
+        box.style.display = f('blvisible') === '0' ? 'none' : '';
+        // bltype Road 0, Aerial 1 (no labels), Auto 2 (V8 has no auto type: road), Hybrid 3
+        var t = parseInt(f('bltype'), 10);
+        bm.setView({ center: new M.Location(parseFloat(f('_yd')), parseFloat(f('_xd'))),
+            // web mercator meters per pixel at zoom z: 156543.03392804097 / 2^z
+            zoom: Math.round(Math.log(156543.03392804097 / parseFloat(f('_upp'))) / Math.LN2),
+            mapTypeId: t == 1 || t == 3 ? M.MapTypeId.aerial : M.MapTypeId.road,
+            labelOverlay: t == 1 ? M.LabelOverlay.hidden : M.LabelOverlay.visible });
+    };
+    view();
+    img.addEventListener('load', view);
 }
 
 function __aspmapZoomAnimation(mapId) {
