@@ -113,7 +113,7 @@ namespace AspMap.Tests
             System.Web.UI.WebControls.DataGrid grid = new System.Web.UI.WebControls.DataGrid();
             grid.DataSource = m_points.SearchShape(new Rectangle(0, 50, 20, 30), SearchMethod.Intersect);
             grid.DataBind();
-            Assert.Equal(0, grid.Items.Count);
+            Assert.Empty(grid.Items);
             grid.DataSource = m_points.SearchShape(new Rectangle(0, 50, 100, 20), SearchMethod.Intersect);
             grid.DataBind();
             Assert.Equal(2, grid.Items.Count);
