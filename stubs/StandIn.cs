@@ -88,7 +88,8 @@ namespace AspMap.Stubs
             if (into.Success)
             {
                 foreach (string name in into.Groups[1].Value.Split(','))
-                    cmd.Parameters.Single(p => p.ParameterName == name.Trim().Substring(1)).Direction = ParameterDirection.Output;
+                    if (!cmd.Parameters.Any(p => p.ParameterName == name.Trim().Substring(1)))
+                        throw new ArgumentException("No parameter " + name.Trim());
                 cmd.CommandText = cmd.CommandText.Substring(0, into.Index);
                 behavior &= ~CommandBehavior.SequentialAccess; // the row is read twice
             }
