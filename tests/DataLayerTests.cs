@@ -184,10 +184,10 @@ namespace AspMap.Tests
         public void MariaDbEditRoundTrip_KeepsTheTableSrid()
         {
             Db.My("DROP TABLE IF EXISTS aspmap_my_edit",
-                "CREATE TABLE aspmap_my_edit (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20), g GEOMETRY NOT NULL)",
+                "CREATE TABLE aspmap_my_edit (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20), g GEOMETRY NOT NULL, lvl TINYINT UNSIGNED)",
                 "INSERT INTO aspmap_my_edit (name, g) VALUES ('first',ST_GeomFromText('POINT(5 5)',27700))");
             MySqlLayer layer = new MySqlLayer(Db.MySqlProvider, Db.MySql, "aspmap_my_edit", "g");
-            layer.FieldList = "id,name";
+            layer.FieldList = "id,name,lvl"; // a TINYINT UNSIGNED column is a byte
             EditRoundTrip(layer, TestShapefiles.Pt(14, 14), Db.MySqlProvider, Db.MySql,
                 "SELECT CONCAT(name, ' ', ST_AsText(g), ' ', ST_SRID(g)) FROM aspmap_my_edit WHERE id = @a0",
                 "SELECT count(*) FROM aspmap_my_edit WHERE id = @a0", "POINT(14 14) 27700");
@@ -233,6 +233,26 @@ namespace AspMap.Tests
             OracleLayer layer = new OracleLayer(Db.OracleProvider, Db.PgSql, "aspmap_ora_edit", "g");
             layer.FieldList = "id,name";
             StandInEditRoundTrip(layer, "aspmap_ora_edit");
+        }
+
+        /// <summary>
+        /// Only the key columns the database does not number itself come back with RETURNING.
+        /// </summary>
+        [Fact]
+        public void OracleInsert_KeyWithAnIdentityColumn()
+        {
+            Db.Pg("DROP TABLE IF EXISTS aspmap_ora_keys",
+                "CREATE TABLE aspmap_ora_keys (k int DEFAULT 7, id serial, name text, g geometry, PRIMARY KEY (k, id))",
+                "INSERT INTO aspmap_ora_keys (name, g) VALUES ('first',ST_GeomFromText('POINT(5 5)',4326))");
+            OracleLayer layer = new OracleLayer(Db.OracleProvider, Db.PgSql, "aspmap_ora_keys", "g");
+            layer.FieldList = "k,id,name";
+            Recordset rs = new Map().AddLayer(layer).SearchShape(Box, SearchMethod.Intersect);
+            rs.AddNew();
+            rs.set_FieldValue(Db.FieldIndex(rs, "name"), "added");
+            rs.Shape = TestShapefiles.Pt(14, 14);
+            rs.Update();
+            Assert.Equal(7, rs.get_FieldValue(Db.FieldIndex(rs, "k")));
+            Assert.Equal(1L, Db.Scalar(Db.PgProvider, Db.PgSql, "SELECT count(*) FROM aspmap_ora_keys WHERE name = 'added'"));
         }
 
         private static void StandInEditRoundTrip(SpatialDatabaseLayer layer, string table)

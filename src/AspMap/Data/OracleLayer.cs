@@ -153,7 +153,6 @@ namespace AspMap.Data
                 DataColumn[] pkCols = dt.PrimaryKey;
                 if (pkCols.Length != 0)
                 {
-                    sb.Append(" RETURNING ");
                     string retCols = string.Empty;
                     string vars = string.Empty;
                     int i;
@@ -168,14 +167,14 @@ namespace AspMap.Data
                             if (string.Compare(dc.ColumnName, pkCols[j].ColumnName,
                                 true) == 0)
                             {
-                                retCols += dc.ColumnName;
-                                vars += string.Format("{0}key{1}",
-                                    GetParamPrefix(), i);
-                                if (j < pkCols.Length - 1)
+                                if (retCols.Length != 0)
                                 {
                                     retCols += ",";
                                     vars += ",";
                                 }
+                                retCols += dc.ColumnName;
+                                vars += string.Format("{0}key{1}",
+                                    GetParamPrefix(), i);
                                 DbParameter param = cmd.CreateParameter();
                                 param.DbType = ToDbType(dc.DataType);
                                 param.ParameterName = string.Format("{0}key{1}",
@@ -186,9 +185,14 @@ namespace AspMap.Data
                             }
                         }
                     }
-                    sb.Append(retCols);
-                    sb.Append(" INTO ");
-                    sb.Append(vars);
+                    // With only identity keys there is nothing to return.
+                    if (retCols.Length != 0)
+                    {
+                        sb.Append(" RETURNING ");
+                        sb.Append(retCols);
+                        sb.Append(" INTO ");
+                        sb.Append(vars);
+                    }
                 }
             }
         }

@@ -550,6 +550,8 @@ namespace AspMap.Data
                 return DbType.Int16;
             if (type == typeof(sbyte))
                 return DbType.SByte;
+            if (type == typeof(byte))
+                return DbType.Byte;
             if (type == typeof(object))
                 return DbType.Object;
             if (type == typeof(Guid))

@@ -822,13 +822,12 @@ namespace AspMap.Web
 
                 try
                 {
-                    // If creation fails, the exception is swallowed and m_legend stays null. Later
-                    // calls that use it will then throw NullReferenceException.
                     m_legend = new AspMap.Legend();
                 }
                 catch (Exception e)
                 {
-                    // No reason to crash the Visual Studio IDE.
+                    // No reason to crash the Visual Studio IDE; a page gets the error.
+                    if (!IsDesignMode) { throw; }
                 }
             }
         }

@@ -1273,7 +1273,7 @@ namespace AspMap.Web
                 {
                     EnableAnimation = (Convert.ToInt32(strVal) == 1);
                     string strInterval = postCollection[AnimationIntervalName];
-                    if (strVal != null)
+                    if (strInterval != null)
                     {
                         AnimationInterval = Convert.ToInt32(strInterval);
                     }
@@ -2888,13 +2888,13 @@ namespace AspMap.Web
                             iUp = iUp <= 0 ? 0 : iUp;
 
                             tileXEnd = GetTileIndexByX(mapExtent.Right, layerExtent.Left, layerExtent.Right, tileMWidth);
-                            tileXEnd = tileXEnd <= 0 ? tileIndexX - 1 : tileXEnd;
+                            tileXEnd = tileXEnd < 0 ? tileIndexX - 1 : tileXEnd;
                             
                             jUp = GetTileIndexByY(mapExtent.Top, layerExtent.Top, layerExtent.Bottom, tileMHeight);
                             jUp = jUp <= 0 ? 0 : jUp;
                             
                             tileYEnd = GetTileIndexByY(mapExtent.Bottom, layerExtent.Top, layerExtent.Bottom, tileMHeight);
-                            tileYEnd = tileYEnd <= 0 ? tileIndexY - 1 : tileYEnd;
+                            tileYEnd = tileYEnd < 0 ? tileIndexY - 1 : tileYEnd;
                
                             mapPoint = new Point();
                             
