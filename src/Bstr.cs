@@ -10,8 +10,7 @@ internal class Bstr : IDisposable
     public Bstr(string value)
     {
         m_bstr = IntPtr.Zero;
-        IntPtr bstr = Module1.ConvertToBSTR(value);
-        m_bstr = bstr;
+        m_bstr = Module1.ConvertToBSTR(value);
     }
     ~Bstr()
     {

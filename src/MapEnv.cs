@@ -13,36 +13,34 @@ using System.ComponentModel.Design;
 /// </summary>
 class MapEnv {
 	static private string g_projectDir = String.Empty;
-	unsafe static internal int Version	{ get {return 46;} }
+	static internal int Version	{ get {return 46;} }
 
 	/// <summary>
 	/// A null site keeps the previously stored directory. The value is static and shared by every
 	/// caller.
 	/// </summary>
-	unsafe static internal void SetProjectDir(System.ComponentModel.ISite site) {
+	static internal void SetProjectDir(System.ComponentModel.ISite site) {
 		if (site != null)
 			g_projectDir = Module1.GetProjectDirectory(site);
 	}
 
-	unsafe static internal string ProjectDir {
+	static internal string ProjectDir {
 		get {
 			return g_projectDir;
 		}
 	}
 
-	static unsafe internal string GetProjectUrl(IServiceProvider serviceProvider) {
+	static internal string GetProjectUrl(IServiceProvider serviceProvider) {
 		if (serviceProvider != null) {
-			System.Web.UI.Design.IWebFormsDocumentService redirectService = serviceProvider.GetService(typeof(System.Web.UI.Design.IWebFormsDocumentService)) as System.Web.UI.Design.IWebFormsDocumentService;
-			if (redirectService != null) {
-				String tmp = redirectService.DocumentUrl;
-
+			System.Web.UI.Design.IWebFormsDocumentService documentService = serviceProvider.GetService(typeof(System.Web.UI.Design.IWebFormsDocumentService)) as System.Web.UI.Design.IWebFormsDocumentService;
+			if (documentService != null) {
 				// Yields the document's folder without a trailing slash, e.g.
 				// "/site/pages/default.aspx" gives "/site/pages". DocumentUrl must be an absolute
 				// URI, or the Uri constructor throws.
-				Uri uri = new Uri(redirectService.DocumentUrl);
-				String str = uri.AbsolutePath;
-				int idx = str.LastIndexOf("/");
-				return str.Substring(0, idx);
+				Uri uri = new Uri(documentService.DocumentUrl);
+				String path = uri.AbsolutePath;
+				int idx = path.LastIndexOf("/");
+				return path.Substring(0, idx);
 			}
 		}
 		return String.Empty;
@@ -51,38 +49,36 @@ class MapEnv {
 	/// <summary>
 	/// Same as the IServiceProvider overload, with the site acting as the service provider.
 	/// </summary>
-	static unsafe internal string GetProjectUrl(ISite site) {
+	static internal string GetProjectUrl(ISite site) {
 		if (site != null) {
-			System.Web.UI.Design.IWebFormsDocumentService redirectService = site.GetService(typeof(System.Web.UI.Design.IWebFormsDocumentService)) as System.Web.UI.Design.IWebFormsDocumentService;
-			if (redirectService != null) {
-				String tmp = redirectService.DocumentUrl;
-
-				Uri uri = new Uri(redirectService.DocumentUrl);
-				String str = uri.AbsolutePath;
-				int idx = str.LastIndexOf("/");
-				return str.Substring(0, idx);
+			System.Web.UI.Design.IWebFormsDocumentService documentService = site.GetService(typeof(System.Web.UI.Design.IWebFormsDocumentService)) as System.Web.UI.Design.IWebFormsDocumentService;
+			if (documentService != null) {
+				Uri uri = new Uri(documentService.DocumentUrl);
+				String path = uri.AbsolutePath;
+				int idx = path.LastIndexOf("/");
+				return path.Substring(0, idx);
 			}
 		}
 		return String.Empty;
 	}
 
-	unsafe static internal bool DesignMode {
+	static internal bool DesignMode {
 		get {
 			// True only while the component is being created by a designer.
 			return (LicenseManager.UsageMode == LicenseUsageMode.Designtime) ;
 		}
 	}
 
-	unsafe static internal void Trace(string str) {
+	static internal void Trace(string str) {
 	}
-	unsafe static internal void MsgBox(string message) {
+	static internal void MsgBox(string message) {
 	}
 
 	/// <summary>
 	/// Returns null when the resource is missing or cannot be read. The exception is swallowed, so
 	/// callers must check for null.
 	/// </summary>
-	static unsafe internal string GetMapClientScript(String script) {
+	static internal string GetMapClientScript(String script) {
 		StreamReader sr = null;
 		string str = null;
 		try {

@@ -28,14 +28,11 @@ namespace AspMap
 		/// </summary>
 		public ScaleBar()
 		{
-			Symbol symbol = new Symbol();
-			m_symbol = symbol;
-			symbol.Size = 1;
-			System.Drawing.Color color1 = System.Drawing.Color.White;
-			m_symbol.FillColor = color1;
-			Font font1 = new Font();
-			m_font = font1;
-			font1.Size = 12;
+			m_symbol = new Symbol();
+			m_symbol.Size = 1;
+			m_symbol.FillColor = System.Drawing.Color.White;
+			m_font = new Font();
+			m_font.Size = 12;
 			m_isVisible = false;
 			m_units = UnitSystem.Imperial;
 			m_position = ScaleBarPosition.BottomRight;
@@ -231,18 +228,18 @@ namespace AspMap
 		/// Must mirror Read field for field. A change in order or size here shifts every later
 		/// field on load.
 		/// </summary>
-		internal void Write(BinaryWriter br)
+		internal void Write(BinaryWriter writer)
 		{
-			this.m_symbol.Write(br);
-			this.m_font.Write(br);
-			br.Write(this.m_isVisible);
-			br.Write((System.Byte)(this.m_units));
-			br.Write((System.Byte)(this.m_position));
-			br.Write(this.m_maxWidth);
-			br.Write(this.milesString);
-			br.Write(this.kilometersString);
-			br.Write(this.feetString);
-			br.Write(this.metersString);
+			this.m_symbol.Write(writer);
+			this.m_font.Write(writer);
+			writer.Write(this.m_isVisible);
+			writer.Write((System.Byte)(this.m_units));
+			writer.Write((System.Byte)(this.m_position));
+			writer.Write(this.m_maxWidth);
+			writer.Write(this.milesString);
+			writer.Write(this.kilometersString);
+			writer.Write(this.feetString);
+			writer.Write(this.metersString);
 		}
 	}
 }

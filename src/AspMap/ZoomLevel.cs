@@ -27,9 +27,7 @@ namespace AspMap {
 		public ZoomLevel(Double scale) {
 			if (scale > 0)
 				this.m_scale = scale;
-			String tmp = String.Empty;
-			if (tmp != null)
-				this.m_name = tmp;
+			this.m_name = String.Empty;
 		}
 		public ZoomLevel() {
 			this.m_scale = 0;
@@ -119,7 +117,7 @@ namespace AspMap {
 		/// the scale. With 1000, 500 and 250, a scale of 800 is above the 750 midpoint and gives 0,
 		/// while 700 gives 1.
 		/// </summary>
-		unsafe internal int GetNearestLevel(Double scale) {
+		internal int GetNearestLevel(Double scale) {
 			if (this.Count <= 0)
 				return -1;
 
