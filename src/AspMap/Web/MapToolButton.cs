@@ -36,10 +36,8 @@ namespace AspMap.Web
 			m_mapID = string.Empty;
 			m_selectedBorder = System.Web.UI.WebControls.BorderStyle.Inset;
 			this.BorderStyle = System.Web.UI.WebControls.BorderStyle.Outset;
-            System.Web.UI.WebControls.Unit units = new Unit(1);
-			this.BorderWidth = units;
-			System.Drawing.Color borderColor = System.Drawing.Color.White;
-			this.BorderColor = borderColor;
+			this.BorderWidth = new Unit(1);
+			this.BorderColor = System.Drawing.Color.White;
 			m_designMode = MapEnv.DesignMode;
 			m_selectedImageUrl = string.Empty;
 			m_arg = string.Empty;
