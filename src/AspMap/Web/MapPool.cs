@@ -144,7 +144,7 @@ namespace AspMap.Web
 
                 for (int i = 0; i < this.items.Length; ++i)
                 {
-                    IDisposable item = this.items[i] as IDisposable;
+                    MapPoolItem item = this.items[i];
                     if (item != null)
                     {
                         item.Dispose();
@@ -158,9 +158,9 @@ namespace AspMap.Web
         }
 
         /// <summary>
-        /// Finanlizer
+        /// Finalizer
         /// </summary>
-        private void _Finanlize()
+        private void _Finalize()
         {
             this.Dispose();
         }
@@ -176,7 +176,7 @@ namespace AspMap.Web
             {
                 // This path calls the public Dispose, which calls Dispose(true) again and so runs
                 // the same cleanup.
-                _Finanlize();
+                _Finalize();
             }
         }
 
