@@ -33,7 +33,7 @@ namespace AspMap.Web
     public bool ShouldCluster(Point xy, int maxDist)
     {
       return Math.Sqrt(Math.Pow(center.X - xy.X, 2) +
-          Math.Pow(center.Y - xy.Y, 2)) <= maxDist ? true : false;
+          Math.Pow(center.Y - xy.Y, 2)) <= maxDist;
     }
   }
 }
