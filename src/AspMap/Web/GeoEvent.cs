@@ -338,12 +338,10 @@ namespace AspMap.Web
             // Each adjacent pair gives one segment, so n points give n - 1 lines; 4 points give 3.
             for (int k = 1; k < n; k++)
             {
-                Point pt0, pt1;
-                pt0 = points[k - 1];
-                pt1 = points[k];
+                Point pt0 = points[k - 1];
+                Point pt1 = points[k];
                 // The int casts truncate toward zero, so 12.7 becomes 12 and -3.6 becomes -3.
-                String render = g.DrawLine((int)pt0.X, (int)pt0.Y, (int)pt1.X, (int)pt1.Y);
-                writer.Write(render);
+                writer.Write(g.DrawLine((int)pt0.X, (int)pt0.Y, (int)pt1.X, (int)pt1.Y));
             }
         }
 
