@@ -155,8 +155,7 @@ namespace AspMap.Web {
 		/// columns. Leaves m_map resized and rescaled.
 		/// </summary>
 		internal Size GetTileMatrix(Double scale) {
-			Size sz = m_tileSize;
-			m_map.Width = sz.Width;
+			m_map.Width = m_tileSize.Width;
 			m_map.Height = m_tileSize.Height;
 			m_map.ZoomFull();
 			m_map.MapScale = scale;
