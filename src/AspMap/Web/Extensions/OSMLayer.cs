@@ -78,12 +78,12 @@ namespace AspMap.Web.Extensions
 
     internal override ZoomLevels GetZoomLevels()
     {
-      ZoomLevels l = m_levels;
-      if (l != null) return l;
+      ZoomLevels levels = m_levels;
+      if (levels != null) return levels;
 
-      l = CreateZoomLevels(scales);
-      m_levels = l;
-      return l;
+      levels = CreateZoomLevels(scales);
+      m_levels = levels;
+      return levels;
     }
 
     #endregion Methods
