@@ -91,7 +91,7 @@ namespace AspMap.Web
         private string m_imageTempFolder;
         private bool m_designMode;
         private int m_index;
-        private CacheItemPriority m_imageCacheProprity;
+        private CacheItemPriority m_imageCachePriority;
 
         /// <summary>
         /// Constructor
@@ -108,7 +108,7 @@ namespace AspMap.Web
             m_index = -1;
             // Defaults to NotRemovable, so memory pressure cannot evict a cached image before its
             // timeout runs out.
-            m_imageCacheProprity = CacheItemPriority.NotRemovable;
+            m_imageCachePriority = CacheItemPriority.NotRemovable;
         }
 
         /// <summary>
@@ -315,11 +315,11 @@ namespace AspMap.Web
         {
             get
             {
-                return m_imageCacheProprity;
+                return m_imageCachePriority;
             }
             set
             {
-                m_imageCacheProprity = value;
+                m_imageCachePriority = value;
             }
         }
 
@@ -754,7 +754,7 @@ namespace AspMap.Web
             // Absolute expiration of now plus the timeout; TimeSpan.Zero means there is no sliding
             // expiration.
             DateTime expiration = DateTime.Now.AddMinutes((double)m_nImageTimeout);
-            this.Page.Cache.Add(tempFilename, m_legend.Image, null, expiration, TimeSpan.Zero, m_imageCacheProprity, null);
+            this.Page.Cache.Add(tempFilename, m_legend.Image, null, expiration, TimeSpan.Zero, m_imageCachePriority, null);
             // The cache key is a GUID, so concurrent requests never overwrite each other's images.
             // MapImageHandler.axd serves the image from the cache using this key.
             return string.Format("MapImageHandler.axd?image={0}", tempFilename);
