@@ -86,7 +86,7 @@ namespace AspMap.Web
         private AspMap.Legend m_legend;
         private string m_errorMessage;
         private int m_nImageTimeout;
-        private string m_imageCache;
+        private string m_imageTempDirectory;
         private bool m_autoSize;
         private string m_imageTempFolder;
         private bool m_designMode;
@@ -101,7 +101,7 @@ namespace AspMap.Web
             m_legend = null;
             // Images are kept for 5 minutes by default, in the cache or in the temp folder.
             m_nImageTimeout = 5;
-            m_imageCache = string.Empty;
+            m_imageTempDirectory = string.Empty;
             m_autoSize = true;
             m_imageTempFolder = null;
             m_designMode = MapEnv.DesignMode;
@@ -276,11 +276,11 @@ namespace AspMap.Web
         {
             get
             {
-                return m_imageCache;
+                return m_imageTempDirectory;
             }
             set
             {
-                m_imageCache = value;
+                m_imageTempDirectory = value;
             }
         }
 
@@ -715,24 +715,24 @@ namespace AspMap.Web
             // ASP.NET cache.
             if ((ImageTempDirectory != null) && (ImageTempDirectory != string.Empty))
             {
-                string filename = m_legend.SaveTempImage(this.Page.MapPath(m_imageCache));
-                string fullPath = System.IO.Path.Combine(this.Page.MapPath(m_imageCache), filename);
-                m_imageTempFolder = this.Page.MapPath(m_imageCache);
+                string filename = m_legend.SaveTempImage(this.Page.MapPath(m_imageTempDirectory));
+                string fullPath = System.IO.Path.Combine(this.Page.MapPath(m_imageTempDirectory), filename);
+                m_imageTempFolder = this.Page.MapPath(m_imageTempDirectory);
                 // SaveTempImage can return a file name even when the file was not written, so the
                 // file's existence is checked to catch that.
                 if (!System.IO.File.Exists(fullPath))
                 {
-                    throw new Exception("Can't save legend image at " + this.Page.MapPath(m_imageCache));
+                    throw new Exception("Can't save legend image at " + this.Page.MapPath(m_imageTempDirectory));
                 }
                 // Adds the separator only when needed: "~/temp" plus "a.png" gives "~/temp/a.png".
-                if (m_imageCache.EndsWith("/"))
+                if (m_imageTempDirectory.EndsWith("/"))
                 {
-                    return this.ResolveUrl(m_imageCache + filename);
+                    return this.ResolveUrl(m_imageTempDirectory + filename);
                 }
                 else
                 {
                     filename = "/" + filename;
-                    return this.ResolveUrl(m_imageCache + filename);
+                    return this.ResolveUrl(m_imageTempDirectory + filename);
                 }
             }
             else
