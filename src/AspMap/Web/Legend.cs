@@ -196,8 +196,7 @@ namespace AspMap.Web
                 if (m_legend.Width == 0)
                 {
                     m_legend.Width = 100;
-                    System.Web.UI.WebControls.Unit units = new Unit(100);
-                    base.Width = units;
+                    base.Width = new Unit(100);
                 }
                 return Unit.Pixel(m_legend.Width);
             }
@@ -226,8 +225,7 @@ namespace AspMap.Web
                 if (m_legend.Height == 0)
                 {
                     m_legend.Height = 150;
-                    System.Web.UI.WebControls.Unit units = new Unit(150);
-                    base.Height = units;
+                    base.Height = new Unit(150);
                 }
                 return Unit.Pixel(m_legend.Height);
             }
@@ -630,10 +628,8 @@ namespace AspMap.Web
             if ((AutoSize) && (!IsDesignMode))
             {
                 this.CalculateSize();
-                System.Web.UI.WebControls.Unit units = new Unit(m_legend.Width);
-                this.Width = units;
-                units = new Unit(m_legend.Height);
-                this.Height = units;
+                this.Width = new Unit(m_legend.Width);
+                this.Height = new Unit(m_legend.Height);
             }
         }
 
@@ -658,14 +654,10 @@ namespace AspMap.Web
                     string fileName = GetImageLink();
                     base.ControlStyle.AddAttributesToRender(writer, this);
                     writer.AddAttribute(HtmlTextWriterAttribute.Src, fileName);
-                    System.Web.UI.WebControls.Unit unit = this.Width;
-                    Double genericWidth = unit.Value;
                     // Uses the numeric value without a unit; Width and Height as written here are
                     // always in pixels.
-                    writer.AddAttribute(HtmlTextWriterAttribute.Width, genericWidth.ToString());
-                    unit = this.Height;
-                    Double genericHeight = unit.Value;
-                    writer.AddAttribute(HtmlTextWriterAttribute.Height, genericHeight.ToString());
+                    writer.AddAttribute(HtmlTextWriterAttribute.Width, this.Width.Value.ToString());
+                    writer.AddAttribute(HtmlTextWriterAttribute.Height, this.Height.Value.ToString());
                     writer.RenderBeginTag(HtmlTextWriterTag.Img);
                     writer.RenderEndTag();
                 }
