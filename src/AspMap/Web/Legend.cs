@@ -745,7 +745,7 @@ namespace AspMap.Web
             string tempFilename = GetTempFilename();
             // Absolute expiration of now plus the timeout; TimeSpan.Zero means there is no sliding
             // expiration.
-            DateTime expiration = DateTime.Now.AddMinutes((double)m_nImageTimeout);
+            DateTime expiration = DateTime.Now.AddMinutes(m_nImageTimeout);
             this.Page.Cache.Add(tempFilename, m_legend.Image, null, expiration, TimeSpan.Zero, m_imageCachePriority, null);
             // The cache key is a GUID, so concurrent requests never overwrite each other's images.
             // MapImageHandler.axd serves the image from the cache using this key.
