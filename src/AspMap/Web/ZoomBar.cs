@@ -312,15 +312,13 @@ namespace AspMap.Web
                 width = m_buttonSize.Width*3+m_indent*2;
                 height = (m_buttonSize.Height+m_indent)*3;
             }
-            Size size;
             Size barSize = GetBarSize();
 
             // The bar sits below the pan grid, so heights are added while the width is the larger
             // of the two; with defaults and 5 levels the div is 60 by 144.
             width = Math.Max(width,barSize.Width);
             height += barSize.Height;
-            size = new Size(width,height);
-            return size;
+            return new Size(width,height);
         }
         //--------------------------------------------------------------------
         /// <summary>
@@ -364,8 +362,7 @@ namespace AspMap.Web
             {
                 height += m_indent;
             }
-            Size size = new Size(width,height);
-            return size;
+            return new Size(width,height);
         }
         //--------------------------------------------------------------------
         /// <summary>
