@@ -799,10 +799,8 @@ namespace AspMap.Web
                 // ParseGetMap runs inside the try so that, if it throws, the finally block still
                 // restores the map, even though nothing has been changed yet.
                 ParseGetMap();
-                System.Web.UI.WebControls.Unit newWidth = new System.Web.UI.WebControls.Unit(m_width);
-                map.Width = newWidth;
-                System.Web.UI.WebControls.Unit newHeight = new System.Web.UI.WebControls.Unit(m_height);
-                map.Height = newHeight;
+                map.Width = new System.Web.UI.WebControls.Unit(m_width);
+                map.Height = new System.Web.UI.WebControls.Unit(m_height);
                 int srs = m_srs;
                 // An SRS of zero means none was requested; a code that gives no coordinate
                 // system to transform with is ignored and the map keeps its own.
