@@ -74,12 +74,12 @@ namespace AspMap.Data
             }
             sb.Append(" FROM ");
             sb.Append(GetTableName(m_tableName));
-            bool isWhereScript = false;
+            bool hasWhere = false;
             if (!string.IsNullOrEmpty(m_optWhere) ||
                 !string.IsNullOrEmpty(spatialFilterCode))
             {
                 sb.Append(" WHERE ");
-                isWhereScript = true;
+                hasWhere = true;
                 // The spatial filter and FilterExpression are joined with AND only when both are
                 // given; an empty FilterExpression adds nothing.
                 if (spatialFilterCode != null) { sb.Append(spatialFilterCode); }
@@ -91,7 +91,7 @@ namespace AspMap.Data
             }
             if (!string.IsNullOrEmpty(attributeFilter))
             {
-                if (isWhereScript) { sb.Append(" AND "); }
+                if (hasWhere) { sb.Append(" AND "); }
                 else { sb.Append(" WHERE "); }
                 sb.Append(attributeFilter);
             }
@@ -134,9 +134,8 @@ namespace AspMap.Data
             {
                 spatialFilterCode = GetSpatialFilterCode(ext);
             }
-            string query;
             string spatialFieldCode = GetSpatialFieldCode();
-            query = BuildSelectStmt(spatialFieldCode, spatialFilterCode, whereExpr);
+            string query = BuildSelectStmt(spatialFieldCode, spatialFilterCode, whereExpr);
             DataTable dt = ExecuteQuery(query);
             if (dt.Columns != null && dt.Columns.Count > 0)
             {
@@ -157,9 +156,8 @@ namespace AspMap.Data
             {
                 spatialFilterCode = GetSpatialFilterCode(ext);
             }
-            string query;
             string spatialFieldCode = GetSpatialFieldCode();
-            query = BuildSelectStmt(spatialFieldCode, spatialFilterCode, null);
+            string query = BuildSelectStmt(spatialFieldCode, spatialFilterCode, null);
             return ExecuteReader(query);
         }
         /// <summary>
@@ -280,23 +278,23 @@ namespace AspMap.Data
             if (dt.PrimaryKey == null) { return null; }
             DataColumn[] pkCols = dt.PrimaryKey;
             if (pkCols.Length == 0) { return null; }
-            StringBuilder sbKeys = new StringBuilder();
-            sbKeys.Append("DELETE FROM ");
-            sbKeys.Append(m_tableName);
-            sbKeys.Append(" WHERE ");
+            StringBuilder sb = new StringBuilder();
+            sb.Append("DELETE FROM ");
+            sb.Append(m_tableName);
+            sb.Append(" WHERE ");
             DbParameter param;
             for (int i = 0; i < pkCols.Length; i++)
             {
-                sbKeys.Append(pkCols[i].ColumnName);
-                sbKeys.Append(" = ");
-                sbKeys.Append(GetParamInExpr("key", i));
+                sb.Append(pkCols[i].ColumnName);
+                sb.Append(" = ");
+                sb.Append(GetParamInExpr("key", i));
                 if (i < pkCols.Length - 1)
                 {
-                    sbKeys.Append(" AND ");
+                    sb.Append(" AND ");
                 }
             }
             DbCommand cmd = db.CreateCommand();
-            cmd.CommandText = sbKeys.ToString();
+            cmd.CommandText = sb.ToString();
             cmd.Connection = db;
             DbParameterCollection parameters = cmd.Parameters;
             for (int i = 0; i < pkCols.Length; i++)
@@ -436,8 +434,7 @@ namespace AspMap.Data
             if (dt.PrimaryKey == null) { return false; }
             int j;
             DataColumn[] pkCols = dt.PrimaryKey;
-            int nKeys = pkCols.Length;
-            if (nKeys == 0) { return false; }
+            if (pkCols.Length == 0) { return false; }
             for (j = 0; j < pkCols.Length; j++)
             {
                 if (pkCols[j].Ordinal == i) { return true; }
