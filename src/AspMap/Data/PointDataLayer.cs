@@ -14,9 +14,9 @@ namespace AspMap.Data
     {
         internal bool m_isOracle;
         internal bool m_isOleDb;
-        internal bool m_isSql;
+        internal bool m_isSqlServer;
         internal bool m_isMySql;
-        internal bool m_isPostgre;
+        internal bool m_isPostgreSql;
 
         /// <summary>
         /// Initializes a new instance of the PointDataLayer class.
@@ -94,11 +94,11 @@ namespace AspMap.Data
 
                     if (m_providerFactory as System.Data.SqlClient.SqlClientFactory != null)
                     {
-                        m_isSql = true;
+                        m_isSqlServer = true;
                     }
                     else
                     {
-                        m_isSql = false;
+                        m_isSqlServer = false;
                     }
 
                     if (providerName.ToLower().IndexOf("mysql") >= 0)
@@ -112,11 +112,11 @@ namespace AspMap.Data
 
                     if (providerName.ToLower().IndexOf("npgsql") >= 0)
                     {
-                        m_isPostgre = true;
+                        m_isPostgreSql = true;
                     }
                     else
                     {
-                        m_isPostgre = false;
+                        m_isPostgreSql = false;
                     }                    
                 }
                 else
@@ -438,7 +438,7 @@ namespace AspMap.Data
             // For SQL Server the new row is reselected by SCOPE_IDENTITY(), which stays within the
             // current scope; MySQL and PostgreSQL use their session functions. Any other provider
             // gets no id back.
-            if (m_isSql)
+            if (m_isSqlServer)
             {
                 sb.Append("\r\n");
                 sb.Append("SELECT ");
@@ -456,7 +456,7 @@ namespace AspMap.Data
                 sb.Append(autoIncCol.ColumnName);
                 sb.Append(";");
             }
-            else if (m_isPostgre)
+            else if (m_isPostgreSql)
             {
                 sb.AppendFormat("; SELECT lastval() AS {0};", autoIncCol.ColumnName);
             }

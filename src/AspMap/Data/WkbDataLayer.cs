@@ -14,9 +14,9 @@ namespace AspMap.Data
     {
         internal bool m_isOracle;
         internal bool m_isOleDb;
-        internal bool m_isSql;
+        internal bool m_isSqlServer;
         internal bool m_isMySql;
-        internal bool m_isPostgre;
+        internal bool m_isPostgreSql;
 
         /// <summary>
         /// Initializes a new instance of the WkbDataLayer class.
@@ -59,11 +59,11 @@ namespace AspMap.Data
 
                     if (m_providerFactory as SqlClientFactory != null)
                     {
-                        m_isSql = true;
+                        m_isSqlServer = true;
                     }
                     else
                     {
-                        m_isSql = false;
+                        m_isSqlServer = false;
                     }
 
                     if (providerName.ToLower().IndexOf("mysql") >= 0)
@@ -77,11 +77,11 @@ namespace AspMap.Data
 
                     if (providerName.ToLower().IndexOf("npgsql") >= 0)
                     {
-                        m_isPostgre = true;
+                        m_isPostgreSql = true;
                     }
                     else
                     {
-                        m_isPostgre = false;
+                        m_isPostgreSql = false;
                     }
                 }
                 else
@@ -166,7 +166,7 @@ namespace AspMap.Data
 
         internal override void GetInsertAutoIncrementCode(StringBuilder sb, string tableName, DataColumn autoIncCol)
         {
-            if (m_isSql)
+            if (m_isSqlServer)
             {
                 sb.Append("\r\n");
                 sb.Append("SELECT ");
@@ -184,7 +184,7 @@ namespace AspMap.Data
                 sb.Append(autoIncCol.ColumnName);
                 sb.Append(";");
             }
-            else if (m_isPostgre)
+            else if (m_isPostgreSql)
             {
                 sb.AppendFormat("; SELECT lastval() AS {0};", autoIncCol.ColumnName);
             }
