@@ -177,8 +177,7 @@ namespace AspMap.Data
 
             // An empty spatial field expression is passed because points are read from the plain X
             // and Y columns, which the * field list already includes.
-            string cmdstr = BuildSelectStmt(string.Empty, spFilter, whereExpr);
-            return ExecuteQuery(cmdstr);
+            return ExecuteQuery(BuildSelectStmt(string.Empty, spFilter, whereExpr));
         }
 
         internal override string GetSpatialFieldCode()
