@@ -109,7 +109,6 @@ namespace AspMap.Data
 
                 string geoType;
                 DataTable dt = ExecuteQuery(strSQLBld.ToString());
-                int spidx;
 
                 // Set properties from the first row of resultset
                 if (dt.Rows.Count > 0)
@@ -179,7 +178,7 @@ namespace AspMap.Data
                 }
 
                 // Remove the spatial data column from the results
-                spidx = dt.Columns.IndexOf(m_spatialDataField);
+                int spidx = dt.Columns.IndexOf(m_spatialDataField);
                 if (spidx >= 0)
                 {
                     dt.Columns.RemoveAt(spidx);
