@@ -114,13 +114,11 @@ namespace AspMap {
 		public virtual PropertyDescriptorCollection GetProperties() {
 			int idx;
 			int max = m_rs.FieldCount;
-			Recordset tmpRS;
 			PropertyDescriptor[] descriptors = new PropertyDescriptor[max];
 			for (idx = 0; idx < max; idx++) {
-				tmpRS = m_rs;
 				// Descriptors are built anew on each call, one per field, with the type taken from
 				// the recordset indexer.
-				descriptors[idx] = new RecordsetColumn(m_rs.get_FieldName(idx), idx, tmpRS[idx], tmpRS);
+				descriptors[idx] = new RecordsetColumn(m_rs.get_FieldName(idx), idx, m_rs[idx], m_rs);
 			}
 			return new PropertyDescriptorCollection(descriptors);
 		}
