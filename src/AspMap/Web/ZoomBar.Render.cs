@@ -17,7 +17,7 @@ namespace AspMap.Web
 
         //--------------------------------------------------------------------
         /// <summary>
-        /// Writes the buttons and level images into the zoom bar div (the writer field).
+        /// Writes the buttons and level images into the zoom bar div (the m_writer field).
         /// Pan buttons form a 3x3 grid (north, west, home, east, south); the bar under it has
         /// zoom in at the top, one image per zoom level (the highest level first, the current
         /// one drawn with the thumb image) and zoom out at the bottom.
@@ -83,24 +83,24 @@ namespace AspMap.Web
         /// </summary>
         private void RenderImage(string file, int x, int y, Size size, string cmd, int arg, string title)
         {
-            writer.AddAttribute(HtmlTextWriterAttribute.Src, GetImageUrl(file));
-            writer.AddAttribute(HtmlTextWriterAttribute.Alt, title);
-            writer.AddAttribute(HtmlTextWriterAttribute.Title, title);
-            writer.AddAttribute(HtmlTextWriterAttribute.Width, size.Width.ToString());
-            writer.AddAttribute(HtmlTextWriterAttribute.Height, size.Height.ToString());
+            m_writer.AddAttribute(HtmlTextWriterAttribute.Src, GetImageUrl(file));
+            m_writer.AddAttribute(HtmlTextWriterAttribute.Alt, title);
+            m_writer.AddAttribute(HtmlTextWriterAttribute.Title, title);
+            m_writer.AddAttribute(HtmlTextWriterAttribute.Width, size.Width.ToString());
+            m_writer.AddAttribute(HtmlTextWriterAttribute.Height, size.Height.ToString());
             string click = GetClickCode(cmd, arg);
             if (click.Length > 0)
             {
-                writer.AddAttribute(HtmlTextWriterAttribute.Onclick, click + ";return false;");
-                writer.AddStyleAttribute(HtmlTextWriterStyle.Cursor, "pointer");
+                m_writer.AddAttribute(HtmlTextWriterAttribute.Onclick, click + ";return false;");
+                m_writer.AddStyleAttribute(HtmlTextWriterStyle.Cursor, "pointer");
             }
-            writer.AddAttribute("data-zb", cmd == "level" ? "level" + arg : cmd);
-            writer.AddStyleAttribute(HtmlTextWriterStyle.Position, "absolute");
-            writer.AddStyleAttribute(HtmlTextWriterStyle.Left, x + "px");
-            writer.AddStyleAttribute(HtmlTextWriterStyle.Top, y + "px");
-            writer.AddStyleAttribute("border", "0");
-            writer.RenderBeginTag(HtmlTextWriterTag.Img);
-            writer.RenderEndTag();
+            m_writer.AddAttribute("data-zb", cmd == "level" ? "level" + arg : cmd);
+            m_writer.AddStyleAttribute(HtmlTextWriterStyle.Position, "absolute");
+            m_writer.AddStyleAttribute(HtmlTextWriterStyle.Left, x + "px");
+            m_writer.AddStyleAttribute(HtmlTextWriterStyle.Top, y + "px");
+            m_writer.AddStyleAttribute("border", "0");
+            m_writer.RenderBeginTag(HtmlTextWriterTag.Img);
+            m_writer.RenderEndTag();
         }
 
         //--------------------------------------------------------------------

@@ -29,7 +29,7 @@ namespace AspMap.Web
             m_showBar = true;
             m_showZoomButtons = true;
             m_imagePath = String.Empty;
-			writer = null;
+			m_writer = null;
             m_pos = ZoomBarPosition.NotSet;
             m_panPercent = 40;
             m_showHomeButton = true;
@@ -262,7 +262,7 @@ namespace AspMap.Web
             // page from rendering; the writer is kept in a field for Render and RenderScript.
             try 
             {
-                writer = htmlWriter;
+                m_writer = htmlWriter;
 
                 //Render
                 Render();
@@ -286,7 +286,7 @@ namespace AspMap.Web
                 // and the position as an integer.
                 String format = "<script type=\"text/javascript\">var {0}= new AspMapZoomBar('{1}','{2}',{3},{4},{5},{6});</script>";
                 string show = (m_showBar) ? "true":"false";
-                writer.Write(String.Format(format, 
+                m_writer.Write(String.Format(format, 
                     GetClientScriptVar(), 
 			        ClientID, 
                     m_map.ClientID, 
@@ -516,7 +516,7 @@ namespace AspMap.Web
         private bool m_showZoomButtons;
         private int m_indent;
         private string m_imagePath;
-        private HtmlTextWriter writer;
+        private HtmlTextWriter m_writer;
         private ZoomBarPosition m_pos;
         private double m_panPercent;
     }
