@@ -57,7 +57,7 @@ namespace AspMap.Web
         private bool m_enableSession = false;
         private bool m_hotspotCausesPostback = false;
         private MapHotspots m_hotspots;
-        private CacheItemPriority m_imageCacheProprity = CacheItemPriority.NotRemovable;
+        private CacheItemPriority m_imageCachePriority = CacheItemPriority.NotRemovable;
         internal string m_imageTempFolder = null;
         internal bool m_designMode = false;
         internal string m_bkImageUrl = null;
@@ -659,8 +659,8 @@ namespace AspMap.Web
         [Description("Specifies the priority of the map image (ASP.NET Cache).")]
         public CacheItemPriority ImagePriority
         {
-            get { return m_imageCacheProprity; }
-            set { m_imageCacheProprity = value; }
+            get { return m_imageCachePriority; }
+            set { m_imageCachePriority = value; }
         }
 
         [Category("Appearance")]
@@ -1412,7 +1412,7 @@ namespace AspMap.Web
                 string imageName = GetTempFilename();
                 DateTime dtExpires = DateTime.Now.AddMinutes(m_nImageTimeout);
 
-                Page.Cache.Add(imageName, img, null, dtExpires, TimeSpan.Zero, m_imageCacheProprity, null);
+                Page.Cache.Add(imageName, img, null, dtExpires, TimeSpan.Zero, m_imageCachePriority, null);
                 return string.Format("MapImageHandler.axd?image={0}", imageName);
             }
             else
