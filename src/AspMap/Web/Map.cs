@@ -2100,9 +2100,9 @@ namespace AspMap.Web
         private bool LoadClientSidePostData(string postDataKey, 
             System.Collections.Specialized.NameValueCollection postCollection)
         {
-            string[] strArray = null;
-            string[] strArrayX = null;
-            char[] charArray = null;
+            string[] xValues = null;
+            string[] yValues = null;
+            char[] separators = null;
             string strVal = null;
             string strVal2 = null;
 
@@ -2183,23 +2183,23 @@ namespace AspMap.Web
                         if (strVal2 != null && strVal2 != string.Empty)
                         {
                             // parse the semicolon separated coordinates
-                            charArray = new Char[1];
-                            charArray[0] = ';';			
-                            strArray = strVal.Split(charArray);
+                            separators = new Char[1];
+                            separators[0] = ';';			
+                            xValues = strVal.Split(separators);
                             
-                            strArrayX = strVal2.Split(charArray);
+                            yValues = strVal2.Split(separators);
 
-                            if (strArray.Length == 0)
+                            if (xValues.Length == 0)
                             {
                                 return false; // error 
                             }
 
                             Points points = new Points();
-                            for (i = 0; i < strArray.Length; i++)
+                            for (i = 0; i < xValues.Length; i++)
                             {
-                                points.Add(System.Convert.ToDouble(strArray[i], 
+                                points.Add(System.Convert.ToDouble(xValues[i], 
 									NumberFormatInfo.InvariantInfo), 
-                                    System.Convert.ToDouble(strArrayX[i], 
+                                    System.Convert.ToDouble(yValues[i], 
 									NumberFormatInfo.InvariantInfo));
                             }
                             m_toolPoints = points;
