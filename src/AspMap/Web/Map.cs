@@ -2853,12 +2853,12 @@ namespace AspMap.Web
         {
             Rectangle mapExtent;
             Rectangle layerExtent;
-            long tileIndexX, tileIndexY;
+            long tileCountX, tileCountY;
             TileLayer layer;
             long tileXEnd, tileYEnd;
             double tileMWidth, tileMHeight;
             Point mapPoint;
-            long jUp, iUp;
+            long tileYStart, tileXStart;
 
             string layerId = this[layerIndex].GetTileLayerID();
             if (!string.IsNullOrEmpty(layerId))
@@ -2880,27 +2880,27 @@ namespace AspMap.Web
                             mapExtent.Inflate(mapExtent.Width * 0.4, mapExtent.Height * 0.5);
                             
                             // get the index of the tile has max/min indexes
-                            tileIndexX = (long)Math.Ceiling(layerExtent.Width / tileMWidth);
-                            tileIndexY = (long)Math.Ceiling(layerExtent.Height / tileMHeight);
+                            tileCountX = (long)Math.Ceiling(layerExtent.Width / tileMWidth);
+                            tileCountY = (long)Math.Ceiling(layerExtent.Height / tileMHeight);
                       
                             // figure out which tiles are visible in map extent
-                            iUp = GetTileIndexByX(mapExtent.Left, layerExtent.Left, layerExtent.Right, tileMWidth);
-                            iUp = iUp <= 0 ? 0 : iUp;
+                            tileXStart = GetTileIndexByX(mapExtent.Left, layerExtent.Left, layerExtent.Right, tileMWidth);
+                            tileXStart = tileXStart <= 0 ? 0 : tileXStart;
 
                             tileXEnd = GetTileIndexByX(mapExtent.Right, layerExtent.Left, layerExtent.Right, tileMWidth);
-                            tileXEnd = tileXEnd < 0 ? tileIndexX - 1 : tileXEnd;
+                            tileXEnd = tileXEnd < 0 ? tileCountX - 1 : tileXEnd;
                             
-                            jUp = GetTileIndexByY(mapExtent.Top, layerExtent.Top, layerExtent.Bottom, tileMHeight);
-                            jUp = jUp <= 0 ? 0 : jUp;
+                            tileYStart = GetTileIndexByY(mapExtent.Top, layerExtent.Top, layerExtent.Bottom, tileMHeight);
+                            tileYStart = tileYStart <= 0 ? 0 : tileYStart;
                             
                             tileYEnd = GetTileIndexByY(mapExtent.Bottom, layerExtent.Top, layerExtent.Bottom, tileMHeight);
-                            tileYEnd = tileYEnd < 0 ? tileIndexY - 1 : tileYEnd;
+                            tileYEnd = tileYEnd < 0 ? tileCountY - 1 : tileYEnd;
                
                             mapPoint = new Point();
                             
-                            for (long i = iUp; i < tileXEnd + 1; i ++)
+                            for (long i = tileXStart; i < tileXEnd + 1; i ++)
                             {
-                                for (long j = jUp; j < tileYEnd + 1; j ++)
+                                for (long j = tileYStart; j < tileYEnd + 1; j ++)
                                 {
                                     mapPoint.X = layerExtent.Left + (i * tileMWidth);
                                     mapPoint.Y = layerExtent.Top - (j * tileMHeight);
@@ -2955,7 +2955,7 @@ namespace AspMap.Web
         }
         
         internal void RenderTile(TileLayer layer, HtmlTextWriter writer, string id, System.Drawing.Point coord, 
-            double scale, System.Drawing.Point tile, Size tileSize, int tileLayerIndex, int zIndex)
+            double scale, System.Drawing.Point tile, Size tileSize, int tileIndex, int zIndex)
         {
             string urlTxt = layer.GetPreGeneratedTileUrl(scale, tile.X, tile.Y);
             if (urlTxt == null)
@@ -2966,7 +2966,7 @@ namespace AspMap.Web
 
             writer.AddAttribute(HtmlTextWriterAttribute.Src, urlTxt, false);
             writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID + "tile" + 
-                Convert.ToString(tileLayerIndex));
+                Convert.ToString(tileIndex));
             writer.AddStyleAttribute(HtmlTextWriterStyle.Position, "absolute");
             Unit u = Unit.Pixel(coord.X);
             writer.AddStyleAttribute(HtmlTextWriterStyle.Left, u.ToString());
