@@ -1557,13 +1557,12 @@ namespace AspMap.Web
                     MapUnit = (MeasureUnit) reader.ReadInt16();
                     SmoothingMode = (SmoothingMode) reader.ReadByte();
                     FontQuality = (FontQuality) reader.ReadByte();
-                    ImageQuality = (int) reader.ReadInt16();
+                    ImageQuality = reader.ReadInt16();
                     BackColor = Color.FromArgb(reader.ReadInt32());
                     m_toolShape.LineColor = Color.FromArgb(reader.ReadInt32());
                     m_toolShape.LineWidth = reader.ReadInt32();
-                    PixelPerInch = (int)reader.ReadInt16();
-                    bool bEnabled = reader.ReadBoolean();
-                    Enabled = bEnabled;
+                    PixelPerInch = reader.ReadInt16();
+                    Enabled = reader.ReadBoolean();
                     EnableAnimation = reader.ReadBoolean();
                     AnimationInterval = reader.ReadInt32();
                     EnableSession = reader.ReadBoolean();
@@ -1573,12 +1572,11 @@ namespace AspMap.Web
                     EnablePan = reader.ReadBoolean();
                     this.m_zoomLevel = reader.ReadByte();
 
-                    bool bVis = reader.ReadBoolean();
-                    Visible = bVis;
+                    Visible = reader.ReadBoolean();
 
-                    byte bUse = (byte)(reader.ReadBoolean() ? 1 : 0);
-                    m_UseMapCenterForScale = bUse == 1;
-                    UseMapCenterForScale(bUse == 1);
+                    bool useMapCenter = reader.ReadBoolean();
+                    m_UseMapCenterForScale = useMapCenter;
+                    UseMapCenterForScale(useMapCenter);
                     Callouts.Read(reader, MapEnv.Version);
                     bool scaleBarExists = reader.ReadBoolean();
                     if (scaleBarExists) 
@@ -1641,7 +1639,7 @@ namespace AspMap.Web
                 writer.Write(EnableAnimation);
                 writer.Write(AnimationInterval);
                 writer.Write(m_enableSession);
-                writer.Write((double)ImageOpacity);
+                writer.Write(ImageOpacity);
                 writer.Write(Cursor);
                 writer.Write(PanCursor);
                 writer.Write(EnablePan);
@@ -1650,10 +1648,9 @@ namespace AspMap.Web
                 writer.Write(m_UseMapCenterForScale);
                 Callouts.Write(writer);
                 writer.Write(m_map.ScaleBarCreated);
-                BaseMap map = m_map;
-                if (map.ScaleBarCreated) 
+                if (m_map.ScaleBarCreated) 
                 {
-                    map.ScaleBar.Write(writer);
+                    m_map.ScaleBar.Write(writer);
                 }
 
                 writer.Write((int)Width.Value);
@@ -1661,10 +1658,9 @@ namespace AspMap.Web
                 Extent.Write(writer);
 
                 writer.Write(m_map.MapShapesCreated);
-                BaseMap map2 = m_map;
-                if (map2.MapShapesCreated)
+                if (m_map.MapShapesCreated)
                 {
-                    map2.MapShapes.Write(writer);
+                    m_map.MapShapes.Write(writer);
                 }
                 
                 writer.Write(MarkersCreated);
