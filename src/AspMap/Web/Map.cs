@@ -286,8 +286,7 @@ namespace AspMap.Web
             get 
             {
                 DelayLoad();
-                Unit backup = Unit.Pixel(m_map.Width);
-                base.Width = backup;              
+                base.Width = Unit.Pixel(m_map.Width);
                 return Unit.Pixel(m_map.Width); 
             }
             set
@@ -305,8 +304,7 @@ namespace AspMap.Web
             get 
             {
                 DelayLoad();
-                Unit backup = Unit.Pixel(m_map.Height);
-                base.Height = backup;             
+                base.Height = Unit.Pixel(m_map.Height);
                 return Unit.Pixel(m_map.Height); 
             }
             set 
@@ -504,10 +502,9 @@ namespace AspMap.Web
             set 
             { 
                 DelayLoad();
-                BaseMap map = m_map;
-                if (map.m_backLayer == null) 
+                if (m_map.m_backLayer == null) 
                 {
-                    map.CoordinateSystem = value;
+                    m_map.CoordinateSystem = value;
                     SnapZoom();
                 }
                 
@@ -955,10 +952,9 @@ namespace AspMap.Web
          */
         public override void Dispose() 
         {
-            BaseMap map = m_map;
-            if (map != null && m_autoDispose) 
+            if (m_map != null && m_autoDispose) 
             {
-                map.Dispose();
+                m_map.Dispose();
                 m_map = null;
             }
 
@@ -2473,10 +2469,8 @@ namespace AspMap.Web
                 style.BorderWidth == new Unit(0)) 
             {
                 style.BorderStyle = BorderStyle.Solid;
-                Unit u = new Unit(1);
-                style.BorderWidth = u;
-                Color brdrColor = Color.Gray;
-                style.BorderColor = brdrColor;
+                style.BorderWidth = new Unit(1);
+                style.BorderColor = Color.Gray;
             }
 
             style.Width = width;
@@ -2788,10 +2782,8 @@ namespace AspMap.Web
 
                     case MapTool.ApiResizeMap:
                         Point size = m_toolPoints[0];
-                        Unit w = new Unit(size.X);
-                        Width = w;
-                        Unit h = new Unit(size.Y);
-                        Height = h;
+                        Width = new Unit(size.X);
+                        Height = new Unit(size.Y);
                         break;
                 }
             }
