@@ -2675,7 +2675,7 @@ namespace AspMap.Web
         internal bool IsZoomLevelNavigation()
         {
             DelayLoad();
-            return m_map.m_levels != null && m_map.m_levels.Count > 0 ? true : false;
+            return m_map.m_levels != null && m_map.m_levels.Count > 0;
         }
 
         internal void RestoreZoomLevel()
@@ -2977,7 +2977,7 @@ namespace AspMap.Web
         {
             get
             {
-                return m_map.m_markers != null ? true : false;
+                return m_map.m_markers != null;
             }
         }
 
