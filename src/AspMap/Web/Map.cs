@@ -2389,7 +2389,7 @@ namespace AspMap.Web
                 // render paths first 
                 for (i = 0; i < m_AnimationLayer.Count; i++)
                 {
-                    GeoEvent evt = (GeoEvent)m_AnimationLayer[i];
+                    GeoEvent evt = m_AnimationLayer[i];
                     if (evt.Path != null && evt.Path.Count > 0)
                     {
                         Point p;
@@ -2414,7 +2414,7 @@ namespace AspMap.Web
                 // then the events
                 for (i = 0; i < m_AnimationLayer.Count; i++)
                 {
-                    GeoEvent evt = (GeoEvent)m_AnimationLayer[i];
+                    GeoEvent evt = m_AnimationLayer[i];
 
                     if (evt.IsLocationSet())
                     {
@@ -2988,15 +2988,15 @@ namespace AspMap.Web
                 int i;
                 Rectangle extent = Extent;
                 Point p;
-                int index;
+                int renderIndex;
                 Marker marker;
                 CoordSystem mapCoordSys;
 
                 mapCoordSys = CoordinateSystem;
-                index = 0;
+                renderIndex = 0;
                 for (i = 0; i < Markers.Count; i ++)
                 {
-                    marker = (Marker)Markers[i];
+                    marker = Markers[i];
                     p = marker.m_position;
                     if (Markers.m_coordSys != null && mapCoordSys != null)
                     {
@@ -3006,8 +3006,8 @@ namespace AspMap.Web
                     if (extent.IsPointIn(p))
                     {
                         p = FromMapPoint(p);
-                        RenderMarker(writer, marker, i, (int)p.X, (int)p.Y, GetTooltipId(), index);
-                        index ++;
+                        RenderMarker(writer, marker, i, (int)p.X, (int)p.Y, GetTooltipId(), renderIndex);
+                        renderIndex ++;
                     }
                 }
             }
