@@ -33,7 +33,7 @@ namespace AspMap.Web
         private bool m_autoDispose = true;
         private string m_errorMessage = null;
         private int m_nImageTimeout = 3;
-        private string m_imageCache = null;
+        private string m_imageTempDirectory = null;
         private ClientScriptType m_clientScript = ClientScriptType.JavaScript;
         private MapTool m_mapTool = MapTool.ZoomIn;
         private MapToolShape m_toolShape = new MapToolShape();
@@ -184,11 +184,11 @@ namespace AspMap.Web
         [Description("The temporary virtual directory to store image files in.")]
         public string ImageTempDirectory 
         {
-            get { return m_imageCache; }
+            get { return m_imageTempDirectory; }
             set
             {
-                m_imageCache = value;
-                ImageCachePropChanged();
+                m_imageTempDirectory = value;
+                ImageTempDirectoryChanged();
             }
 
         }
@@ -1461,24 +1461,24 @@ namespace AspMap.Web
             if (ImageTempDirectory != null && ImageTempDirectory != string.Empty)
             {
                 // save to temporary directory and returns its URL.
-				string tempFile = m_map.SaveTempImage(Page.MapPath(m_imageCache));
+				string tempFile = m_map.SaveTempImage(Page.MapPath(m_imageTempDirectory));
 
-				if(!File.Exists(Path.Combine(Page.MapPath(m_imageCache), tempFile)))
+				if(!File.Exists(Path.Combine(Page.MapPath(m_imageTempDirectory), tempFile)))
 				{
-					throw new Exception("Can't save map image at " + Page.MapPath(m_imageCache));
+					throw new Exception("Can't save map image at " + Page.MapPath(m_imageTempDirectory));
 				}
 
                 // location of temporary files
-                m_imageTempFolder =  Page.MapPath(m_imageCache);
+                m_imageTempFolder =  Page.MapPath(m_imageTempDirectory);
 
-				if(m_imageCache.EndsWith("/"))
+				if(m_imageTempDirectory.EndsWith("/"))
 				{
-					return ResolveUrl(m_imageCache + tempFile);
+					return ResolveUrl(m_imageTempDirectory + tempFile);
 				}
 				else
 				{
 					tempFile = "/" + tempFile;
-					return ResolveUrl(m_imageCache + tempFile);
+					return ResolveUrl(m_imageTempDirectory + tempFile);
 				}
             }
             else
@@ -1508,11 +1508,11 @@ namespace AspMap.Web
             }
         }
 
-        private void ImageCachePropChanged() 
+        private void ImageTempDirectoryChanged() 
         {
             if (IsDesignMode == true) 
             {
-                if (m_imageCache.Length == 0) 
+                if (m_imageTempDirectory.Length == 0) 
                 {
                 }
             }
