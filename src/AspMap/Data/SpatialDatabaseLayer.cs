@@ -563,8 +563,6 @@ namespace AspMap.Data
                 return DbType.String;
             if (type == typeof(decimal))
                 return DbType.Decimal;
-            if (type == typeof(Guid))
-                return DbType.Guid;
             if (type == typeof(bool))
                 return DbType.Boolean;
             throw new ArgumentException(string.Format("Unknown conversion for type '{0}'", type.FullName));
